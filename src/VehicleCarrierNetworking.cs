@@ -119,7 +119,7 @@ public class NetPackageVehicleCarrierStateRequest : NetPackage
     {
         if (_world == null) return;
         if (!_world.IsRemote())
-            VehicleCarrier.Server_HandleRequest(VehicleCarrierAction.RequestState, carrierId, 0, false);
+            VehicleCarrier.Server_HandleRequest(VehicleCarrierAction.StateRequest, carrierId, 0, false);
     }
 
     public override void read(PooledBinaryReader _reader)

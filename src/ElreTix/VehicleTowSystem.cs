@@ -475,7 +475,7 @@ namespace ElreTix
         #region oos
         private static void Attach_Internal(EntityVehicle tower, EntityVehicle cargo) {
             if (tower == null || cargo == null) return;
-            var rbTower = GetVehicleRB(tower), rbCargo = GetVehicleRB(cargo);
+            Rigidbody rbTower = GetVehicleRB(tower), rbCargo = GetVehicleRB(cargo);
             if (rbTower == null || rbCargo == null) return;
             GetHitchWorldPos(tower, "TowHitch", "TowHitchOffset", new Vector3(0f, -0.3f, -2f), out Vector3 hTower);
             GetHitchWorldPos(cargo, "TowableHitch", "TowableHitchOffset", new Vector3(0f, 0.3f, 1.8f), out Vector3 hCargo);

@@ -554,7 +554,7 @@ private static State Get(int vehicleId, int seat)
     try
     {
         var ack = NetPackageManager.GetPackage<NetPackageVehicleMGAmmoAck>()
-            .Setup(vehicleId, serverSeat, chosenAmmo);
+            .Setup(vehicleId, serverSeat, chosenAmmo, 0); // the server takes no ammo (see below)
         sender.SendPackage(ack);
     }
     catch { }

@@ -1,0 +1,48 @@
+using System;
+using System.IO;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ElreTix.Tests
+{
+    // The host's part for the tests: a fresh single-player game with the mod loaded. Harmony
+    // patches are process-wide, so the mod's InitMod runs once per test run.
+    public static class Host
+    {
+        private static bool modLoaded;
+
+        public static string ModFolder
+        {
+            get
+            {
+                string dir = AppContext.BaseDirectory;
+                while (!File.Exists(Path.Combine(dir, "ModInfo.xml"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return dir;
+            }
+        }
+
+        public static GameManager NewGame(bool client = false)
+        {
+            Engine.Reset();
+            GameManager gm = client ? GameManager.StartClient(ModFolder) : GameManager.StartSinglePlayer(ModFolder);
+            if (!modLoaded)
+            {
+                modLoaded = true;
+                new ModApi().InitMod(ModManager.GetLoadedMods()[0]);
+            }
+            return gm;
+        }
+
+        public static EntityPlayerLocal Player => GameManager.Instance.World.GetPrimaryPlayer();
+
+        // Spawns an entity class of Config/ and seats the local player in the given seat.
+        public static EntityVehicle SpawnSeated(string entityClass, int seat = 0)
+        {
+            var v = (EntityVehicle)GameManager.Instance.World.SpawnEntity(entityClass, new Vector3(0f, 1f, 0f));
+            Player.StartAttachToEntity(v, seat);
+            return v;
+        }
+    }
+}
