@@ -91,7 +91,6 @@ public class DamageSourceEntity : DamageSource
     public override int getEntityId() => ownerEntityId;
 }
 
-// Damage factors per target group, read from "DamageBonus.<group>" properties.
 public class DamageMultiplier
 {
     public DynamicProperties properties;
@@ -99,13 +98,6 @@ public class DamageMultiplier
     public DamageMultiplier(DynamicProperties _properties)
     {
         properties = _properties;
-    }
-
-    public float Get(string _group)
-    {
-        string s;
-        float f;
-        return properties != null && properties.TryGetValue("DamageBonus." + _group, out s) && StringParsers.TryParseFloat(s, out f) ? f : 1f;
     }
 }
 
@@ -145,7 +137,6 @@ public class Progression
 
 public class MinEventParams
 {
-    public EntityAlive Self;
     public EntityAlive Other;
     public ItemValue ItemValue;
     public BlockValue BlockValue;
@@ -190,11 +181,6 @@ public static class EntityFactory
 
     public static Entity CreateEntity(int _entityClass, Vector3 _pos, Vector3 _rot)
     {
-        return CreateEntity(_entityClass, _pos, Quaternion.Euler(_rot));
-    }
-
-    public static Entity CreateEntity(int _entityClass, Vector3 _pos, Quaternion _rot)
-    {
         EntityClass ec;
         if (!EntityClass.list.TryGetValue(_entityClass, out ec) || ec.classname == null)
             return null;
@@ -203,7 +189,7 @@ public static class EntityFactory
         e.entityId = NextId();
         e.entityClass = _entityClass;
         e.SetPosition(_pos, true);
-        e.SetRotation(_rot);
+        e.SetRotation(Quaternion.Euler(_rot));
         e.Init(_entityClass, null, EModelInstanceAssets.None);
         return e;
     }
@@ -261,10 +247,8 @@ public class Entity : MonoBehaviour
     public virtual void SetPosition(Vector3 _pos, bool _bUpdatePhysics = true)
     {
         position = _pos;
-        if (_bUpdatePhysics && PhysicsTransform != null)
+        if (_bUpdatePhysics)
             PhysicsTransform.position = _pos - Origin.position;
-        else if (_bUpdatePhysics)
-            transform.position = _pos - Origin.position;
         UpdateBoundingBox();
     }
 
@@ -272,7 +256,7 @@ public class Entity : MonoBehaviour
     {
         qrotation = _rot;
         rotation = _rot.eulerAngles;
-        transform.rotation = _rot;
+        PhysicsTransform.rotation = _rot;
     }
 
     public Vector3i GetBlockPosition() => World.worldToBlockPos(position);
@@ -402,7 +386,6 @@ public class EntityAlive : Entity
     {
         base.Awake();
         emodel = ModelTransform.GetComponent<EModel>() ?? ModelTransform.gameObject.AddComponent<EModel>();
-        MinEventContext.Self = this;
     }
 
     public override bool IsDead() => isDead || Health <= 0;

@@ -40,7 +40,6 @@ public class EntityVehicle : EntityAlive
     public float wheelMotor;
     public int wheelsOnGround;
     public float wheelBase = 2.5f;
-    public int lastSyncFlags;
 
     public bool IsEngineRunning { get; set; }
 
@@ -130,9 +129,14 @@ public class EntityVehicle : EntityAlive
 
     public int GetWheelsOnGround() => wheelsOnGround;
 
+    // Sends the vehicle's state to the other side.
     public void SendSyncData(int _syncFlags)
     {
-        lastSyncFlags = _syncFlags;
+        ConnectionManager cm = ConnectionManager.Instance;
+        if (cm == null) return;
+        var pkg = NetPackageManager.GetPackage<NetPackageVehicleDataSync>().Setup(this, _syncFlags);
+        if (cm.IsServer) cm.SendPackage(pkg);
+        else cm.SendToServer(pkg);
     }
 
     // Seats.
@@ -374,11 +378,11 @@ public class EntityVehicle : EntityAlive
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override int damageEntityLocal(DamageSource _damageSource, int _strength, bool _criticalHit, float impulseScale)
     {
-        ApplyDamage(_strength);
         int share = Mathf.RoundToInt(_strength * vehicle.GetPlayerDamagePercent());
         if (share > 0)
             foreach (Entity e in attachedEntities)
                 if (e is EntityAlive ea) ea.DamageEntity(_damageSource, share, false, 1f);
+        ApplyDamage(_strength);
         return _strength;
     }
 
@@ -406,6 +410,61 @@ public class EntityVehicle : EntityAlive
 }
 
 public class EntityDriveable : EntityVehicle { }
+
+// A vehicle's pose, velocity, health and fuel, applied to the same vehicle on the receiving side.
+public class NetPackageVehicleDataSync : NetPackage
+{
+    public int entityId, syncFlags, health;
+    public Vector3 position, velocity;
+    public Quaternion rotation;
+    public float fuel;
+
+    public NetPackageVehicleDataSync Setup(EntityVehicle _ev, int _syncFlags)
+    {
+        entityId = _ev.entityId;
+        syncFlags = _syncFlags;
+        health = _ev.Health;
+        position = _ev.position;
+        rotation = _ev.qrotation;
+        velocity = _ev.vehicleRB.velocity;
+        fuel = _ev.vehicle.fuelLevel;
+        return this;
+    }
+
+    public override void write(PooledBinaryWriter _writer)
+    {
+        base.write(_writer);
+        _writer.Write(entityId);
+        _writer.Write(syncFlags);
+        _writer.Write(health);
+        foreach (float f in new[] { position.x, position.y, position.z, velocity.x, velocity.y, velocity.z, rotation.x, rotation.y, rotation.z, rotation.w, fuel })
+            _writer.Write(f);
+    }
+
+    public override void read(PooledBinaryReader _reader)
+    {
+        entityId = _reader.ReadInt32();
+        syncFlags = _reader.ReadInt32();
+        health = _reader.ReadInt32();
+        position = new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
+        velocity = new Vector3(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
+        rotation = new Quaternion(_reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle(), _reader.ReadSingle());
+        fuel = _reader.ReadSingle();
+    }
+
+    public override void ProcessPackage(World _world, GameManager _callbacks)
+    {
+        EntityVehicle ev = _world != null ? _world.GetEntity(entityId) as EntityVehicle : null;
+        if (ev == null) return;
+        ev.SetPosition(position, true);
+        ev.SetRotation(rotation);
+        ev.vehicleRB.velocity = velocity;
+        ev.Health = health;
+        ev.vehicle.fuelLevel = fuel;
+    }
+
+    public override int GetLength() => 56;
+}
 
 public class Vehicle
 {
@@ -447,8 +506,8 @@ public class Vehicle
     {
         Properties = PropertyMap.GetValueOrDefault(name.ToLowerInvariant()) ?? new DynamicProperties();
         SteerAngleMax = PropFloat(Properties, "steerAngleMax", 25f);
-        MotorTorque = PropFloat(Properties, "motorTorque", 2000f);
-        BrakeTorque = PropFloat(Properties, "brakeTorque", 4000f);
+        MotorTorque = PropFloat(Properties, "motorTorque", 800f);
+        BrakeTorque = PropFloat(Properties, "brakeTorque", 1500f);
         vehicleParts.Clear();
         foreach (var kv in Properties.Classes)
         {

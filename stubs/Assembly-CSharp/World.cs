@@ -131,22 +131,37 @@ public static class Voxel
             info.hit.pos = rh.point + Origin.position;
             info.tag = rh.collider.GetComponentInParent<Entity>() != null ? "E_BodyCollider" : "T_Mesh";
         }
-        if (_world != null && _world.HasBlocks)
+        if (_world != null && _world.HasBlocks && BlockRaycast(_world, _ray.origin, dir, dist, out float bd))
         {
-            for (float d = 0f; d < dist; d += 0.05f)
-            {
-                Vector3 p = _ray.origin + dir * d;
-                if (_world.GetBlock(World.worldToBlockPos(p)).isair) continue;
-                dist = d;
-                info = new WorldRayHitInfo { bHitValid = true, tag = "T_Block" };
-                info.hit.pos = p;
-                break;
-            }
+            dist = bd;
+            info = new WorldRayHitInfo { bHitValid = true, tag = "T_Block" };
+            info.hit.pos = _ray.origin + dir * bd;
         }
         info.hit.distanceSq = dist * dist;
         info.hit.blockPos = World.worldToBlockPos(info.hit.pos + dir * 0.01f);
         voxelRayHitInfo = info;
         return info.bHitValid;
+    }
+
+    // Steps cell by cell along the ray (in world coordinates); the distance where it enters the first solid block.
+    private static bool BlockRaycast(World _world, Vector3 _origin, Vector3 _dir, float _maxDist, out float _dist)
+    {
+        float[] o = { _origin.x, _origin.y, _origin.z };
+        float[] d = { _dir.x, _dir.y, _dir.z };
+        int[] cell = { Mathf.FloorToInt(o[0]), Mathf.FloorToInt(o[1]), Mathf.FloorToInt(o[2]) };
+        float[] next = new float[3];
+        for (int i = 0; i < 3; i++)
+            next[i] = d[i] > 0f ? (cell[i] + 1 - o[i]) / d[i] : d[i] < 0f ? (cell[i] - o[i]) / d[i] : float.PositiveInfinity;
+        _dist = 0f;
+        while (_dist <= _maxDist)
+        {
+            if (!_world.GetBlock(new Vector3i(cell[0], cell[1], cell[2])).isair) return true;
+            int a = next[0] < next[1] ? (next[0] < next[2] ? 0 : 2) : (next[1] < next[2] ? 1 : 2);
+            _dist = next[a];
+            cell[a] += d[a] > 0f ? 1 : -1;
+            next[a] += Math.Abs(1f / d[a]);
+        }
+        return false;
     }
 }
 
@@ -380,10 +395,7 @@ public class GameManager : MonoBehaviour
         if (World != null)
         {
             foreach (Entity e in World.Entities.list.ToArray())
-            {
-                World.RemoveEntity(e.entityId);
-                if (e != null) Destroy(e.gameObject);
-            }
+                e.MarkToUnload();
         }
         World = null;
         gameStateManager.started = false;

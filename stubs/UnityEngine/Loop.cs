@@ -55,12 +55,13 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        // Destroys every object and puts Time and Input back to their start values.
+        // Destroys every object but those kept by DontDestroyOnLoad and puts Time and Input back
+        // to their start values.
         public static void Reset()
         {
             foreach (GameObject g in objects.ToArray())
-                if (g.transform.parentT is null) Object.DestroyImmediate(g);
-            objects.Clear();
+                if (g.transform.parentT is null && !g.keep) Object.DestroyImmediate(g);
+            objects.RemoveAll(g => g == null);
             routines.Clear();
             doomed.Clear();
             AssetBundle.loaded.Clear();

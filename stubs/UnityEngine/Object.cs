@@ -55,8 +55,12 @@ namespace UnityEngine
             if (obj != null) obj.Kill();
         }
 
-        // There is one scene only: nothing is unloaded, so nothing needs keeping.
-        public static void DontDestroyOnLoad(Object target) { }
+        // A kept object outlives Engine.Reset, the stand-in's scene reload.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject g = target as GameObject ?? (target as Component)?.gameObject;
+            if (g != null) g.transform.root.gameObject.keep = true;
+        }
 
         public static T Instantiate<T>(T original) where T : Object
         {
@@ -140,6 +144,7 @@ namespace UnityEngine
         private bool active = true;
         // Set on prefabs held by an asset bundle: they are not part of the scene.
         internal bool asset;
+        internal bool keep;
 
         public Transform transform { get; }
         public int layer { get; set; }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 using Xunit;
 
@@ -13,15 +14,10 @@ namespace ElreTix.Tests
     {
         private static bool modLoaded;
 
-        public static string ModFolder
-        {
-            get
-            {
-                string dir = AppContext.BaseDirectory;
-                while (!File.Exists(Path.Combine(dir, "ModInfo.xml"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
-                return dir;
-            }
-        }
+        // The project root, two folders above this source file.
+        public static string ModFolder => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(SourceFile()), "..", ".."));
+
+        private static string SourceFile([CallerFilePath] string path = "") => path;
 
         public static GameManager NewGame(bool client = false)
         {
