@@ -156,8 +156,7 @@ public class ItemValue
 
     public string GetPropertyOverride(string _name, string _default)
     {
-        string v = null;
-        return ItemClass != null && ItemClass.Properties.TryGetValue(_name, out v) ? v : _default;
+        return ItemClass != null && ItemClass.Properties.TryGetValue(_name, out string v) ? v : _default;
     }
 }
 

@@ -244,7 +244,10 @@ public class EntityVehicle : EntityAlive
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PhysicsFixedUpdate()
     {
-        if (vehicleRB == null || isEntityRemote || !RBActive) return;
+        if (vehicleRB == null || isEntityRemote) return;
+        // A body something set moving makes the vehicle active.
+        if (!RBActive && !vehicleRB.isKinematic) RBActive = true;
+        if (!RBActive) return;
         UpdateWheelsCollision();
         EntityAlive driver = GetAttached(0) as EntityAlive;
         movementInput = hasDriver && driver != null ? driver.movementInput : new MovementInput();

@@ -1,6 +1,7 @@
 // Plain stand-in for the game, written from the mod's calls.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public struct Vector3i
@@ -308,11 +309,11 @@ public class World : WorldBase
         _entity.PostInit();
     }
 
-    // Host: creates the entity class by name through EntityFactory at a world position and spawns it.
+    // Host: creates the entity class by name through EntityFactory at a world position and spawns it (null for an unknown class).
     public Entity SpawnEntity(string _entityClassName, Vector3 _pos)
     {
         Entity e = EntityFactory.CreateEntity(EntityClass.FromString(_entityClassName), _pos, Vector3.zero);
-        SpawnEntityInWorld(e);
+        if (e != null) SpawnEntityInWorld(e);
         return e;
     }
 
@@ -389,7 +390,7 @@ public class GameManager : MonoBehaviour
     }
 
     // Unloads every entity and drops the world.
-    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void SaveAndCleanupWorld()
     {
         if (World != null)
@@ -422,6 +423,9 @@ public class GameManager : MonoBehaviour
     {
         Stop();
         Tooltips.Clear();
+        Log.Lines.Clear();
+        Audio.Manager.Played.Clear();
+        ParticleEffect.Spawned.Clear();
         ConnectionManager cm = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
         ConnectionManager.Instance = cm;
         cm.IsServer = !_asClient;
@@ -442,7 +446,7 @@ public class GameManager : MonoBehaviour
 // Loads a mod folder, in the plainest forms:
 //   ModInfo.xml                 <xml><Name value="ElreTix"/>...</xml>  -> a Mod (Name; Path = the folder) in ModManager
 //   Config/entityclasses.xml    <entity_classes><entity_class name="X">
-//                                 <property name="Class" value="EntityAirplanePro, ElreTix"/><property name="K" value="V"/>...
+//                                 <property name="Class" value="ElreTix.EntityAirplanePro, ElreTix"/><property name="K" value="V"/>...
 //                               </entity_class></entity_classes>  -> EntityClass.list (Class resolved with Type.GetType)
 //   Config/vehicles.xml         <vehicles><vehicle name="X"><property name="K" value="V"/>
 //                                 <property class="engine"><property name="class" value="Engine"/>...</property>

@@ -38,6 +38,14 @@ namespace UnityEngine
             GUILayoutUtility.Reset();
         }
 
+        // Engine.Reset drops what the host queued for frames that won't come.
+        internal static void Reset()
+        {
+            clickQueued.Clear();
+            pressed = null;
+            Event.queue.Clear();
+        }
+
         public static void EndFrame()
         {
             clickNow.Clear();
@@ -84,7 +92,7 @@ namespace UnityEngine
         public KeyCode keyCode;
 
         public static Event current { get; set; }
-        static readonly Queue<Event> queue = new Queue<Event>();
+        internal static readonly Queue<Event> queue = new Queue<Event>();
         internal static EventType frameType;
 
         // Host surface: each sent event is Event.current for one later OnGUI pass, in order.

@@ -68,6 +68,7 @@ namespace UnityEngine
             fixedLeft = 0f;
             Time.Reset();
             Input.Reset();
+            GUI.Reset();
         }
 
         internal static void DestroyLater(Object obj, float at) => doomed.Add((obj, at));
