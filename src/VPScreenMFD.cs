@@ -179,7 +179,7 @@ public class VPScreenMFD : VehiclePart
             Renderer r = t.GetComponent<Renderer>();
             if (r == null) continue;
 
-            float pg = 0f;
+            float pg = pageIndexOffset;
             string pageKey = pagePrefix + (pageIndexOffset + i).ToString();
             string pageStr = GetPropStringSafe(pageKey);
             if (!string.IsNullOrEmpty(pageStr))

@@ -796,6 +796,9 @@ public class VehicleCarrier
                 continue;
             }
 
+            // Cargo already carried keeps the physics it had before loading; only its offset is new.
+            CargoData kept = old != null ? old.FirstOrDefault(d => d != null && d.cargoId == e.cargoId) : null;
+            if (kept != null) { kept.localOffset = e.localOffset; kept.localRot = e.localRot; GetOrCreateList(carrierId).Add(kept); cargoToCarrier[e.cargoId] = carrierId; continue; }
             Attach_Internal_WithData(carrier, cargo, e.localOffset, e.localRot);
         }
 

@@ -602,6 +602,7 @@ namespace ElreTix
 
             if (rb != null)
                 rb.useGravity = (flightMode == FlightMode.Plane);
+            ApplyFlightSoundMode(flightMode != FlightMode.Vanilla);
 
             _tvolToggleQueued = false;
             lastModeSwitchTime = Time.time;

@@ -82,7 +82,7 @@ namespace ElreTix
             // Quaternion x and z hold sin(half angle) on each axis. Example: a 10 degree tilt
             // gives about 0.087, times 5 is 0.44.
             Vector3 torque = new Vector3(rotationDifference.x, 0, rotationDifference.z) * stabilizationForce;
-            vehicleRB.AddTorque(torque, ForceMode.Acceleration);
+            vehicleRB.AddRelativeTorque(torque, ForceMode.Acceleration);
         }
 
 

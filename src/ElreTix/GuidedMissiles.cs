@@ -1771,6 +1771,7 @@ namespace ElreTix
             private float safeUntil;
             private float armAt;
             private Vector3 spawnPosUnity;
+            private Vector3 straightDir;  // heading kept apart from the sink, so gravity is not counted twice
             private bool lockConfirmedAtFire;
             private const float PROXIMITY_KILL_SQR = 4.84f; // 2.2m
             private const float SAFE_DIST_SQR = 144f;       // 12m
@@ -2002,6 +2003,7 @@ namespace ElreTix
                     mv.armAt = Time.time + Mathf.Max(0f, cfg.armingDelay);
                 mv.dieAt = Time.time + Mathf.Clamp(cfg.lifeTime, 0.8f, 12f);
                 mv.spawnPosUnity = go.transform.position;
+                mv.straightDir = dir;
 
                 bool hasModelPrefab = false;
 
@@ -2165,10 +2167,11 @@ namespace ElreTix
                 {
                     noTargetVelY = 0f;
                     pos += fwd * speed * dt;
+                    straightDir = fwd;
                 }
                 else
                 {
-                    Vector3 vel = fwd * speed + Vector3.up * noTargetVelY;
+                    Vector3 vel = straightDir * speed + Vector3.up * noTargetVelY;
                     pos += vel * dt;
                     if (vel.sqrMagnitude > 0.0001f)
                         fwd = vel.normalized;

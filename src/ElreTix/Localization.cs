@@ -50,6 +50,7 @@ namespace ElreTix
                     { "VK_ROW_FIRE", "Fire" },
                     { "VK_ROW_AMMO", "Reload/Ammo" },
                     { "VK_ROW_CAMERA", "Camera" },
+                    { "VK_ROW_FREELOOK", "Free Look" },
                     { "VK_ROW_TVOL", "Airplane <-> TVOL" },
                     { "VK_ROW_YAWLEFT", "Yaw Left" },
                     { "VK_ROW_YAWRIGHT", "Yaw Right" },

@@ -369,7 +369,7 @@ namespace ElreTix
             // The elevation is positive when the target is below the hip, because y is negated.
             float   targetElevation = Mathf.Asin(Mathf.Clamp(-targetDir.y, -1f, 1f));
 
-            float hipPitch  = (targetElevation - hipSpreadAngle) * Mathf.Rad2Deg;
+            float hipPitch  = (targetElevation + hipSpreadAngle) * Mathf.Rad2Deg;
             float kneePitch = (Mathf.PI        - kneeAngle)      * Mathf.Rad2Deg;
 
             // Apply bone rotations (pitch axis around local X)

@@ -336,8 +336,8 @@ namespace ElreTix
             try
             {
                 System.Type type = cachedVehicle.GetType();
-                var pVehicle = type.GetProperty("vehicle", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
-                // A missing vehicle property or value reads as engine off.
+                var pVehicle = type.GetField("vehicle", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+                // A missing vehicle field or value reads as engine off.
                 if (pVehicle == null) return false;
                 object realVehicle = pVehicle.GetValue(cachedVehicle);
                 if (realVehicle == null) return false;
@@ -352,7 +352,7 @@ namespace ElreTix
                     return isOn;
                 }
 
-                var pHasDriver = type.GetProperty("hasDriver", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
+                var pHasDriver = type.GetField("hasDriver", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                 if (pHasDriver != null)
                 {
                     bool has = (bool)pHasDriver.GetValue(cachedVehicle);
@@ -433,7 +433,7 @@ namespace ElreTix
                 if (!_towSystemTypeTried)
                 {
                     _towSystemTypeTried = true;
-                    _towSystemType = Type.GetType("VehicleTowSystem");
+                    _towSystemType = Type.GetType("ElreTix.VehicleTowSystem");
                 }
 
                 if (_towSystemType == null) return false;

@@ -79,7 +79,7 @@ namespace ElreTix
             if (!ConnectionManager.Instance.IsServer) return;
 
             VehicleAutopilotManager.ServerSet(_vehicleId, _state);
-            VehicleAutopilotManager.BroadcastStateToClients(_vehicleId, _state);
+            VehicleAutopilotManager.BroadcastStateToClients(_vehicleId, VehicleAutopilotManager.Get(_vehicleId));
         }
     }
 
@@ -261,7 +261,7 @@ namespace ElreTix
             if (ConnectionManager.Instance.IsServer)
             {
                 ServerSet(veh.entityId, on);
-                BroadcastStateToClients(veh.entityId, on);
+                BroadcastStateToClients(veh.entityId, Get(veh.entityId));
             }
             else
             {

@@ -79,6 +79,12 @@ namespace ElreTix
             lr.useWorldSpace = true;
             lr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             lr.receiveShadows    = false;
+            ApplyRopeSettings();
+        }
+
+        // Width, colour and segments; run again once VehicleTowSystem has set the XML values.
+        public void ApplyRopeSettings()
+        {
             lr.widthMultiplier   = ropeWidth;
             lr.numCornerVertices = lr.numCapVertices = 2;
             var ropeMat = new Material(Shader.Find("Sprites/Default") ?? Shader.Find("Unlit/Color"));

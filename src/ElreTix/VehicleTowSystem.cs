@@ -661,7 +661,7 @@ namespace ElreTix
                 r.magnetRequiresMod=!string.IsNullOrEmpty(tower.vehicle?.Properties?.GetString("TowHitchMod")??"");
         r.ropeColor=ParseColor(tower.vehicle?.Properties?.GetString("TowHitchRopeColor")??"",new Color(0.15f,0.15f,0.15f));
         r.magnetColor=ParseColor(tower.vehicle?.Properties?.GetString("TowHitchMagnetColor")??"",new Color(0.3f,0.3f,0.35f));
-                r.phase = TowRopeRenderer.Phase.Idle; return r;
+                r.ApplyRopeSettings(); r.phase = TowRopeRenderer.Phase.Idle; return r;
             } catch { return null; }
         }
         #endregion

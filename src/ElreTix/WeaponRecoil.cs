@@ -3,8 +3,8 @@ using UnityEngine;
 
 namespace ElreTix {
     /// <summary>
-    /// Recoil is kept per vehicle and seat. Kick adds pitch to a pending total, and Tick pays it
-    /// back a little each frame.
+    /// Recoil is kept per vehicle and seat. Kick turns the node by the pitch and adds it to a
+    /// pending total, and Tick pays it back a little each frame.
     /// </summary>
     public static class WeaponRecoil {
         private class State {
@@ -77,6 +77,7 @@ namespace ElreTix {
             }
 
             s.kick += cfg.GetFloat("RecoilKick", 1.2f);
+            t.localEulerAngles += new Vector3(cfg.GetFloat("RecoilKick", 1.2f), 0f, 0f);
         }
 
         private static float NormalizeAngle(float a) {

@@ -396,9 +396,11 @@ namespace ElreTix
         /// Clamps after wrapping all three values into [-180, 180). When min &gt; max after
         /// wrapping, the allowed arc crosses ±180: with min 150 and max -150, 170 and -170 pass
         /// unchanged, while 0 snaps to whichever limit is nearer by shortest angular distance.
+        /// Limits a full turn apart (the default -180 and 180) leave the angle free.
         /// </summary>
         private static float ClampAngle(float a, float min, float max)
         {
+            if (max - min >= 360f) return Normalize180(a);
             a = Normalize180(a);
             min = Normalize180(min);
             max = Normalize180(max);

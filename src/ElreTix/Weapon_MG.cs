@@ -237,7 +237,7 @@ private static State Get(int vehicleId, int seat)
      // Pass localSeatOk so muzzles other than the local seat's never treat the fire key as
      // "driver present".
      float spin = WeaponSpin.Tick(vehicleId, seat, seatCfg, vehicleTr, held, localSeatOk);
-     WeaponRecoil.Tick(seatCfg, vehicleTr);
+     WeaponRecoil.Tick(seatCfg, vehicleTr, vehicleId, seat);
 
      float range = Mathf.Max(5f, seatCfg.GetFloat("Range", 220f));
      string sndFire = seatCfg.GetString("SndFire", "");
@@ -347,7 +347,7 @@ private static State Get(int vehicleId, int seat)
 	            SingletonMonoBehaviour<ConnectionManager>.Instance.SendToServer(pkg);
 
 	            // Non-raycast feedback for the shooter only.
-	            PlayFireEffects(seatCfg, vehicleTr, vehicleEnt, sndFire);
+	            PlayFireEffects(seatCfg, vehicleTr, vehicleEnt, sndFire, seat);
 	            s.shotsInRack++;
 	        }
 	        else
@@ -369,7 +369,7 @@ private static State Get(int vehicleId, int seat)
 
 	            lp.bag.DecItem(ammoIv, consume, false);
 	            s.lastAmmoCount = GetAmmoCount(lp, active);
-	            PlayFireEffects(seatCfg, vehicleTr, vehicleEnt, sndFire);
+	            PlayFireEffects(seatCfg, vehicleTr, vehicleEnt, sndFire, seat);
 	            s.shotsInRack++;
 
 	            // Host: broadcast the shot FX to remote clients.
@@ -770,9 +770,9 @@ private static bool PerformLocalHitscanFxOnly(World world, EntityPlayerLocal lp,
             return start;
         }
 
-        private static void PlayFireEffects(VW_SeatConfig seatCfg, Transform vehicleTr, Entity vehicleEnt, string sndShot)
+        private static void PlayFireEffects(VW_SeatConfig seatCfg, Transform vehicleTr, Entity vehicleEnt, string sndShot, int seat)
         {
-            WeaponRecoil.Kick(seatCfg, vehicleTr);
+            WeaponRecoil.Kick(seatCfg, vehicleTr, vehicleEnt.entityId, seat);
             WeaponFireFX.Play(seatCfg, vehicleTr);
 
             if (!string.IsNullOrEmpty(sndShot))

@@ -127,6 +127,8 @@ public class ItemValue
     public int type;
     public int Quality;
     public int Seed;
+    // The mods installed in this item (a vehicle's item holds the vehicle's mods).
+    public ItemValue[] Modifications = new ItemValue[0];
 
     public ItemValue()
     {

@@ -40,6 +40,7 @@ public class EntityVehicle : EntityAlive
     public float wheelMotor;
     public int wheelsOnGround;
     public float wheelBase = 2.5f;
+    public bool isTurbo;
 
     public bool IsEngineRunning { get; set; }
 
@@ -49,6 +50,8 @@ public class EntityVehicle : EntityAlive
     public override void Init(int _entityClass, EntityInstanceAssets _assets, EModelInstanceAssets _eModelAssets)
     {
         base.Init(_entityClass, _assets, _eModelAssets);
+        // A vehicle's body sits on its own physics layer, apart from the ground's Default layer.
+        gameObject.layer = 23;
         vehicleRB = GetComponent<Rigidbody>() ?? gameObject.AddComponent<Rigidbody>();
         vehicleRB.isKinematic = true;
         vehicle = new Vehicle(EntityClass != null ? EntityClass.entityClassName : name, this);
@@ -281,6 +284,10 @@ public class EntityVehicle : EntityAlive
         UpdateWheelsSteering();
         float brake = !input || movementInput.jump ? vehicle.BrakeTorque : 0f;
         SetWheelsForces(wheelMotor * vehicle.MotorTorque, vehicle.MotorTorque, brake, 1f);
+        // Turbo: running with throttle; its sound plays as it kicks in.
+        bool turbo = wheelMotor > 0f && movementInput.running;
+        if (turbo && !isTurbo) PlayOneShot("vehicle_turbo");
+        isTurbo = turbo;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -323,7 +330,7 @@ public class EntityVehicle : EntityAlive
         if (!hasDriver) vehicle.CurrentMotorTorquePercent = 0f;
     }
 
-    // Grounded wheels carry the body, push it by their torque, brake it and turn it.
+    // Grounded wheels carry the body (against gravity when it uses gravity), push it by their torque, brake it and turn it.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdateForces()
     {
@@ -357,7 +364,7 @@ public class EntityVehicle : EntityAlive
         Vector3 av = vehicleRB.angularVelocity;
         float steer = wheels.Length > 0 && wheels[0].wheelC != null ? wheels[0].wheelC.steerAngle : 0f;
         vehicleRB.angularVelocity = new Vector3(av.x, vf * Mathf.Tan(steer * Mathf.Deg2Rad) / wheelBase, av.z);
-        vehicleRB.AddForce(-Physics.gravity, ForceMode.Acceleration);
+        if (vehicleRB.useGravity) vehicleRB.AddForce(-Physics.gravity, ForceMode.Acceleration);
     }
 
     // The vehicle ran into _t at _speed: a graze below 2 m/s, else both take damage and it stops.

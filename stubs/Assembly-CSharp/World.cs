@@ -303,6 +303,19 @@ public class World : WorldBase
         Entities.Remove(_id);
     }
 
+    // The live entities whose bounding box meets the box.
+    public List<Entity> GetEntitiesInBounds(Bounds _bb)
+    {
+        var list = new List<Entity>();
+        foreach (Entity e in Entities.list)
+        {
+            if (e == null || e.IsMarkedForUnload) continue;
+            Vector3 lo = e.boundingBox.min, hi = e.boundingBox.max, blo = _bb.min, bhi = _bb.max;
+            if (lo.x <= bhi.x && hi.x >= blo.x && lo.y <= bhi.y && hi.y >= blo.y && lo.z <= bhi.z && hi.z >= blo.z) list.Add(e);
+        }
+        return list;
+    }
+
     public void SpawnEntityInWorld(Entity _entity)
     {
         AddEntity(_entity);
@@ -372,9 +385,11 @@ public class GameManager : MonoBehaviour
 
     public bool IsPaused() => Paused;
 
+    // The tooltip's sound, when given, is played at the player.
     public static void ShowTooltip(EntityPlayerLocal _player, string _text, string _arg, string _sound)
     {
         Tooltips.Add(_text);
+        if (!string.IsNullOrEmpty(_sound)) Audio.Manager.Play(_player, _sound, 1f, false);
     }
 
     public static void ShowTooltip(EntityPlayerLocal _player, string _text, bool _showImmediately, bool _pinned, float _duration)

@@ -604,43 +604,35 @@ namespace UnityEngine
         public static float Range(float min, float max) => min + (max - min) * (float)(rng.Next(0, 1 << 24) / (double)((1 << 24) - 1));
     }
 
-    public struct Keyframe
-    {
-        public float time;
-        public float value;
-        public float inTangent;
-        public float outTangent;
-
-        public Keyframe(float time, float value, float inTangent, float outTangent)
-        {
-            this.time = time;
-            this.value = value;
-            this.inTangent = inTangent;
-            this.outTangent = outTangent;
-        }
-    }
-
     public class AnimationCurve
     {
-        public Keyframe[] keys;
-
-        public AnimationCurve(params Keyframe[] keys)
+        struct Keyframe
         {
-            this.keys = keys ?? new Keyframe[0];
+            public float time, value, inTangent, outTangent;
+
+            public Keyframe(float time, float value)
+            {
+                this.time = time;
+                this.value = value;
+                inTangent = outTangent = 0f;
+            }
+        }
+
+        readonly Keyframe[] keys;
+
+        AnimationCurve(params Keyframe[] keys)
+        {
+            this.keys = keys;
         }
 
         public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
         {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
+            return new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
         }
 
         // Cubic Hermite between the neighbouring keys; clamped outside them.
         public float Evaluate(float time)
         {
-            if (keys.Length == 0)
-            {
-                return 0f;
-            }
             if (time <= keys[0].time)
             {
                 return keys[0].value;

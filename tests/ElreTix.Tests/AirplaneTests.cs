@@ -1,0 +1,394 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace ElreTix.Tests
+{
+    // Tiny helpers for the airplane tests: a prefab-like spawn (the model is built before Init, as a
+    // prefab brings it), the vehicle's properties, a ground and the mod's private state.
+    internal static class Air
+    {
+        public static DynamicProperties Props => Vehicle.PropertyMap["vehicleairplanepro"];
+
+        public static void Set(string pairs)
+        {
+            foreach (string kv in pairs.Split(';', StringSplitOptions.RemoveEmptyEntries))
+                Props.Values[kv.Split('=')[0]] = kv.Split('=')[1];
+        }
+
+        // Creates the entity class the way EntityFactory does, with the model under "Graphics" and
+        // the body's Rigidbody in place before the components wake.
+        public static EntityAirplanePro Spawn(Vector3 pos, Action<Transform> model = null, int id = 0)
+        {
+            var go = new GameObject("vehicleAirplanePro");
+            go.SetActive(false);
+            go.AddComponent<Rigidbody>();
+            var g = new GameObject("Graphics").transform;
+            g.SetParent(go.transform, false);
+            model?.Invoke(g);
+            var ap = go.AddComponent<EntityAirplanePro>();
+            go.SetActive(true);
+            ap.entityId = id > 0 ? id : EntityFactory.nextEntityID++;
+            ap.SetPosition(pos);
+            ap.Init(EntityClass.FromString("vehicleAirplanePro"), null, EModelInstanceAssets.None);
+            GameManager.Instance.World.SpawnEntityInWorld(ap);
+            return ap;
+        }
+
+        public static EntityAirplanePro Seated(Vector3 pos, Action<Transform> model = null, int seat = 0)
+        {
+            var ap = Spawn(pos, model);
+            Host.Player.StartAttachToEntity(ap, seat);
+            return ap;
+        }
+
+        // A path of new children under the parent; returns the last one.
+        public static Transform Add(Transform parent, string path)
+        {
+            foreach (string n in path.Split('/'))
+            {
+                Transform t = parent.Find(n) ?? new GameObject(n).transform;
+                t.SetParent(parent, false);
+                parent = t;
+            }
+            return parent;
+        }
+
+        public static GameObject Ground(float top = 0f, int layer = 0)
+        {
+            var g = new GameObject("Ground") { layer = layer };
+            g.AddComponent<BoxCollider>().size = new Vector3(2000f, 1f, 2000f);
+            g.transform.position = new Vector3(0f, top - 0.5f, 0f);
+            return g;
+        }
+
+        public static object Get(object o, string field)
+        {
+            for (Type t = o.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                if (f != null) return f.GetValue(o);
+            }
+            throw new MissingFieldException(field);
+        }
+
+        public static string Mode(EntityAirplanePro ap) => Get(ap, "flightMode").ToString();
+        public static float Spool(EntityAirplanePro ap) => (float)Get(ap, "engineSpool01");
+        public static Vector3 LocalAngular(EntityAirplanePro ap) => ap.transform.InverseTransformDirection(ap.vehicleRB.angularVelocity);
+
+        public static void Press(KeyCode k)
+        {
+            Input.Hold(k);
+            Engine.Step();
+            Input.Release(k);
+            Engine.Step();
+        }
+
+        public static float Angle(Transform t, float deg, Vector3 axis) => Quaternion.Angle(t.localRotation, Quaternion.AngleAxis(deg, axis));
+    }
+
+    public class AirplaneTests
+    {
+        [Fact]
+        public void PlaneThrottleLiftsOffRollsYawsAndSCutsToIdle()
+        {
+            Host.NewGame();
+            Air.Ground();
+            var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            Input.Hold(KeyCode.W);
+            Input.Hold(KeyCode.C);
+            Engine.Step(200);
+            Assert.True(ap.vehicleRB.velocity.z > 10f && ap.transform.position.y > 10f, ap.transform.position + " " + ap.vehicleRB.velocity);
+            Assert.Equal(1f, Air.Spool(ap), 3);
+
+            Input.Release(KeyCode.C);
+            Input.Release(KeyCode.W);
+            Input.Hold(KeyCode.S);
+            Input.Hold(KeyCode.R);
+            Input.Hold(KeyCode.D);
+            Engine.Step(5);
+            Vector3 w = Air.LocalAngular(ap);
+            Assert.True(w.y > 0.05f && w.z < -0.05f, w.ToString());
+            Engine.Step(60);
+            Assert.Equal(0f, Air.Spool(ap));
+        }
+
+        [Fact]
+        public void TvolHoldsAClimbRateStrafesOnQAndTiltsOnW()
+        {
+            Host.NewGame();
+            Air.Set("startInTVOL=true");
+            var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            Rigidbody rb = ap.vehicleRB;
+            Input.Hold(KeyCode.Space);
+            Engine.Step(60);
+            Assert.Equal("TVOL", Air.Mode(ap));
+            Assert.InRange(rb.velocity.y, 8f, 10.5f);
+
+            Input.Release(KeyCode.Space);
+            Input.Hold(KeyCode.Q);
+            Engine.Step(50);
+            Assert.True(rb.velocity.x < -3f, rb.velocity.ToString());
+            Assert.InRange(rb.velocity.y, -1f, 1f);
+
+            Input.Release(KeyCode.Q);
+            Input.Hold(KeyCode.W);
+            Engine.Step(30);
+            Assert.InRange(Vector3.Angle(ap.transform.up, Vector3.up), 10f, 20f);
+        }
+
+        [Fact]
+        public void VanillaHandsDrivingToTheBaseVehicleAndSteersTheFrontWheels()
+        {
+            Host.NewGame();
+            Air.Set("vehicleFlightMode=delorean");
+            Air.Ground();
+            var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            Input.Hold(KeyCode.W);
+            Input.Hold(KeyCode.D);
+            Engine.Step(50);
+            Assert.Equal("Vanilla", Air.Mode(ap));
+            Assert.Equal(new[] { 25f, 25f, 0f }, ap.wheels.Select(w => w.wheelC.steerAngle));
+            Assert.True(Vector3.Dot(ap.vehicleRB.velocity, ap.transform.forward) > 2f, ap.vehicleRB.velocity + " " + ap.transform.position + ap.IsEngineRunning + ap.wheelsOnGround);
+            Assert.Equal(0f, Air.Spool(ap));
+            Assert.False(ap.vehicleRB.useGravity);
+        }
+
+        [Fact]
+        public void ToggleCyclesPlaneAndTvolWithItsSoundsAndActiveParent()
+        {
+            Host.NewGame();
+            Air.Set("tvolActiveParentPath=Tvol");
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => Air.Add(g, "Tvol"));
+            Transform tvol = ap.ModelTransform.Find("Tvol");
+            Engine.Step();
+            Assert.Equal("Plane", Air.Mode(ap));
+            Assert.False(tvol.gameObject.activeSelf);
+
+            Air.Press(KeyCode.T);
+            Assert.Equal("TVOL", Air.Mode(ap));
+            Assert.True(tvol.gameObject.activeSelf);
+            Air.Press(KeyCode.T);
+            Assert.Equal("Plane", Air.Mode(ap));
+            Assert.False(tvol.gameObject.activeSelf);
+            Assert.Equal(new[] { "airplane_to_tvol", "airplane_to_plane" }, ap.PlayedOneShots);
+        }
+
+        [Theory]
+        [InlineData("", "Plane,TVOL,Plane")]
+        [InlineData("startInTVOL=true", "TVOL,Plane,TVOL")]
+        [InlineData("vehicleFlightMode=delorean", "Vanilla,TVOL,Vanilla")]
+        [InlineData("vehicleFlightMode=delorean;vanillaTvolOnly=false", "Vanilla,TVOL,Plane,Vanilla")]
+        [InlineData("vehicleFlightMode=plane;startInTVOL=true", "Plane,TVOL,Plane")]
+        [InlineData("allowTVOLToggle=false", "Plane,Plane")]
+        [InlineData("enableTVOL=false", "Plane,Plane")]
+        public void ToggleFollowsTheFlightModeSettings(string props, string modes)
+        {
+            Host.NewGame();
+            Air.Set(props);
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f));
+            Engine.Step();
+            string[] want = modes.Split(',');
+            for (int i = 0; i < want.Length; i++)
+            {
+                if (i > 0) Air.Press(KeyCode.T);
+                Assert.Equal(want[i], Air.Mode(ap));
+            }
+        }
+
+        [Fact]
+        public void GearEnterExitTrackAndEngineDistortionFollowHeightDriverAndEngine()
+        {
+            Host.NewGame();
+            Air.Set("startInTVOL=true;enterExitAnim0=Open;enterExitAnimatorPath=Canopy;engineDistortion0=M/Exhaust");
+            Animator Anim(Transform g, string path, string state)
+            {
+                var a = Air.Add(g, path).gameObject.AddComponent<Animator>();
+                a.runtimeAnimatorController = new RuntimeAnimatorController();
+                a.runtimeAnimatorController.AddLayer("Base Layer", state);
+                return a;
+            }
+            Animator gear = null, canopy = null;
+            ParticleSystem fx = null;
+            var ap = Air.Spawn(new Vector3(0f, 100f, 0f), g =>
+            {
+                gear = Anim(g, "GameObject/M/Fuselage", "Airplaneanim");
+                canopy = Anim(g, "Canopy", "Open");
+                fx = Air.Add(g, "M/Exhaust").gameObject.AddComponent<ParticleSystem>();
+            });
+            Assert.Equal(("Base Layer.Airplaneanim", 0f), (gear.stateName, gear.normalizedTime));
+            Assert.False(fx.isPlaying);
+
+            Host.Player.StartAttachToEntity(ap, 0);
+            Engine.Step(60);
+            Assert.Equal(1f, gear.normalizedTime);
+            Assert.Equal("Base Layer.Open", canopy.stateName);
+            Assert.Equal(1f, canopy.normalizedTime, 3);
+            Assert.True(fx.isPlaying);
+
+            ap.SetPosition(new Vector3(0f, 20f, 0f));
+            Host.Player.SendDetach();
+            Engine.Step(60);
+            Assert.Equal(0f, gear.normalizedTime);
+            Assert.Equal(0f, canopy.normalizedTime);
+            Assert.False(fx.isPlaying);
+        }
+
+        [Fact]
+        public void ControlSurfacesFlapsWheelsAndPropFollowThePilot()
+        {
+            Host.NewGame();
+            Air.Set("propSpin0=M/Prop;wheel0=M/Wheel;rotorTilt0=M/Rotor");
+            Transform g = null;
+            Air.Ground();
+            var ap = Air.Seated(new Vector3(0f, 1f, 0f), m =>
+            {
+                g = m;
+                foreach (string p in new[] { "M/AileronLeft", "M/AileronRight", "M/Elevator", "M/Rudder", "M/Avion/Fuselage/LandingFlapL2", "M/Prop", "M/Wheel", "M/Rotor" })
+                    Air.Add(m, p);
+            });
+            foreach (KeyCode k in new[] { KeyCode.W, KeyCode.D, KeyCode.C, KeyCode.R }) Input.Hold(k);
+            Engine.Step(25);
+            Assert.True(Air.Angle(g.Find("M/AileronLeft"), -30f, Vector3.forward) < 0.1f);
+            Assert.True(Air.Angle(g.Find("M/AileronRight"), 30f, Vector3.forward) < 0.1f);
+            Assert.True(Air.Angle(g.Find("M/Elevator"), 25f, Vector3.right) < 0.1f);
+            Assert.True(Air.Angle(g.Find("M/Rudder"), 25f, Vector3.up) < 0.1f);
+            Assert.True(Air.Angle(g.Find("M/Avion/Fuselage/LandingFlapL2"), 12f, Vector3.right) < 0.1f);
+            Assert.True(Quaternion.Angle(g.Find("M/Prop").localRotation, Quaternion.identity) > 1f);
+            Assert.True(Quaternion.Angle(g.Find("M/Wheel").localRotation, Quaternion.identity) > 1f);
+
+            foreach (KeyCode k in new[] { KeyCode.W, KeyCode.D, KeyCode.C, KeyCode.R }) Input.Release(k);
+            Air.Press(KeyCode.T);
+            Engine.Step(50);
+            Assert.True(Air.Angle(g.Find("M/Rotor"), 90f, Vector3.right) < 1f);
+        }
+
+        [Fact]
+        public void AutopilotHoldKeepsAnEmptyCockpitTvolWhereItIs()
+        {
+            Host.NewGame();
+            Air.Set("startInTVOL=true");
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f));
+            Engine.Step(50);
+            VehicleAutopilotManager.ServerSet(ap.entityId, true);
+            Host.Player.StartAttachToEntity(ap, 1);
+            Vector3 start = ap.transform.position;
+            Engine.Step(150);
+            Assert.False(ap.hasDriver);
+            Assert.True(ap.IsEngineRunning);
+            Assert.True(Vector3.Distance(start, ap.transform.position) < 1f, start + " -> " + ap.transform.position);
+        }
+
+        [Fact]
+        public void StartingInFlightGivesTheFlightSound()
+        {
+            Host.NewGame();
+            HelicopterRotorSoundController heli = null;
+            VehicleGearboxAudio gearbox = null;
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g =>
+            {
+                var r = Air.Add(g, "Rotor").gameObject;
+                heli = r.AddComponent<HelicopterRotorSoundController>();
+                heli.rotorAudioSource = r.AddComponent<AudioSource>();
+                heli.enabled = false;
+                gearbox = Air.Add(g, "Gearbox").gameObject.AddComponent<VehicleGearboxAudio>();
+            });
+            Input.Hold(KeyCode.C);
+            Engine.Step(30);
+            Assert.True(heli.enabled && heli.rotorAudioSource.isPlaying);
+            Assert.True(heli.rotorAudioSource.pitch > 1.2f);
+            Assert.False(gearbox.engineOn);
+            Assert.Contains("airplane_prop_decel", Audio.Manager.Played.Select(h => h.soundName));
+            Assert.DoesNotContain("airplane_taxi_decel", Audio.Manager.Played.Select(h => h.soundName));
+        }
+
+        [Fact]
+        public void VanillaSwapsTheGroundGearsBackAndSilencesTheRotor()
+        {
+            Host.NewGame();
+            Air.Set("vehicleFlightMode=delorean");
+            HelicopterRotorSoundController heli = null;
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => heli = Air.Add(g, "Rotor").gameObject.AddComponent<HelicopterRotorSoundController>());
+            var engine = (VPEngine)ap.vehicle.FindPart("engine");
+            Air.Press(KeyCode.T);
+            Assert.Equal("airplane_prop_accel", engine.gears.Single().accelSoundName);
+            Assert.True(heli.enabled);
+            Air.Press(KeyCode.T);
+            Assert.Equal("airplane_taxi_accel", engine.gears.Single().accelSoundName);
+            Assert.False(heli.enabled);
+        }
+
+        [Fact]
+        public void FlightModeMutesOneShotsAndAnEngineWithoutUsableFlightGears()
+        {
+            Host.NewGame();
+            Air.Set("flightGear1=broken");
+            var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            Engine.Step(20);
+            Assert.Empty(Audio.Manager.Played.Where(h => h.loop).Select(h => h.soundName));
+            ((VPEngine)ap.vehicle.FindPart("engine")).stopEngine(false);
+            ap.PlayOneShot("horn");
+            ap.PlayOneShot("horn");
+            Assert.Equal(new[] { "horn" }, ap.PlayedOneShots);
+        }
+
+        [Fact]
+        public void NoFuelGivesNoThrustAndAnUnpoweredTvolFalls()
+        {
+            Host.NewGame();
+            Air.Set("startInTVOL=true");
+            var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            ap.vehicle.fuelLevel = 0f;
+            Input.Hold(KeyCode.Space);
+            Input.Hold(KeyCode.W);
+            Engine.Step(50);
+            Assert.Equal(0f, Air.Spool(ap));
+            Assert.True(ap.vehicleRB.velocity.y < -5f);
+        }
+
+        [Fact]
+        public void VisualsSyncFromTheDriverThroughTheServerToRemoteCopies()
+        {
+            Host.NewGame(client: true);
+            Action<Transform> model = g => { Air.Add(g, "M/AileronLeft"); Air.Add(g, "M/AileronRight"); };
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), model);
+            int id = ap.entityId;
+            Input.Hold(KeyCode.D);
+            Engine.Step(50);
+            var sent = ConnectionManager.Instance.Sent.OfType<NetPackageAirplaneVisualsSync>().ToList();
+            Assert.InRange(sent.Count, 8, 9);
+            NetPackage pkg = sent.Last();
+
+            Host.NewGame();
+            var server = Air.Spawn(new Vector3(0f, 50f, 0f), model, id);
+            pkg.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+            var relayed = ConnectionManager.Instance.Sent.OfType<NetPackageAirplaneVisualsSync>().Single();
+            Engine.Step(25);
+            Assert.True(Air.Angle(server.ModelTransform.Find("M/AileronLeft"), -30f, Vector3.forward) < 0.1f);
+
+            Host.NewGame(client: true);
+            var remote = Air.Spawn(new Vector3(0f, 50f, 0f), model, id);
+            remote.isEntityRemote = true;
+            relayed.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
+            Engine.Step(25);
+            Assert.True(Air.Angle(remote.ModelTransform.Find("M/AileronRight"), 30f, Vector3.forward) < 0.1f);
+        }
+
+        [Theory]
+        [InlineData("0.25", 75)]
+        [InlineData("3", 0)]
+        [InlineData("-1", 100)]
+        [InlineData(null, 90)]
+        public void PlayerTakesTheVehiclesDamagePercentClamped(string percent, int health)
+        {
+            Host.NewGame();
+            if (percent == null) Air.Props.Values.Remove("playerDamagePercent");
+            else Air.Set("playerDamagePercent=" + percent);
+            var ap = Host.SpawnSeated("vehicleAirplanePro");
+            ap.DamageEntity(new DamageSource(EnumDamageSource.External, EnumDamageTypes.Crushing), 100, false);
+            Assert.Equal(health, Host.Player.Health);
+        }
+    }
+}
