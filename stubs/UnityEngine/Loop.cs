@@ -55,8 +55,8 @@ namespace UnityEngine
             Input.EndFrame();
         }
 
-        // Destroys every object but those kept by DontDestroyOnLoad and puts Time and Input back
-        // to their start values.
+        // Destroys every object but those kept by DontDestroyOnLoad and puts Input and the time
+        // step back to their start values.
         public static void Reset()
         {
             foreach (GameObject g in objects.ToArray())
@@ -212,9 +212,8 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            time = fixedTime = realtimeSinceStartup = 0f;
+            // Time never runs backwards in a process: only the step and scale go back.
             deltaTime = fixedDeltaTime = 0.02f;
-            frameCount = 0;
             timeScale = 1f;
         }
     }

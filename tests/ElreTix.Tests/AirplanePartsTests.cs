@@ -45,7 +45,6 @@ namespace ElreTix.Tests
         private static TileEntityComposite Crate(string props, bool locked = false)
         {
             Air.Set(props);
-            VehicleLootArm.ClearAll(); // its shared F cooldown outlives Host.NewGame
             Host.SpawnSeated("vehicleAirplanePro");
             var crate = new GameObject("Crate").AddComponent<BoxCollider>();
             crate.transform.position = new Vector3(0.5f, 1.5f, 5.5f);

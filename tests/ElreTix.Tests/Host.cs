@@ -21,7 +21,9 @@ namespace ElreTix.Tests
 
         public static GameManager NewGame(bool client = false)
         {
+            GameManager.Stop();
             Engine.Reset();
+            Engine.Step(25); // half a second passes between sessions, as in the game
             GameManager gm = client ? GameManager.StartClient(ModFolder) : GameManager.StartSinglePlayer(ModFolder);
             if (!modLoaded)
             {

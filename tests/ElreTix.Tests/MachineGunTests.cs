@@ -19,8 +19,6 @@ namespace ElreTix.Tests
             Node(Node(pitch, "mg_muzzle", Vector3.forward), "mg_flash", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
             if (seat) Host.Player.StartAttachToEntity(v, 1);
             if (ammo > 0) Give("ammoVehicleMG", ammo);
-            // The mod rescans its aim camera every 0.2 s of game time, which Host.NewGame sets back to 0.
-            typeof(Weapon_MG).GetField("_nextCamScanTime", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 0f);
             return v;
         }
 
