@@ -366,7 +366,6 @@ public class EntityAlive : Entity
     public MinEventParams MinEventContext = new MinEventParams();
     public EntityBuffs Buffs = new EntityBuffs();
     public Progression Progression = new Progression();
-    public List<MinEventTypes> FiredEvents = new List<MinEventTypes>();
     public bool isDead;
 
     public override void Init(int _entityClass, EntityInstanceAssets _assets, EModelInstanceAssets _eModelAssets)
@@ -423,9 +422,9 @@ public class EntityAlive : Entity
         isDead = true;
     }
 
+    // No buffs or effects are defined, so an event changes nothing.
     public void FireEvent(MinEventTypes _eventType, bool _useInventory = true)
     {
-        FiredEvents.Add(_eventType);
     }
 
     // Hands IK targets to the model's IK controller, adding one when missing.

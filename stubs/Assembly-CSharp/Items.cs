@@ -78,7 +78,6 @@ public class ItemClass
     public DataItem<float> Weight;
     public DataItem<float> CritChance;
     public MinEffectController Effects = new MinEffectController();
-    public readonly List<MinEventTypes> FiredEvents = new List<MinEventTypes>();
 
     public static ItemClass Register(string _name, DynamicProperties _props)
     {
@@ -113,10 +112,9 @@ public class ItemClass
 
     public string GetLocalizedItemName() => Properties.GetString("DisplayName", Name);
 
-    // Events are recorded.
+    // No item effects are defined, so an event changes nothing.
     public void FireEvent(MinEventTypes _eventType, MinEventParams _params)
     {
-        FiredEvents.Add(_eventType);
     }
 }
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum EventType { Repaint, MouseDown, MouseUp, MouseDrag, KeyDown, Used }
+    public enum EventType { Repaint, MouseDown, MouseUp, MouseDrag, Used }
     public enum FontStyle { Normal, Bold }
     public enum TextAnchor { MiddleLeft, MiddleCenter }
 
@@ -89,7 +89,6 @@ namespace UnityEngine
         public EventType type;
         public Vector2 mousePosition;
         public int button;
-        public KeyCode keyCode;
 
         public static Event current { get; set; }
         internal static readonly Queue<Event> queue = new Queue<Event>();

@@ -29,7 +29,6 @@ namespace UnityEngine
         public static void Release(KeyCode key) => held.Remove(key);
         public static void SetAxis(string axisName, float value) => axes[axisName] = value;
         public static void HoldButton(string buttonName) => axes[buttonName] = 1f;
-        public static void ReleaseButton(string buttonName) => axes[buttonName] = 0f;
 
         internal static void EndFrame()
         {

@@ -143,7 +143,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopCoroutine(Coroutine c) => routines.Remove(c);
         internal static void StopCoroutines(MonoBehaviour owner) => routines.RemoveAll(c => c.owner == owner);
 
         // Runs the routine to its next yield; a yielded IEnumerator runs nested until it ends.

@@ -24,8 +24,7 @@ namespace UnityEngine
         public bool isPlaying { get; private set; }
         public int particleCount { get; private set; }
 
-        // Host side: Emit calls made, particles emitted in total, and the last EmitParams given.
-        public int emitCallCount;
+        // Host side: particles emitted in total, and the last EmitParams given.
         public int emittedCount;
         public EmitParams lastEmitParams;
 
@@ -58,7 +57,6 @@ namespace UnityEngine
 
         public void Emit(int count)
         {
-            emitCallCount++;
             emittedCount += count;
             particleCount += count;
         }

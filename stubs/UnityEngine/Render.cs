@@ -177,11 +177,9 @@ namespace UnityEngine
         public float speed = 1f;
         public RuntimeAnimatorController runtimeAnimatorController;
 
-        // Host side: the state last played and the update count.
+        // Host side: the state last played and its time.
         public string stateName;
-        public int stateLayer;
         public float normalizedTime;
-        public int updateCount;
 
         public int layerCount => runtimeAnimatorController != null ? runtimeAnimatorController.layers.Count : 0;
         public string GetLayerName(int layerIndex) => runtimeAnimatorController.layers[layerIndex];
@@ -198,14 +196,12 @@ namespace UnityEngine
         public void Play(string stateName, int layer, float normalizedTime)
         {
             this.stateName = stateName;
-            stateLayer = layer;
             this.normalizedTime = normalizedTime;
         }
 
         public void Update(float deltaTime)
         {
             normalizedTime += deltaTime * speed;
-            updateCount++;
         }
     }
 }
