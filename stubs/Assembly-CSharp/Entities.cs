@@ -184,8 +184,16 @@ public static class EntityFactory
         EntityClass ec;
         if (!EntityClass.list.TryGetValue(_entityClass, out ec) || ec.classname == null)
             return null;
-        GameObject go = new GameObject(ec.entityClassName);
+        // The class's model (its "Prefab", from a loaded bundle) is built first, then the class's component is added.
+        GameObject prefab = null;
+        string asset;
+        if (ec.Properties.TryGetValue("Prefab", out asset))
+            foreach (AssetBundle b in AssetBundle.GetAllLoadedAssetBundles())
+                if ((prefab = b.LoadAsset<GameObject>(asset)) != null) break;
+        GameObject go = prefab != null ? UnityEngine.Object.Instantiate(prefab) : new GameObject(ec.entityClassName);
+        go.name = ec.entityClassName;
         Entity e = (Entity)go.AddComponent(ec.classname);
+        go.SetActive(true);
         e.entityId = NextId();
         e.entityClass = _entityClass;
         e.SetPosition(_pos, true);
@@ -459,8 +467,9 @@ public class EntityPlayerLocal : EntityPlayer
     public override void Awake()
     {
         base.Awake();
-        GameObject cam = new GameObject("Camera");
+        GameObject cam = new GameObject("Camera") { tag = "MainCamera" };
         cam.transform.SetParent(transform, false);
+        cam.AddComponent<Camera>();
         m_vp_FPCamera = cam.AddComponent<vp_FPCamera>();
         m_vp_FPCamera.FPEntity = this;
         cameraTransform = cam.transform;

@@ -330,14 +330,18 @@ public class ItemActionSpawnVehicle : ItemAction
         vehicleSize = StringParsers.ParseVector3(_props.GetString("VehicleSize", "1,1,1"));
     }
 
-    // On release: finds the spawn position and spawns the vehicle there.
+    // On release: finds the spawn position and spawns the vehicle there, carrying the held item.
     public void ExecuteAction(ItemActionData _actionData, bool _bReleased)
     {
         var data = _actionData as ItemActionDataSpawnVehicle;
         if (!_bReleased || data == null) return;
         Vector3 position = Vector3.zero;
-        if (CalcSpawnPosition(data, ref position))
-            data.invData.world.SpawnEntity(entityToSpawn, position);
+        if (!CalcSpawnPosition(data, ref position)) return;
+        Entity e = EntityFactory.CreateEntity(EntityClass.FromString(entityToSpawn), position, Vector3.zero);
+        if (e == null) return;
+        if (e is EntityVehicle ev && data.invData.holdingEntity is EntityPlayer holder)
+            ev.vehicle.itemValue = holder.inventory.holdingItemItemValue;
+        data.invData.world.SpawnEntityInWorld(e);
     }
 
     // Looks along the holder's look ray for ground in reach and checks the box fits there.

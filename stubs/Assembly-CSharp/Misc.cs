@@ -44,9 +44,7 @@ public class DynamicProperties
 
     public bool TryGetValue(string _name, out string _value) => Values.TryGetValue(_name, out _value);
 
-    public string GetString(string _name) => GetString(_name, "");
-
-    public string GetString(string _name, string _default) => Values.TryGetValue(_name, out string v) ? v : _default;
+    public string GetString(string _name) => this.GetString(_name, "");
 
     public float GetFloat(string _name) => Values.TryGetValue(_name, out string v) ? StringParsers.ParseFloat(v) : 0f;
 
@@ -59,6 +57,12 @@ public class DynamicProperties
     {
         if (Values.TryGetValue(_name, out string v)) _value = bool.Parse(v.Trim());
     }
+}
+
+// The two-argument form, kept apart so that DynamicProperties has one instance GetString.
+public static class DynamicPropertiesExtensions
+{
+    public static string GetString(this DynamicProperties _props, string _name, string _default) => _props.Values.TryGetValue(_name, out string v) ? v : _default;
 }
 
 public static class StringParsers

@@ -83,6 +83,9 @@ public class EntityVehicle : EntityAlive
         {
             Wheel w = new Wheel { wheelC = cols[i] };
             w.tireT = cols[i].transform.childCount > 0 ? cols[i].transform.GetChild(0) : null;
+            w.steerT = cols[i].transform;
+            w.steerBaseRot = w.steerT.localRotation;
+            w.isSteerParentOfTire = w.tireT != null;
             w.forwardFriction = cols[i].forwardFriction;
             w.sideFriction = cols[i].sidewaysFriction;
             w.forwardStiffnessBase = w.forwardFriction.stiffness;
@@ -218,7 +221,8 @@ public class EntityVehicle : EntityAlive
         SetPosition(position + (_isDirAbsolute ? _direction : qrotation * _direction), true);
     }
 
-    // Wheel visuals: spin from the ground speed, steer pivots turned by the steer angle.
+    // Wheel visuals: tires posed on their suspension (at the ground hit, else at full droop),
+    // spin from the ground speed, steer pivots turned by the steer angle.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMotors()
     {
@@ -226,6 +230,13 @@ public class EntityVehicle : EntityAlive
         foreach (Wheel w in wheels)
         {
             if (w.wheelC == null) continue;
+            Transform wt = w.wheelC.transform;
+            float drop = w.wheelC.suspensionDistance;
+            WheelHit hit;
+            if (w.wheelC.GetGroundHit(out hit))
+                drop = Mathf.Clamp(Vector3.Dot(wt.position - hit.point, wt.up) - w.wheelC.radius, 0f, drop);
+            if (w.tireT != null)
+                w.tireT.position = wt.position - wt.up * drop;
             w.tireSpinSpeed = speed / Mathf.Max(0.1f, w.wheelC.radius) * Mathf.Rad2Deg;
             w.tireSpin = (w.tireSpin + w.tireSpinSpeed * Time.deltaTime) % 360f;
             if (w.steerT != null)
@@ -485,7 +496,7 @@ public class Vehicle
 
     public string name;
     public EntityVehicle entity;
-    public DynamicProperties Properties;
+    public DynamicProperties Properties { get; set; }
     public ItemValue itemValue = new ItemValue();
     public List<VehiclePart> vehicleParts = new List<VehiclePart>();
     public float SteerAngleMax;

@@ -5,9 +5,12 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        public AudioClip(string name)
+        public float length { get; }
+
+        public AudioClip(string name, float length = 1f)
         {
             this.name = name;
+            this.length = length;
         }
     }
 
@@ -23,8 +26,11 @@ namespace UnityEngine
         public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
         public bool loop, playOnAwake = true;
         public AudioRolloffMode rolloffMode;
-        public bool isPlaying { get; private set; }
-        private bool paused;
+        private bool playing, paused;
+        private float startedAt;
+
+        // A clip that does not loop ends once its length has passed.
+        public bool isPlaying => playing && (loop || clip == null || Time.time - startedAt < clip.length);
 
         // Host side: PlayOneShot calls made and the last clip and volume given.
         public int oneShotCount;
@@ -33,20 +39,21 @@ namespace UnityEngine
 
         public void Play()
         {
-            isPlaying = true;
+            playing = true;
             paused = false;
+            startedAt = Time.time;
         }
 
         public void Stop()
         {
-            isPlaying = false;
+            playing = false;
             paused = false;
         }
 
         public void Pause()
         {
             if (!isPlaying) return;
-            isPlaying = false;
+            playing = false;
             paused = true;
         }
 

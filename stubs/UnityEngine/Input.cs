@@ -19,11 +19,17 @@ namespace UnityEngine
         public static float GetAxisRaw(string axisName) => Axis(axisName);
         public static bool GetButton(string buttonName) => Axis(buttonName) != 0f;
 
+        // The default axes also follow their keys: W/S and up/down move Vertical, D/A and right/left Horizontal.
         private static float Axis(string name)
         {
-            if (axes.TryGetValue(name, out float v)) return v;
-            throw new ArgumentException("Input Axis " + name + " is not setup.");
+            if (!axes.TryGetValue(name, out float v)) throw new ArgumentException("Input Axis " + name + " is not setup.");
+            if (name == "Vertical") v += Keys(KeyCode.W, KeyCode.UpArrow) - Keys(KeyCode.S, KeyCode.DownArrow);
+            else if (name == "Horizontal") v += Keys(KeyCode.D, KeyCode.RightArrow) - Keys(KeyCode.A, KeyCode.LeftArrow);
+            else return v;
+            return Mathf.Clamp(v, -1f, 1f);
         }
+
+        private static float Keys(KeyCode a, KeyCode b) => held.Contains(a) || held.Contains(b) ? 1f : 0f;
 
         public static void Hold(KeyCode key) => held.Add(key);
         public static void Release(KeyCode key) => held.Remove(key);
@@ -64,6 +70,10 @@ namespace UnityEngine
         S = 115,
         T = 116,
         W = 119,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
         F7 = 288,
         F10 = 291,
         LeftShift = 304,

@@ -154,6 +154,7 @@ namespace UnityEngine
     public struct WheelHit
     {
         public Collider collider;
+        public Vector3 point;
         public Vector3 normal;
     }
 
@@ -184,8 +185,18 @@ namespace UnityEngine
                 && !Physics.Ignored(this, c) && !Physics.ignoredLayers[layer, c.gameObject.layer]);
             if (hits.Count == 0) return false;
             hit.collider = hits[0].collider;
+            hit.point = hits[0].point;
             hit.normal = hits[0].normal;
             return true;
+        }
+
+        // A grounded wheel turns with the body's forward speed at the wheel; off the ground it keeps its rpm.
+        internal void Roll()
+        {
+            Rigidbody rb = attachedRigidbody;
+            if (rb == null || !isGrounded) return;
+            float speed = Vector3.Dot(rb.GetPointVelocity(transform.position), transform.forward);
+            rpm = speed / (2f * Mathf.PI * radius) * 60f;
         }
     }
 
@@ -273,6 +284,8 @@ namespace UnityEngine
         {
             foreach (Rigidbody rb in Live<Rigidbody>())
                 if (!rb.isKinematic && !rb.IsSleeping()) rb.Integrate(step);
+            foreach (WheelCollider w in Live<WheelCollider>())
+                w.Roll();
         }
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore)

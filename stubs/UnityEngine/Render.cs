@@ -49,6 +49,15 @@ namespace UnityEngine
             this.shader = shader;
         }
 
+        public Material(Material source) : this(source.shader)
+        {
+            name = source.name;
+            renderQueue = source.renderQueue;
+            foreach (var kv in source.floats) floats[kv.Key] = kv.Value;
+            foreach (var kv in source.colors) colors[kv.Key] = kv.Value;
+            foreach (var kv in source.offsets) offsets[kv.Key] = kv.Value;
+        }
+
         public Color color
         {
             get => GetColor("_Color");
@@ -102,12 +111,17 @@ namespace UnityEngine
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
         private readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        private Material own;
 
-        // One material per renderer: material and sharedMaterial are the same object here.
+        // The renderer's own material: a copy of the shared one, made on first use.
         public Material material
         {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
+            get
+            {
+                if (sharedMaterial != null && sharedMaterial != own) sharedMaterial = own = new Material(sharedMaterial);
+                return sharedMaterial;
+            }
+            set => sharedMaterial = own = value;
         }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties) => block.CopyTo(properties);

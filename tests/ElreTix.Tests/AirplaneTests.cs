@@ -6,8 +6,7 @@ using Xunit;
 
 namespace ElreTix.Tests
 {
-    // Tiny helpers for the airplane tests: a prefab-like spawn (the model is built before Init, as a
-    // prefab brings it), the vehicle's properties, a ground and the mod's private state.
+    // Tiny helpers for the airplane tests: a spawn with a placeholder model, the vehicle's properties, a ground and the mod's private state.
     internal static class Air
     {
         public static DynamicProperties Props => Vehicle.PropertyMap["vehicleairplanepro"];
@@ -18,23 +17,16 @@ namespace ElreTix.Tests
                 Props.Values[kv.Split('=')[0]] = kv.Split('=')[1];
         }
 
-        // Creates the entity class the way EntityFactory does, with the model under "Graphics" and
-        // the body's Rigidbody in place before the components wake.
+        // Spawns the entity class with a placeholder model: the body's Rigidbody, the model under "Graphics".
         public static EntityAirplanePro Spawn(Vector3 pos, Action<Transform> model = null, int id = 0)
         {
-            var go = new GameObject("vehicleAirplanePro");
-            go.SetActive(false);
-            go.AddComponent<Rigidbody>();
-            var g = new GameObject("Graphics").transform;
-            g.SetParent(go.transform, false);
-            model?.Invoke(g);
-            var ap = go.AddComponent<EntityAirplanePro>();
-            go.SetActive(true);
-            ap.entityId = id > 0 ? id : EntityFactory.nextEntityID++;
-            ap.SetPosition(pos);
-            ap.Init(EntityClass.FromString("vehicleAirplanePro"), null, EModelInstanceAssets.None);
-            GameManager.Instance.World.SpawnEntityInWorld(ap);
-            return ap;
+            Host.Model("vehicleAirplanePro", root =>
+            {
+                root.gameObject.AddComponent<Rigidbody>();
+                model?.Invoke(Add(root, "Graphics"));
+            });
+            if (id > 0) EntityFactory.nextEntityID = id;
+            return (EntityAirplanePro)GameManager.Instance.World.SpawnEntity("vehicleAirplanePro", pos);
         }
 
         public static EntityAirplanePro Seated(Vector3 pos, Action<Transform> model = null, int seat = 0)

@@ -35,6 +35,23 @@ namespace ElreTix.Tests
 
         public static EntityPlayerLocal Player => GameManager.Instance.World.GetPrimaryPlayer();
 
+        // Puts a placeholder model for an entity class into a loaded bundle, under the name its
+        // Prefab property gives; build fills the model's root. The next spawn of the class uses it.
+        public static void Model(string entityClass, Action<Transform> build)
+        {
+            string file = Path.Combine(Path.GetTempPath(), "ElreTix_models.unity3d");
+            AssetBundle bundle = Array.Find(AssetBundle.GetAllLoadedAssetBundles(), b => b.name == Path.GetFileName(file));
+            if (bundle == null)
+            {
+                File.WriteAllText(file, "");
+                bundle = AssetBundle.LoadFromFile(file);
+            }
+            var root = new GameObject(entityClass);
+            root.SetActive(false); // a prefab does not wake; its instance does
+            build(root.transform);
+            bundle.AddAsset(EntityClass.list[EntityClass.FromString(entityClass)].Properties.GetString("Prefab"), root);
+        }
+
         // Spawns an entity class of Config/ and seats the local player in the given seat.
         public static EntityVehicle SpawnSeated(string entityClass, int seat = 0)
         {
