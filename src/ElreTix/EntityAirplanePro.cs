@@ -1890,7 +1890,7 @@ namespace ElreTix
 
             // --- Orientación objetivo: up alineado + tilt limitado (pitch/roll) ---
             float maxTilt = Mathf.Clamp(tvolMaxTiltDeg, 0f, 35f);
-            float pitchDeg = Mathf.Clamp(pitchCmd, -1f, 1f) * maxTilt;
+            float pitchDeg = -Mathf.Clamp(pitchCmd, -1f, 1f) * maxTilt;
             float rollDeg = Mathf.Clamp(cmdRoll, -1f, 1f) * maxTilt;
 
             // The target attitude keeps the current heading with body-up snapped to world-up, then

@@ -245,7 +245,7 @@ namespace ElreTix
             if (HasAnyOccupantStable(veh, graceSeconds))
                 return;
 
-            if (pendingHardStopAt.TryGetValue(veh.entityId, out float t) && t > Time.time)
+            if (pendingHardStopAt.ContainsKey(veh.entityId))
                 return;
 
             ClearOccupantCache(veh.entityId);

@@ -137,6 +137,8 @@ namespace ElreTix.Tests
             Input.Hold(KeyCode.W);
             Engine.Step(30);
             Assert.InRange(Vector3.Angle(ap.transform.up, Vector3.up), 10f, 20f);
+            Vector3 heading = Vector3.ProjectOnPlane(ap.transform.forward, Vector3.up).normalized;
+            Assert.True(ap.transform.forward.y < 0f && Vector3.Dot(rb.velocity, heading) > 2f, ap.transform.forward + " " + rb.velocity);
         }
 
         [Fact]
@@ -279,6 +281,17 @@ namespace ElreTix.Tests
             Assert.False(ap.hasDriver);
             Assert.True(ap.IsEngineRunning);
             Assert.True(Vector3.Distance(start, ap.transform.position) < 1f, start + " -> " + ap.transform.position);
+        }
+
+        [Fact]
+        public void AutopilotOfAnAirplaneAllRidersLeftStopsAfterItsDelay()
+        {
+            Host.NewGame();
+            var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            VehicleAutopilotManager.ServerSet(ap.entityId, true);
+            Host.Player.SendDetach();
+            Engine.Step(250);
+            Assert.False(VehicleAutopilotManager.Get(ap.entityId));
         }
 
         [Fact]
