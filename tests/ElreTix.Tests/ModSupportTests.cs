@@ -144,8 +144,7 @@ namespace ElreTix.Tests
         public void OnlyAnAirplaneGetsAnAnchorAndOnlyItsDriverIsMovedThere()
         {
             Host.NewGame();
-            var car = new GameObject("car").AddComponent<EntityVehicle>();
-            car.Init(EntityClass.FromString("vehicleAirplanePro"), null, EModelInstanceAssets.None);
+            var car = GameManager.Instance.World.SpawnEntity("vehicle4WS", Vector3.up);
             Assert.Null(car.transform.Find("WitosCamAnchor"));
 
             var v = Host.SpawnSeated("vehicleAirplanePro", 1);

@@ -78,7 +78,6 @@ namespace ElreTix.Tests
             Host.NewGame();
             Ground();
             var v = Host.SpawnSeated("vehicle6WD");
-            v.wheels[0].steerT = v.wheels[0].tireT;
             Input.Hold(KeyCode.W);
             Input.Hold(KeyCode.D);
             Engine.Step(2);
@@ -88,7 +87,8 @@ namespace ElreTix.Tests
             Assert.Equal(steer[4], steer[5]);
             Assert.Equal(1200f, v.wheels[0].wheelC.motorTorque, 1);
             Assert.Equal(400f, v.wheels[1].wheelC.motorTorque, 1);
-            Assert.Equal(25f, v.wheels[0].steerT.localEulerAngles.y, 1);
+            Assert.Equal(25f, v.transform.Find("Wheel0").localEulerAngles.y, 1);
+            Assert.Equal(360f + steer[4], v.transform.Find("Wheel4").localEulerAngles.y, 1);
         }
 
         [Theory]

@@ -27,22 +27,6 @@ namespace ElreTix.Tests
             return r;
         }
 
-        // As the game does with an entity's prefab: the object is built first, then the entity
-        // class's component is added and initialised.
-        static EntityVehicle Build(string cls, System.Action<GameObject> prefab)
-        {
-            int ec = EntityClass.FromString(cls);
-            var go = new GameObject(cls);
-            prefab(go);
-            var v = (EntityVehicle)go.AddComponent(EntityClass.list[ec].classname);
-            EntityFactory.nextEntityID = System.Math.Max(EntityFactory.nextEntityID, W.Entities.dict.Keys.Max() + 1);
-            v.entityId = EntityFactory.nextEntityID++;
-            v.SetPosition(Vector3.up, true);
-            v.Init(ec, null, EModelInstanceAssets.None);
-            W.SpawnEntityInWorld(v);
-            return v;
-        }
-
         static void Hit(EntityVehicle v, EnumDamageTypes type, string part, int strength, EnumDamageSource src = EnumDamageSource.Internal)
         {
             v.DamageEntity(new DamageSource(src, type) { hitTransformName = part }, strength, false);
@@ -121,23 +105,21 @@ namespace ElreTix.Tests
             Assert.Single(panels, p => !p.enabled);
         }
 
-        // A vehicle4WS whose model has the healthy, damaged and critical roots, each with a tinted "body".
+        // A vehicle4WS placed from its item, whose model has the healthy, damaged and critical roots,
+        // each with a tinted "body".
         static EntityVehicle Staged(out GameObject[] roots, out Renderer[] bodies)
         {
-            var r = new GameObject[3];
-            var b = new Renderer[3];
-            var v = Build("vehicle4WS", go =>
+            string[] names = { "Healthy", "Damaged", "Critical" };
+            Host.Model("vehicle4WS", root =>
             {
-                Transform g = Child(go.transform, "Graphics");
-                string[] names = { "Healthy", "Damaged", "Critical" };
-                for (int i = 0; i < 3; i++)
-                {
-                    r[i] = Child(g, names[i]).gameObject;
-                    b[i] = Mesh(r[i].transform, "body");
-                }
+                Transform g = Child(root, "Graphics");
+                foreach (string n in names) Mesh(Child(g, n), "body");
             });
-            roots = r;
-            bodies = b;
+            new GameObject("Ground").AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+            Host.Player.SetRotation(Quaternion.Euler(30f, 0f, 0f));
+            var v = SpawnFromItem("vehicle4WSPlaceable");
+            roots = names.Select(n => v.ModelTransform.Find(n).gameObject).ToArray();
+            bodies = roots.Select(r => r.transform.Find("body").GetComponent<Renderer>()).ToArray();
             return v;
         }
 
@@ -157,7 +139,6 @@ namespace ElreTix.Tests
         {
             Host.NewGame();
             var v = Staged(out var roots, out var bodies);
-            v.vehicle.itemValue = ItemClass.GetItem("vehicle4WSPlaceable");
             Host.Player.StartAttachToEntity(v, 0);
             v.Health = 500;
             Engine.Step(15);
@@ -273,16 +254,19 @@ namespace ElreTix.Tests
             Assert.Equal(keepsRunning, v.IsEngineRunning);
         }
 
+        // The entity class spawned with the boat's mass component on its model's root.
+        static EntityVehicle WithBoatPhysics(string cls)
+        {
+            Host.Model(cls, root => root.gameObject.AddComponent<BoatVariableCoM_Standalone>());
+            return Spawn(cls);
+        }
+
         [Fact]
         public void BoatGetsItsFuelFractionAndCargoWeight()
         {
             Host.NewGame();
-            BoatVariableCoM_Standalone com = null;
-            var boat = Build("MyBoat", go =>
-            {
-                go.AddComponent<Rigidbody>();
-                com = go.AddComponent<BoatVariableCoM_Standalone>();
-            });
+            var boat = WithBoatPhysics("MyBoat");
+            var com = boat.GetComponent<BoatVariableCoM_Standalone>();
             boat.vehicle.fuelLevel = 25f;
             boat.bag.AddItem(new ItemStack(ItemClass.GetItem("dieselCan"), 10));
             Host.Player.StartAttachToEntity(boat, 0);
@@ -297,16 +281,11 @@ namespace ElreTix.Tests
         {
             Host.NewGame();
             var cache = (IDictionary)typeof(BoatPatches).GetField("Cache", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
-            BoatVariableCoM_Standalone com = null;
-            var car = Build("vehicle4WS", go =>
-            {
-                go.AddComponent<Rigidbody>();
-                com = go.AddComponent<BoatVariableCoM_Standalone>();
-            });
-            var boat = Build("MyBoat", go => go.AddComponent<BoatVariableCoM_Standalone>());
+            var car = WithBoatPhysics("vehicle4WS");
+            var boat = WithBoatPhysics("MyBoat");
             Host.Player.StartAttachToEntity(car, 0);
             Engine.Step(15);
-            Assert.Equal(0f, com.fuel01);
+            Assert.Equal(0f, car.GetComponent<BoatVariableCoM_Standalone>().fuel01);
             Assert.False(cache.Contains(car.entityId));
             Assert.True(cache.Contains(boat.entityId));
 
@@ -317,6 +296,7 @@ namespace ElreTix.Tests
         static EntityVehicle SpawnFromItem(string item)
         {
             var action = (ItemActionSpawnVehicle)ItemClass.GetItemClass(item).Actions[0];
+            Host.Player.inventory.holdingItemItemValue = ItemClass.GetItem(item);
             var data = new ItemActionSpawnVehicle.ItemActionDataSpawnVehicle { invData = new ItemInventoryData { world = W, holdingEntity = Host.Player } };
             action.ExecuteAction(data, true);
             return W.Entities.list.OfType<EntityVehicle>().SingleOrDefault();
