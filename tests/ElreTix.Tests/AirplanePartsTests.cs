@@ -9,21 +9,28 @@ namespace ElreTix.Tests
         private static RotorWashController SpawnWithWash(float y, string props)
         {
             Air.Set(props);
-            RotorWashController wash = null;
-            Air.Seated(new Vector3(0f, y, 0f), g => wash = Air.Add(g, "Wash").gameObject.AddComponent<RotorWashController>());
+            var ap = Air.Seated(new Vector3(0f, y, 0f), g =>
+            {
+                Air.Add(g, "Wash/SandL").gameObject.AddComponent<ParticleSystem>();
+                g.Find("Wash").gameObject.AddComponent<RotorWashController>();
+            });
             Engine.Step(40);
-            return wash;
+            return ap.GetComponentInChildren<RotorWashController>(true);
         }
 
-        [Fact]
-        public void RotorWashFollowsSpoolHeightAndTheBiomeBelow()
+        [Theory]
+        [InlineData("", true)]
+        [InlineData("rotorWashEnabled=false", false)]
+        public void RotorWashFollowsSpoolHeightAndTheBiomeBelowUnlessTheVehicleTurnsItOff(string props, bool on)
         {
             Host.NewGame();
             Air.Ground();
             GameManager.Instance.World.Biome = new BiomeDefinition(BiomeDefinition.BiomeType.desert);
-            var wash = SpawnWithWash(3f, "startInTVOL=true");
+            var wash = SpawnWithWash(3f, "startInTVOL=true;" + props);
             Assert.InRange(wash.intensity01, 0.55f, 0.7f);
             Assert.Equal("Desert", Air.Get(wash, "currentSurface").ToString());
+            Assert.Equal(on, wash.enabled);
+            Assert.Equal(on ? wash.intensity01 : 0f, (float)Air.Get(wash, "currentAlpha"), 3);
         }
 
         [Theory]
@@ -41,19 +48,18 @@ namespace ElreTix.Tests
             Assert.Equal(surface, Air.Get(wash, "currentSurface").ToString());
         }
 
-        // A crate block at (0, 1, 5) in front of the seated player's crosshair.
+        // A crate block 5 m in front of the seated player's camera, under its crosshair.
         private static TileEntityComposite Crate(string props, bool locked = false)
         {
             Air.Set(props);
             Host.SpawnSeated("vehicleAirplanePro");
+            Engine.Step();
+            Transform cam = Camera.main.transform;
             var crate = new GameObject("Crate").AddComponent<BoxCollider>();
-            crate.transform.position = new Vector3(0.5f, 1.5f, 5.5f);
-            var cam = new GameObject("Camera") { tag = "MainCamera" };
-            cam.AddComponent<Camera>();
-            cam.transform.position = new Vector3(0.5f, 1.5f, 0f);
+            crate.transform.position = cam.position + cam.forward * 5.5f;
             var te = new TileEntityComposite { lootListName = "crate" };
             if (locked) te.Features.Add(new TEFeatureLockable { Locked = true });
-            GameManager.Instance.World.SetTileEntity(new Vector3i(0, 1, 5), te);
+            GameManager.Instance.World.SetTileEntity(World.worldToBlockPos(crate.transform.position), te);
             Engine.Step();
             return te;
         }
@@ -98,9 +104,8 @@ namespace ElreTix.Tests
             Assert.True(floating.vehicleRB.velocity.magnitude < 0.25f);
 
             Host.NewGame();
-            Air.Set("startInTVOL=true;sub_enabled=true");
             GameManager.Instance.World.SetWater(new Vector3i(-5, -20, -5), new Vector3i(5, 9, 5));
-            var sub = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            var sub = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplaneSub");
             sub.SetPosition(new Vector3(0f, 5f, 0f));
             Input.Hold(KeyCode.Space);
             Engine.Step(150);
@@ -126,22 +131,26 @@ namespace ElreTix.Tests
         public void SubWithoutWaterStopsItsEngineAndCannotClimb()
         {
             Host.NewGame();
-            Air.Set("startInTVOL=true;sub_enabled=true");
-            var sub = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
+            var sub = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplaneSub");
             Input.Hold(KeyCode.Space);
             Engine.Step(30);
             Assert.False(sub.IsEngineRunning);
             Assert.True(sub.transform.position.y < 1f);
         }
 
+        // A seated vehicle4WS whose model holds the named flaps; returns its model.
+        private static Transform FourWheelerWith(params string[] flaps)
+        {
+            Air.Ground();
+            Host.Model("vehicle4WS", g => { foreach (string f in flaps) Air.Add(g, "Graphics/" + f); });
+            return Host.SpawnSeated("vehicle4WS").ModelTransform;
+        }
+
         [Fact]
         public void VanillaFlapsTurnWithTheSteering()
         {
             Host.NewGame();
-            Air.Set("vehicleFlightMode=delorean;vanillaFlapsEnabled=true;vanillaFlapLeft0=Flaps/L;vanillaFlapRight0=Flaps/R");
-            Air.Ground();
-            Transform l = null, r = null;
-            Air.Seated(new Vector3(0f, 1f, 0f), g => { l = Air.Add(g, "Flaps/L"); r = Air.Add(g, "Flaps/R"); });
+            Transform g = FourWheelerWith("Flaps/L", "Flaps/R"), l = g.Find("Flaps/L"), r = g.Find("Flaps/R");
             Input.Hold(KeyCode.D);
             Engine.Step(30);
             Assert.True(Air.Angle(l, 30f, Vector3.right) < 0.1f);
@@ -155,14 +164,12 @@ namespace ElreTix.Tests
         public void VanillaFlapsTakeTheirAngleAndMultiplierAndWarnOfMissingPaths()
         {
             Host.NewGame();
-            Air.Set("vehicleFlightMode=delorean;vanillaFlapsEnabled=true;vanillaFlapAngle=10;vanillaFlapLeft0=L;vanillaFlapLeft0Multiplier=-2;vanillaFlapRight0=Missing");
-            Air.Ground();
-            Transform l = null;
-            Air.Seated(new Vector3(0f, 1f, 0f), g => l = Air.Add(g, "L"));
+            Air.Set("vanillaFlapAngle=10;vanillaFlapLeft0Multiplier=-2", "vehicle4ws");
+            Transform l = FourWheelerWith("Flaps/L").Find("Flaps/L");
             Input.Hold(KeyCode.A);
             Engine.Step(30);
             Assert.True(Air.Angle(l, 20f, Vector3.right) < 0.1f);
-            Assert.Contains(Log.Lines, s => s.Contains("Vanilla flap path no encontrado: Missing"));
+            Assert.Contains(Log.Lines, s => s.Contains("Vanilla flap path no encontrado: Flaps/R"));
         }
 
         private static float Mpb(Renderer r, string prop)
@@ -176,14 +183,13 @@ namespace ElreTix.Tests
         public void MfdScreensShowTheFlightValuesWhileTheLocalPlayerDrives()
         {
             Host.NewGame();
-            Air.Props.Classes["screen"].Values["sph0"] = "Cockpit/Status";
-            MeshRenderer pfd = null, status = null;
             var ap = Air.Spawn(new Vector3(0f, 50f, 0f), g =>
             {
-                pfd = Air.Add(g, "Cockpit/MFD").gameObject.AddComponent<MeshRenderer>();
-                status = Air.Add(g, "Cockpit/Status").gameObject.AddComponent<MeshRenderer>();
-                pfd.material = status.material = new Material(Shader.Find("MFD"));
+                var m = new Material(Shader.Find("MFD"));
+                Air.Add(g, "Cockpit/MFD").gameObject.AddComponent<MeshRenderer>().material = m;
+                Air.Add(g, "Cockpit/Status").gameObject.AddComponent<MeshRenderer>().material = m;
             });
+            MeshRenderer pfd = Air.Part<MeshRenderer>(ap, "Cockpit/MFD"), status = Air.Part<MeshRenderer>(ap, "Cockpit/Status");
             Engine.Step();
             Assert.False(pfd.enabled);
 

@@ -11,10 +11,10 @@ namespace ElreTix.Tests
     {
         public static DynamicProperties Props => Vehicle.PropertyMap["vehicleairplanepro"];
 
-        public static void Set(string pairs)
+        public static void Set(string pairs, string vehicle = "vehicleairplanepro")
         {
             foreach (string kv in pairs.Split(';', StringSplitOptions.RemoveEmptyEntries))
-                Props.Values[kv.Split('=')[0]] = kv.Split('=')[1];
+                Vehicle.PropertyMap[vehicle].Values[kv.Split('=')[0]] = kv.Split('=')[1];
         }
 
         // Spawns the entity class with a placeholder model: the body's Rigidbody, the model under "Graphics".
@@ -46,6 +46,17 @@ namespace ElreTix.Tests
                 parent = t;
             }
             return parent;
+        }
+
+        // The spawned airplane's own part at a path of its model.
+        public static T Part<T>(EntityAirplanePro ap, string path) => ap.ModelTransform.Find(path).GetComponent<T>();
+
+        // An Animator at the path whose controller has the one state on its base layer.
+        public static void Anim(Transform g, string path, string state)
+        {
+            var a = Add(g, path).gameObject.AddComponent<Animator>();
+            a.runtimeAnimatorController = new RuntimeAnimatorController();
+            a.runtimeAnimatorController.AddLayer("Base Layer", state);
         }
 
         public static GameObject Ground(float top = 0f, int layer = 0)
@@ -151,33 +162,33 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void ToggleCyclesPlaneAndTvolWithItsSoundsAndActiveParent()
+        public void ToggleCyclesPlaneVanillaAndTvolWithItsSoundsActiveParentAndNacelles()
         {
             Host.NewGame();
-            Air.Set("tvolActiveParentPath=Tvol");
-            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => Air.Add(g, "Tvol"));
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => { Air.Add(g, "Tvol"); Air.Anim(g, "Nacelles", "Tilt"); });
             Transform tvol = ap.ModelTransform.Find("Tvol");
+            var nacelles = Air.Part<Animator>(ap, "Nacelles");
+            string Cycle()
+            {
+                Air.Press(KeyCode.T);
+                Engine.Step(60);
+                return $"{Air.Mode(ap)} {tvol.gameObject.activeSelf} {nacelles.normalizedTime:0.##}";
+            }
             Engine.Step();
-            Assert.Equal("Plane", Air.Mode(ap));
-            Assert.False(tvol.gameObject.activeSelf);
-
-            Air.Press(KeyCode.T);
-            Assert.Equal("TVOL", Air.Mode(ap));
-            Assert.True(tvol.gameObject.activeSelf);
-            Air.Press(KeyCode.T);
-            Assert.Equal("Plane", Air.Mode(ap));
-            Assert.False(tvol.gameObject.activeSelf);
-            Assert.Equal(new[] { "airplane_to_tvol", "airplane_to_plane" }, ap.PlayedOneShots);
+            Assert.Equal(("Plane", false), (Air.Mode(ap), tvol.gameObject.activeSelf));
+            Assert.Equal(new[] { "Vanilla False 0", "TVOL True 1", "Plane False 0" }, new[] { Cycle(), Cycle(), Cycle() });
+            Assert.Equal(new[] { "airplane_to_vanilla", "vanilla_to_tvol", "airplane_to_plane" }, ap.PlayedOneShots);
         }
 
         [Theory]
-        [InlineData("", "Plane,TVOL,Plane")]
-        [InlineData("startInTVOL=true", "TVOL,Plane,TVOL")]
+        [InlineData("enableVanillaCycle=false", "Plane,TVOL,Plane")]
+        [InlineData("startInTVOL=true", "TVOL,Plane,Vanilla,TVOL")]
         [InlineData("vehicleFlightMode=delorean", "Vanilla,TVOL,Vanilla")]
         [InlineData("vehicleFlightMode=delorean;vanillaTvolOnly=false", "Vanilla,TVOL,Plane,Vanilla")]
-        [InlineData("vehicleFlightMode=plane;startInTVOL=true", "Plane,TVOL,Plane")]
+        [InlineData("vehicleFlightMode=plane;startInTVOL=true", "Plane,Vanilla")]
         [InlineData("allowTVOLToggle=false", "Plane,Plane")]
-        [InlineData("enableTVOL=false", "Plane,Plane")]
+        [InlineData("enableTVOL=false", "Plane,Vanilla,Vanilla")]
+        [InlineData("enableTVOL=false;enableVanillaCycle=false", "Plane,Plane")]
         public void ToggleFollowsTheFlightModeSettings(string props, string modes)
         {
             Host.NewGame();
@@ -196,22 +207,15 @@ namespace ElreTix.Tests
         public void GearEnterExitTrackAndEngineDistortionFollowHeightDriverAndEngine()
         {
             Host.NewGame();
-            Air.Set("startInTVOL=true;enterExitAnim0=Open;enterExitAnimatorPath=Canopy;engineDistortion0=M/Exhaust");
-            Animator Anim(Transform g, string path, string state)
-            {
-                var a = Air.Add(g, path).gameObject.AddComponent<Animator>();
-                a.runtimeAnimatorController = new RuntimeAnimatorController();
-                a.runtimeAnimatorController.AddLayer("Base Layer", state);
-                return a;
-            }
-            Animator gear = null, canopy = null;
-            ParticleSystem fx = null;
+            Air.Set("startInTVOL=true");
             var ap = Air.Spawn(new Vector3(0f, 100f, 0f), g =>
             {
-                gear = Anim(g, "GameObject/M/Fuselage", "Airplaneanim");
-                canopy = Anim(g, "Canopy", "Open");
-                fx = Air.Add(g, "M/Exhaust").gameObject.AddComponent<ParticleSystem>();
+                Air.Anim(g, "GameObject/M/Fuselage", "Airplaneanim");
+                Air.Anim(g, "Canopy", "Open");
+                Air.Add(g, "M/Exhaust").gameObject.AddComponent<ParticleSystem>();
             });
+            Animator gear = Air.Part<Animator>(ap, "GameObject/M/Fuselage"), canopy = Air.Part<Animator>(ap, "Canopy");
+            var fx = Air.Part<ParticleSystem>(ap, "M/Exhaust");
             Assert.Equal(("Base Layer.Airplaneanim", 0f), (gear.stateName, gear.normalizedTime));
             Assert.False(fx.isPlaying);
 
@@ -234,15 +238,13 @@ namespace ElreTix.Tests
         public void ControlSurfacesFlapsWheelsAndPropFollowThePilot()
         {
             Host.NewGame();
-            Air.Set("propSpin0=M/Prop;wheel0=M/Wheel;rotorTilt0=M/Rotor");
-            Transform g = null;
             Air.Ground();
             var ap = Air.Seated(new Vector3(0f, 1f, 0f), m =>
             {
-                g = m;
                 foreach (string p in new[] { "M/AileronLeft", "M/AileronRight", "M/Elevator", "M/Rudder", "M/Avion/Fuselage/LandingFlapL2", "M/Prop", "M/Wheel", "M/Rotor" })
                     Air.Add(m, p);
             });
+            Transform g = ap.ModelTransform;
             foreach (KeyCode k in new[] { KeyCode.W, KeyCode.D, KeyCode.C, KeyCode.R }) Input.Hold(k);
             Engine.Step(25);
             Assert.True(Air.Angle(g.Find("M/AileronLeft"), -30f, Vector3.forward) < 0.1f);
@@ -254,6 +256,7 @@ namespace ElreTix.Tests
             Assert.True(Quaternion.Angle(g.Find("M/Wheel").localRotation, Quaternion.identity) > 1f);
 
             foreach (KeyCode k in new[] { KeyCode.W, KeyCode.D, KeyCode.C, KeyCode.R }) Input.Release(k);
+            Air.Press(KeyCode.T);
             Air.Press(KeyCode.T);
             Engine.Step(50);
             Assert.True(Air.Angle(g.Find("M/Rotor"), 90f, Vector3.right) < 1f);
@@ -290,16 +293,16 @@ namespace ElreTix.Tests
         public void StartingInFlightGivesTheFlightSound()
         {
             Host.NewGame();
-            HelicopterRotorSoundController heli = null;
-            VehicleGearboxAudio gearbox = null;
             var ap = Air.Seated(new Vector3(0f, 50f, 0f), g =>
             {
                 var r = Air.Add(g, "Rotor").gameObject;
-                heli = r.AddComponent<HelicopterRotorSoundController>();
-                heli.rotorAudioSource = r.AddComponent<AudioSource>();
-                heli.enabled = false;
-                gearbox = Air.Add(g, "Gearbox").gameObject.AddComponent<VehicleGearboxAudio>();
+                var h = r.AddComponent<HelicopterRotorSoundController>();
+                h.rotorAudioSource = r.AddComponent<AudioSource>();
+                h.enabled = false;
+                Air.Add(g, "Gearbox").gameObject.AddComponent<VehicleGearboxAudio>();
             });
+            var heli = Air.Part<HelicopterRotorSoundController>(ap, "Rotor");
+            var gearbox = Air.Part<VehicleGearboxAudio>(ap, "Gearbox");
             Input.Hold(KeyCode.C);
             Engine.Step(30);
             Assert.True(heli.enabled && heli.rotorAudioSource.isPlaying);
@@ -314,8 +317,8 @@ namespace ElreTix.Tests
         {
             Host.NewGame();
             Air.Set("vehicleFlightMode=delorean");
-            HelicopterRotorSoundController heli = null;
-            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => heli = Air.Add(g, "Rotor").gameObject.AddComponent<HelicopterRotorSoundController>());
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => Air.Add(g, "Rotor").gameObject.AddComponent<HelicopterRotorSoundController>());
+            var heli = Air.Part<HelicopterRotorSoundController>(ap, "Rotor");
             var engine = (VPEngine)ap.vehicle.FindPart("engine");
             Air.Press(KeyCode.T);
             Assert.Equal("airplane_prop_accel", engine.gears.Single().accelSoundName);
