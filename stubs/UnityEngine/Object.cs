@@ -356,12 +356,12 @@ namespace UnityEngine
             return g;
         }
 
-        // Engine components copy all their state; scripts copy their serialized fields (public
-        // or [SerializeField], not [NonSerialized] or readonly).
-        private static void CopyFields(Object from, Object to, Dictionary<Object, Object> map)
+        // Engine components copy all their state; scripts and their [Serializable] classes copy
+        // their serialized fields (public or [SerializeField], not [NonSerialized] or readonly).
+        private static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             const BindingFlags all = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            for (Type t = from.GetType(); t != typeof(Component); t = t.BaseType)
+            for (Type t = from.GetType(); t != typeof(Component) && t != typeof(object); t = t.BaseType)
             {
                 bool engine = t.Assembly == typeof(Object).Assembly;
                 foreach (FieldInfo f in t.GetFields(all))
@@ -387,6 +387,14 @@ namespace UnityEngine
                 var copy = (IList)Activator.CreateInstance(value.GetType());
                 foreach (object item in list) copy.Add(Remap(item, map));
                 return copy;
+            }
+            // A script's [Serializable] class is held by value: each copy gets its own, remapped.
+            Type st = value?.GetType();
+            if (st != null && st.IsClass && st.IsSerializable && st.Assembly != typeof(object).Assembly)
+            {
+                object own = Activator.CreateInstance(st, true);
+                CopyFields(value, own, map);
+                return own;
             }
             return value;
         }

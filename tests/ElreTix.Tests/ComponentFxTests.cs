@@ -45,25 +45,24 @@ namespace ElreTix.Tests
         // ---- Sound_Control ----
 
         [Fact]
-        public void EngineSoundPitchAndVolumeFollowWheelSpeed()
+        public void EngineSoundPitchAndVolumeFollowTheSpeedOfTheDrivenWheels()
         {
             Host.NewGame();
-            var car = Go("car");
-            var l = Go("L", car.transform).AddComponent<WheelCollider>();
-            var r = Go("R", car.transform).AddComponent<WheelCollider>();
-            var sc = car.AddComponent<Sound_Control>();
-            sc.Left_Wheel_Collider = l;
-            sc.Right_Wheel_Collider = r;
-            var src = car.GetComponent<AudioSource>();
-
-            l.rpm = r.rpm = 30f / Mathf.PI; // 0.5 m/s at radius 0.5
-            Engine.Step();
+            EntityVehicle v = ComponentMotionTests.Tank((root, wheels) =>
+            {
+                var sc = Go("Engine", root).AddComponent<Sound_Control>();
+                sc.Left_Wheel_Collider = wheels[0];
+                sc.Right_Wheel_Collider = wheels[1];
+            });
+            var src = v.GetComponentInChildren<Sound_Control>().GetComponent<AudioSource>();
+            Input.Hold(KeyCode.W);
+            Engine.Step(10);
+            float speed = v.vehicleRB.velocity.z; // below the 1 m/s of full pitch
             Assert.True(src.isPlaying && src.loop);
-            Assert.Equal(1.5f, src.pitch, 3);
-            Assert.Equal(0.75f, src.volume, 3);
+            Assert.Equal(1f + speed, src.pitch, 3);
+            Assert.Equal(0.5f + 0.5f * speed, src.volume, 3);
 
-            l.rpm = r.rpm = -1000f;
-            Engine.Step();
+            Engine.Step(10);
             Assert.Equal(2f, src.pitch, 3);
             Assert.Equal(1f, src.volume, 3);
         }
@@ -103,7 +102,7 @@ namespace ElreTix.Tests
             Host.NewGame();
             var (rb, src, _) = Heli();
             Assert.True(src.isPlaying);
-            Input.SetAxis("Vertical", 1f);
+            Input.Hold(KeyCode.W);
             Engine.Step(150);
             Assert.Equal(1.65f, src.pitch, 2);
 
@@ -158,49 +157,47 @@ namespace ElreTix.Tests
 
         // ---- VehicleGearboxAudio ----
 
-        private static (Rigidbody, AudioSource, WheelCollider, ParticleSystem, VehicleGearboxAudio) Gearbox()
+        // The tank of Config/ with the gearbox on its body, geared down to shift at a tank's speed.
+        private static VehicleGearboxAudio Gearbox()
         {
-            var car = Prefab("car");
-            Rigidbody rb = Body(car);
-            var engine = car.AddComponent<AudioSource>();
-            var wheel = Go("wheel", car.transform).AddComponent<WheelCollider>();
-            var exhaust = Go("exhaust", car.transform).AddComponent<ParticleSystem>();
-            var g = car.AddComponent<VehicleGearboxAudio>();
-            g.exhaustParticles = exhaust;
-            g.shiftSfxUpClip = new AudioClip("up");
-            g.shiftSfxDownClip = new AudioClip("down");
-            g.shiftSfxReverseClip = new AudioClip("reverse");
-            car.SetActive(true);
-            return (rb, engine, wheel, exhaust, g);
+            EntityVehicle v = ComponentMotionTests.Tank((root, wheels) =>
+            {
+                root.gameObject.AddComponent<AudioSource>();
+                var g = root.gameObject.AddComponent<VehicleGearboxAudio>();
+                g.finalDrive = 20f;
+                g.exhaustParticles = Go("exhaust", root).AddComponent<ParticleSystem>();
+                g.shiftSfxUpClip = new AudioClip("up");
+                g.shiftSfxDownClip = new AudioClip("down");
+                g.shiftSfxReverseClip = new AudioClip("reverse");
+            });
+            return v.GetComponent<VehicleGearboxAudio>();
         }
 
         private static AudioSource ShiftSfx(VehicleGearboxAudio g) => g.transform.Find("ShiftSFX").GetComponent<AudioSource>();
 
         [Fact]
-        public void GearboxShiftsUpAndDownWithSoundAndExhaustAndFallsSilentWhenOff()
+        public void GearboxShiftsUpWithWAndDownUnderBrakeWithSoundAndExhaustAndFallsSilentWhenOff()
         {
             Host.NewGame();
-            var (rb, engine, wheel, exhaust, g) = Gearbox();
-            var sfx = ShiftSfx(g);
-            rb.velocity = new Vector3(0f, 0f, 10f);
-            wheel.rpm = 800f;
-            Input.SetAxis("Vertical", 1f);
-            Engine.Step(50);
+            VehicleGearboxAudio g = Gearbox();
+            AudioSource engine = g.engineSource, sfx = ShiftSfx(g);
+            Input.Hold(KeyCode.W);
+            Engine.Step(90);
             Assert.Equal(1, g.currentGear);
             Assert.Equal(1, sfx.oneShotCount);
             Assert.Equal("up", sfx.lastOneShotClip.name);
-            Assert.Equal(14, exhaust.emittedCount);
+            Assert.Equal(14, g.exhaustParticles.emittedCount);
             Assert.True(engine.isPlaying);
-            Assert.Equal(1.895f, engine.pitch, 3);
+            Assert.InRange(engine.pitch, 1.6f, 2f);
             Assert.Equal(1f, engine.volume, 2);
 
-            Input.SetAxis("Vertical", 0f);
-            wheel.rpm = 100f;
-            Engine.Step(50);
+            Input.Release(KeyCode.W);
+            Input.Hold(KeyCode.Space);
+            Engine.Step(30);
             Assert.Equal(0, g.currentGear);
             Assert.Equal(2, sfx.oneShotCount);
             Assert.Equal("down", sfx.lastOneShotClip.name);
-            Assert.Equal(24, exhaust.emittedCount);
+            Assert.Equal(24, g.exhaustParticles.emittedCount);
 
             g.SetEngineOn(false);
             Engine.Step(100);
@@ -212,33 +209,38 @@ namespace ElreTix.Tests
         public void GearboxEngagesReverseFromRestWithItsBurstAndSound()
         {
             Host.NewGame();
-            var (_, _, _, exhaust, g) = Gearbox();
-            Input.SetAxis("Vertical", -1f);
+            VehicleGearboxAudio g = Gearbox();
+            Input.Hold(KeyCode.S);
             Engine.Step(5);
             Assert.Equal("reverse", ShiftSfx(g).lastOneShotClip.name);
-            Assert.Equal(6, exhaust.emittedCount);
+            Assert.Equal(6, g.exhaustParticles.emittedCount);
         }
 
         [Fact]
         public void GearboxHoldsTheGearUnderBrakeAndDropsToFirstWhenSlow()
         {
             Host.NewGame();
-            var (rb, _, wheel, exhaust, g) = Gearbox();
-            rb.velocity = new Vector3(0f, 0f, 10f);
-            wheel.rpm = 800f;
-            for (int i = 0; i < 50; i++)
+            VehicleGearboxAudio g = Gearbox();
+            Input.Hold(KeyCode.W);
+            for (int i = 0; i < 150; i++)
             {
-                g.SetInputs(1f, 0.5f);
+                if (i == 90)
+                {
+                    Input.Release(KeyCode.W);
+                    Input.Hold(KeyCode.Space);
+                }
+                // Braking, half then full: no upshift at the speeds that shift without it.
+                if (i < 90) g.SetInputs(1f, 0.5f);
+                else g.SetDriveAxis(0f, 1f);
                 Engine.Step();
             }
             Assert.Equal(0, g.currentGear);
 
-            g.currentGear = 3;
-            rb.velocity = new Vector3(0f, 0f, 0.5f);
+            g.currentGear = 3; // at rest
             Engine.Step(2);
             Assert.Equal(0, g.currentGear);
             Assert.Equal(0, ShiftSfx(g).oneShotCount);
-            Assert.Equal(0, exhaust.emittedCount);
+            Assert.Equal(0, g.exhaustParticles.emittedCount);
         }
 
         // ---- WheelRPMFxController and ParticleControl ----

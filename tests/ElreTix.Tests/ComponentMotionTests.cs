@@ -1,3 +1,5 @@
+using System;
+using System.Linq;
 using System.Reflection;
 using UnityEngine;
 using Xunit;
@@ -39,6 +41,29 @@ namespace ElreTix.Tests
             return rb;
         }
 
+        // The tracked vehicle of Config/ on flat ground with the player driving: a placeholder model of a body
+        // on four wheels (front left, front right, rear left, rear right; the front two steer) that parts fills.
+        internal static EntityVehicle Tank(Action<Transform, WheelCollider[]> parts)
+        {
+            Host.Model("vehicleTank", root =>
+            {
+                root.gameObject.AddComponent<Rigidbody>();
+                var wheels = new WheelCollider[4];
+                for (int i = 0; i < 4; i++)
+                {
+                    wheels[i] = Obj("Wheel" + i, root, new Vector3(i % 2 * 2 - 1, 0f, i < 2 ? 1f : -1f)).AddComponent<WheelCollider>();
+                    Obj("Tire", wheels[i].transform);
+                }
+                parts(root, wheels);
+            });
+            var ground = Obj("Ground"); // top at 0.5, a wheel's radius under the wheels
+            ground.layer = 16;
+            ground.AddComponent<BoxCollider>().size = new Vector3(200f, 1f, 200f);
+            return Host.SpawnSeated("vehicleTank");
+        }
+
+        private static Vector3 Local(EntityVehicle v, Transform t) => v.transform.InverseTransformPoint(t.position);
+
         // A square loop of side 2.5 (perimeter 10) in the YZ plane.
         private static Transform[] Loop(Transform parent) => new[]
         {
@@ -46,96 +71,106 @@ namespace ElreTix.Tests
             Obj("G2", parent, new Vector3(0f, 2.5f, 2.5f)).transform, Obj("G3", parent, new Vector3(0f, 2.5f, 0f)).transform,
         };
 
-        private static ChainMovement Track(GameObject tank, WheelCollider[] wheels, bool left)
+        private static ChainMovement Track(Transform tank, WheelCollider[] wheels, bool left)
         {
-            var c = tank.AddComponent<ChainMovement>();
+            var c = tank.gameObject.AddComponent<ChainMovement>();
             c.isLeftTrack = left;
             c.tankRigidbody = tank.GetComponent<Rigidbody>();
             c.referenceWheelColliders = wheels;
-            c.guidingPoints = Loop(tank.transform);
-            c.chainLinks = new[] { Obj("L0").transform, Obj("L1").transform };
-            c.rotatingWheels = new[] { Obj("Idler", tank.transform).transform };
+            c.guidingPoints = Loop(tank);
+            c.chainLinks = new[] { Obj("L0", tank).transform, Obj("L1", tank).transform };
+            c.rotatingWheels = new[] { Obj("Idler", tank).transform };
             return c;
         }
 
         [Fact]
-        public void TrackLinksRunRoundTheLoopAtTheSlowestWheelPlusYawSpinTheWheelsAndSetPitch()
+        public void DrivenTankRunsItsTrackOnceAWheelTurnsAtTheSlowestWheelPlusYawSpinsTheIdlerAndSetsPitch()
         {
             Host.NewGame();
-            var tank = Obj("Tank");
-            Body(tank, Vector3.zero).angularVelocity = new Vector3(0f, 1f, 0f);
-            WheelCollider fast = Obj("W0", tank.transform).AddComponent<WheelCollider>(), slow = Obj("W1", tank.transform).AddComponent<WheelCollider>();
-            fast.rpm = 20f;
-            slow.rpm = 10f;
-            fast.motorTorque = 100f;
-            ChainMovement c = Track(tank, new[] { fast, slow }, false);
-            c.trackAudioSource = tank.AddComponent<AudioSource>();
-            c.maxRPMForSound = 20f;
+            EntityVehicle v = Tank((root, wheels) =>
+            {
+                ChainMovement t = Track(root, new[] { wheels[1], wheels[3] }, false);
+                t.chainSpeedMultiplier = 0.01f;
+                t.trackAudioSource = root.gameObject.AddComponent<AudioSource>();
+            });
+            ChainMovement c = v.GetComponent<ChainMovement>();
+            Engine.Step(5);
+            Near(Vector3.zero, Local(v, c.chainLinks[1])); // standing, the track waits: running, this link would be half a loop on
 
+            Input.Hold(KeyCode.W);
+            Input.Hold(KeyCode.D);
+            Engine.Step(20);
+            Vector3 link = Local(v, c.chainLinks[0]);
+            Quaternion idler = c.rotatingWheels[0].localRotation;
+            float pitch = c.trackAudioSource.pitch;
             Engine.Step();
-
-            // (10 rpm + 1 rad/s yaw * 0.5) * 6 * 0.02 s = 1.26 along the loop; the second link is half a loop on.
-            Near(new Vector3(0f, 0f, 1.26f), c.chainLinks[0].position);
-            Near(new Vector3(0f, 2.5f, 1.24f), c.chainLinks[1].position);
-            Near(Vector3.back, c.chainLinks[1].forward);
-            Assert.True(Quaternion.Angle(Quaternion.AngleAxis(-63f * 0.02f / 0.5f * Mathf.Rad2Deg, Vector3.right), c.rotatingWheels[0].localRotation) < 0.1f);
+            // The right track runs at the slower of its turning wheels plus half the yaw rate, times 6.
+            float[] rpm = c.referenceWheelColliders.Select(w => w.rpm).ToArray();
+            Assert.NotEqual(rpm[0], rpm[1], 1); // the steered front wheel turns apart from the rear one
+            float speed = (Mathf.Min(rpm[0], rpm[1]) + c.tankRigidbody.angularVelocity.y * 0.5f) * 6f;
+            Near(link + Vector3.forward * speed * 0.01f * 0.02f, Local(v, c.chainLinks[0]), 1e-4f);
+            Assert.True(Quaternion.Angle(idler * Quaternion.AngleAxis(-speed * 0.02f / 0.5f * Mathf.Rad2Deg, Vector3.right), c.rotatingWheels[0].localRotation) < 0.01f);
             Assert.True(c.trackAudioSource.isPlaying);
-            Near(Mathf.Lerp(0.5f, Mathf.Lerp(0.5f, 2f, 10.5f / 20f), 0.04f), c.trackAudioSource.pitch);
-            Near(90f, fast.motorTorque); // a wheel off the ground lets its torque decay
+            Near(Mathf.Lerp(pitch, Mathf.Lerp(0.5f, 2f, speed / 6f / 1000f), 0.04f), c.trackAudioSource.pitch, 1e-5f);
         }
 
         [Fact]
-        public void TracksWaitForAWheelToTurnThenTurnInPlaceInOppositeDirections()
+        public void TracksBelowTheStoppedRpmTurnInPlaceInOppositeDirectionsAndAWheelInTheAirLetsGo()
         {
             Host.NewGame();
             var tank = Obj("Tank");
-            Body(tank, Vector3.zero).angularVelocity = new Vector3(0f, 1f, 0f);
-            var wheel = Obj("W0", tank.transform).AddComponent<WheelCollider>();
-            ChainMovement right = Track(tank, new[] { wheel }, false), left = Track(tank, new[] { wheel }, true);
+            Body(tank, new Vector3(0f, 0f, 0.0025f)).angularVelocity = new Vector3(0f, 1f, 0f); // its road wheel rolls at 0.05 rpm
+            Obj("Ground", null, Vector3.down).AddComponent<BoxCollider>();
+            WheelCollider road = Obj("W0", tank.transform).AddComponent<WheelCollider>(), air = Obj("W1", tank.transform, Vector3.up * 5f).AddComponent<WheelCollider>();
+            air.motorTorque = 100f;
+            ChainMovement right = Track(tank.transform, new[] { road, air }, false), left = Track(tank.transform, new[] { road, air }, true);
 
-            Engine.Step(3);
-            Assert.Equal(Vector3.zero, right.chainLinks[0].position);
-
-            wheel.rpm = 0.05f;
             Engine.Step();
-            // Below minRPMToConsiderStopped the yaw drives the tracks, times 30: +-3.6 along the loop.
-            Near(new Vector3(0f, (0.05f + 30f) * 0.12f - 2.5f, 2.5f), right.chainLinks[0].position);
-            Near(new Vector3(0f, 2.5f, 2.5f - (10f + (0.05f - 30f) * 0.12f - 5f)), left.chainLinks[0].position);
+            // The wheel in the air stands still; below minRPMToConsiderStopped the yaw drives the tracks, times 30: +-3.6 along the loop.
+            Near(new Vector3(0f, 3.6f - 2.5f, 2.5f), right.chainLinks[0].position);
+            Near(new Vector3(0f, 2.5f, 2.5f - (10f - 3.6f - 5f)), left.chainLinks[0].position);
+            Near(81f, air.motorTorque); // each track lets its torque decay
         }
 
         [Fact]
-        public void TrackTextureScrollsWithWheelRpmAndWrapsPastOne()
+        public void TrackTexturesSharingAMaterialScrollApartWithTheirWheelsAndWrapPastOne()
         {
             Host.NewGame();
-            var g = Obj("Track");
-            var c = g.AddComponent<ChainTextureMovementSmooth>();
-            c.chainRenderer = g.AddComponent<MeshRenderer>();
-            c.chainRenderer.material = new Material(Shader.Find("Standard"));
-            c.wheelCollider = Obj("Wheel", g.transform).AddComponent<WheelCollider>();
-            c.wheelCollider.rpm = 3000f;
-
-            Engine.Step();
-            Near(0.6f, c.chainRenderer.material.GetTextureOffset("_MainTex").x);
-            Engine.Step();
-            Near(0.2f, c.chainRenderer.material.GetTextureOffset("_MainTex").x);
-        }
-
-        private static TrackSoundController TrackSound(Vector3 velocity)
-        {
-            var tank = Obj("Tank");
-            Body(tank, velocity);
-            var track = Obj("Track", tank.transform);
-            Obj("RoadWheel", track.transform).AddComponent<WheelCollider>().rpm = 500f;
-            var src = track.AddComponent<AudioSource>();
-            src.volume = 1f;
-            return Mount<TrackSoundController>(track, ("trackAudioSource", src));
+            var shared = new Material(Shader.Find("Standard"));
+            EntityVehicle v = Tank((root, wheels) =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    var t = Obj("Track" + i, root).AddComponent<ChainTextureMovementSmooth>();
+                    t.chainRenderer = t.gameObject.AddComponent<MeshRenderer>();
+                    t.chainRenderer.sharedMaterial = shared;
+                    t.wheelCollider = wheels[i];
+                }
+            });
+            ChainTextureMovementSmooth[] c = v.GetComponentsInChildren<ChainTextureMovementSmooth>();
+            Input.Hold(KeyCode.W);
+            Input.Hold(KeyCode.D);
+            var scrolled = new float[2];
+            for (int f = 0; f < 120; f++)
+            {
+                Engine.Step();
+                for (int i = 0; i < 2; i++) scrolled[i] += c[i].wheelCollider.rpm * 0.01f * 0.02f;
+            }
+            Assert.True(scrolled[1] > 1f && scrolled[0] > scrolled[1] + 0.1f); // the outer left wheel turns faster
+            for (int i = 0; i < 2; i++) Near(scrolled[i] % 1f, c[i].chainRenderer.material.GetTextureOffset("_MainTex").x);
         }
 
         [Fact]
-        public void TrackSoundFadesInWhileMovingPitchFollowsRpmAndInputIdlesAndPauses()
+        public void TrackSoundIdlesOnAStandingTankFollowsItsWheelAndTheThrottleWhenDrivenAndPausesWithTheGame()
         {
             Host.NewGame();
-            TrackSoundController t = TrackSound(new Vector3(0f, 0f, 5f));
+            EntityVehicle v = Tank((root, wheels) =>
+            {
+                var t = Obj("Track", root).AddComponent<TrackSoundController>();
+                t.trackAudioSource = t.gameObject.AddComponent<AudioSource>();
+                t.referenceWheelCollider = wheels[1];
+            });
+            TrackSoundController t = v.GetComponentInChildren<TrackSoundController>();
             AudioSource src = t.trackAudioSource;
             Assert.Equal(0f, src.volume);
             Assert.False(src.isPlaying);
@@ -144,17 +179,20 @@ namespace ElreTix.Tests
             Assert.True(src.isPlaying);
             Near(0.12f, src.volume);
             Engine.Step(9);
-            Near(1f, src.volume);
-            // 500 of 1000 rpm gives 1.25, blended 0.65 toward the idle input: 0.7575, eased at 4/s.
-            Near(0.7575f - 0.2575f * Mathf.Pow(0.92f, 10f), src.pitch);
+            Near(0.22f, src.volume);
+            Near(0.5f, src.pitch);
 
             Input.Hold(KeyCode.W);
+            Engine.Step(40);
+            Near(1f, src.volume);
             float before = src.pitch;
-            Engine.Step(10);
-            Near(1.7375f - (1.7375f - before) * Mathf.Pow(0.92f, 10f), src.pitch);
+            Engine.Step();
+            // The pitch of its wheel's rpm at the tank's speed, blended 0.65 toward full throttle's 2, eased at 4/s.
+            float rpm = v.vehicleRB.velocity.z * 60f / Mathf.PI;
+            Near(Mathf.Lerp(before, Mathf.Lerp(Mathf.Lerp(0.5f, 2f, rpm / 1000f), 2f, 0.65f), 0.08f), src.pitch, 1e-4f);
 
             Input.Release(KeyCode.W);
-            t.vehicleRb.velocity = Vector3.zero;
+            Input.Hold(KeyCode.Space);
             Engine.Step(100);
             Near(0.22f, src.volume);
             Near(0.5f, src.pitch);
@@ -168,6 +206,18 @@ namespace ElreTix.Tests
             Assert.True(src.isPlaying);
         }
 
+        // A tank body rolling its road wheel over the ground at 500 rpm.
+        private static TrackSoundController TrackSound()
+        {
+            var tank = Obj("Tank");
+            Body(tank, new Vector3(0f, 0f, 500f / 60f * Mathf.PI));
+            var track = Obj("Track", tank.transform);
+            Obj("RoadWheel", track.transform).AddComponent<WheelCollider>();
+            Obj("Ground", null, Vector3.down).AddComponent<BoxCollider>();
+            var src = track.AddComponent<AudioSource>();
+            return Mount<TrackSoundController>(track, ("trackAudioSource", src));
+        }
+
         [Theory]
         [InlineData(KeyCode.W, 1.7375f)]
         [InlineData(KeyCode.S, 1.7375f - 0.35f)] // input against the motion counts as braking
@@ -175,18 +225,16 @@ namespace ElreTix.Tests
         public void TrackSoundPitchTargetsFollowInputAndBraking(KeyCode key, float target)
         {
             Host.NewGame();
-            TrackSoundController t = TrackSound(new Vector3(0f, 0f, 5f));
+            TrackSoundController t = TrackSound();
             Input.Hold(key);
             Engine.Step(300);
             Near(target, t.trackAudioSource.pitch);
         }
 
-        // Two legs whose hip and knee bones lie along local +Z, bent so each foot rests 1.73 below its hip.
-        private static MechLegMovement Walker(out Rigidbody rb, Vector3 velocity)
+        // Two legs on a body at bodyY whose hip and knee bones lie along local +Z, bent so each foot rests 1.73 below its hip.
+        private static MechLegMovement Walker(Transform mech, Rigidbody rb, float bodyY)
         {
-            var mech = Obj("Mech", null, new Vector3(0f, Mathf.Sqrt(3f), 0f));
-            rb = Body(mech, velocity, false);
-            var body = Obj("Body", mech.transform);
+            var body = Obj("Body", mech, new Vector3(0f, bodyY, 0f));
             MechLegMovement.LegDef Leg(float x)
             {
                 var hip = Obj("Hip", body.transform, new Vector3(x, 0f, 0f)).transform;
@@ -196,17 +244,47 @@ namespace ElreTix.Tests
                 knee.localRotation = Quaternion.Euler(-60f, 0f, 0f);
                 return new MechLegMovement.LegDef { hip = hip, knee = knee, foot = foot, toes = { Obj("Toe", foot, Vector3.forward * 0.3f).transform } };
             }
-            var ground = Obj("Ground", null, new Vector3(0f, -0.5f, 0f));
-            ground.layer = 16;
-            ground.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
             Origin.position = Vector3.zero;
-            var m = mech.AddComponent<MechLegMovement>();
+            var m = mech.gameObject.AddComponent<MechLegMovement>();
             m.rb = rb;
             m.body = body.transform;
             m.legLeft = Leg(-0.5f);
             m.legRight = Leg(0.5f);
-            m.footstepAudioSource = mech.AddComponent<AudioSource>();
+            m.footstepAudioSource = mech.gameObject.AddComponent<AudioSource>();
             return m;
+        }
+
+        // A bare walker with its feet on the ground at y 0.
+        private static MechLegMovement Walker(out Rigidbody rb, Vector3 velocity)
+        {
+            var mech = Obj("Mech");
+            rb = Body(mech, velocity, false);
+            var ground = Obj("Ground", null, new Vector3(0f, -0.5f, 0f));
+            ground.layer = 16;
+            ground.AddComponent<BoxCollider>().size = new Vector3(100f, 1f, 100f);
+            return Walker(mech.transform, rb, Mathf.Sqrt(3f));
+        }
+
+        [Fact]
+        public void DrivenWalkerLiftsItsFeetAndPlaysAFootstepOnEveryStep()
+        {
+            Host.NewGame();
+            EntityVehicle v = Tank((root, wheels) =>
+                Walker(root, root.GetComponent<Rigidbody>(), Mathf.Sqrt(3f) - 0.5f).footstepAudioSource.clip = new AudioClip("step", 0.05f));
+            AudioSource src = v.GetComponent<MechLegMovement>().footstepAudioSource;
+            Transform foot = v.transform.Find("Body/Hip/Knee/Foot"); // the walker's own left foot
+            Input.Hold(KeyCode.W);
+            int steps = 0;
+            float lift = 0f;
+            for (int i = 0; i < 100; i++)
+            {
+                bool was = src.isPlaying;
+                Engine.Step();
+                if (src.isPlaying && !was) steps++;
+                lift = Mathf.Max(lift, foot.position.y - 0.5f);
+            }
+            Assert.InRange(lift, 0.3f, 0.7f);
+            Assert.InRange(steps, 4, 16);
         }
 
         [Fact]
@@ -304,40 +382,44 @@ namespace ElreTix.Tests
             Near(rate, p.engineParticles[0].emission.rateOverTime.constant, 0.01f);
         }
 
+        // Moves the vehicle up: on the ground, its tyres hang that much lower on their wheels.
+        private static void Lift(EntityVehicle v, float height) => v.SetPosition(v.position + Vector3.up * height);
+
         [Fact]
-        public void SuspensionArmsFollowTheirWheelClampedAndSmoothed()
+        public void SuspensionArmsFollowTheTyreTheVehiclePosesClampedAndSmoothed()
         {
             Host.NewGame();
-            var car = Obj("Car");
-            Transform wheel = Obj("Wheel", car.transform).transform;
-            var h = Obj("ArmH", car.transform, new Vector3(0f, 1f, 2f)).AddComponent<SuspensionArmHorizontalMovement>();
-            h.wheelTransform = wheel;
-            h.movementFactor = 2f;
-            h.offsetPosition = 0.1f;
-            var v = Obj("ArmV", car.transform, new Vector3(3f, 0f, 2f)).AddComponent<SuspensionArmVerticalMovement>();
-            v.wheelTransform = wheel;
-            v.invertMovement = true;
-            var r1 = car.AddComponent<SuspensionArmRotation1>();
-            r1.wheelTransform = wheel;
-            r1.suspensionArm = Obj("ArmR1", car.transform).transform;
-            r1.heightToRotationFactor = 100f;
-            r1.maxRotation = 15f;
-            Transform armAxis = Obj("ArmAxis", car.transform).transform;
-            armAxis.localRotation = Quaternion.Euler(10f, 30f, 0f);
-            Mount<SuspensionArmRotationAxis>(Obj("Axis", car.transform), ("wheelTransform", wheel), ("suspensionArm", armAxis),
-                ("wheelTravelAxis", 1), ("rotationAxis", 2), ("heightToRotationFactor", 100f), ("maxRotation", 15f));
-
+            EntityVehicle v = Tank((root, wheels) =>
+            {
+                Transform tire = wheels[0].transform.GetChild(0), arms = Obj("Arms", root).transform;
+                var h = Obj("ArmH", arms, new Vector3(0f, 1f, 2f)).AddComponent<SuspensionArmHorizontalMovement>();
+                h.wheelTransform = tire;
+                h.movementFactor = 2f;
+                h.offsetPosition = 0.1f;
+                var vm = Obj("ArmV", arms, new Vector3(3f, 0f, 2f)).AddComponent<SuspensionArmVerticalMovement>();
+                vm.wheelTransform = tire;
+                vm.invertMovement = true;
+                var r1 = arms.gameObject.AddComponent<SuspensionArmRotation1>();
+                r1.wheelTransform = tire;
+                r1.suspensionArm = Obj("ArmR1", arms).transform;
+                r1.heightToRotationFactor = 100f;
+                r1.minRotation = -15f;
+                Transform armAxis = Obj("ArmAxis", arms).transform;
+                armAxis.localRotation = Quaternion.Euler(10f, 30f, 0f);
+                Mount<SuspensionArmRotationAxis>(Obj("Axis", arms), ("wheelTransform", tire), ("suspensionArm", armAxis),
+                    ("wheelTravelAxis", 1), ("rotationAxis", 2), ("heightToRotationFactor", 100f), ("minRotation", -15f));
+            });
+            Transform arms = v.transform.Find("Arms");
             Engine.Step();
-            wheel.localPosition = new Vector3(0.3f, 0.2f, 0f);
+            Lift(v, 0.2f);
             Engine.Step();
-            Near(new Vector3(0.5f, 1f, 2f), h.transform.localPosition);
-            Near(new Vector3(3f, -0.2f, 2f), v.transform.localPosition);
-            Near(1.5f, Signed(r1.suspensionArm.localEulerAngles.x), 0.01f);       // 20 clamped to 15, eased by 5 * 0.02
-            Near(15f * (1f - Mathf.Exp(-0.3f)), Signed(armAxis.localEulerAngles.z), 0.01f);
+            Assert.InRange(Signed(arms.Find("ArmR1").localEulerAngles.x), -1.5f, -0.01f); // toward -15, eased by 5 * 0.02
 
             Engine.Step(200);
-            Near(15f, Signed(r1.suspensionArm.localEulerAngles.x), 0.01f);
-            Near(new Vector3(10f, 30f, 15f), armAxis.localEulerAngles, 0.01f);
+            Near(new Vector3(-0.3f, 1f, 2f), arms.Find("ArmH").localPosition);
+            Near(new Vector3(3f, 0.2f, 2f), arms.Find("ArmV").localPosition);
+            Near(-15f, Signed(arms.Find("ArmR1").localEulerAngles.x), 0.01f); // -20 clamped
+            Near(new Vector3(10f, 30f, 345f), arms.Find("ArmAxis").localEulerAngles, 0.01f);
         }
 
         [Fact]
@@ -372,101 +454,72 @@ namespace ElreTix.Tests
             Near(0f, Signed(a.suspensionArm.localEulerAngles.x), 0.01f);
         }
 
-        private static (Transform wheel, Transform top, Transform bottom) SpringRig(out GameObject car)
-        {
-            car = Obj("Car");
-            return (Obj("Wheel", car.transform).transform, Obj("Top", car.transform, new Vector3(0f, 1f, 0f)).transform,
-                Obj("Bottom", car.transform, new Vector3(0f, 0.5f, 0f)).transform);
-        }
-
         [Fact]
-        public void ThreePointSpringPointsFollowTheWheelAndTheSpringStretches()
+        public void ThreePointSpringsFollowTheTyreByReferenceOrPathStretchClampTravelAndMoveFollowers()
         {
             Host.NewGame();
-            var (wheel, top, bottom) = SpringRig(out GameObject car);
-            Transform visual = Obj("Spring", car.transform).transform;
-            visual.localScale = new Vector3(1f, 2f, 1f);
-            Mount<SuspensionThreePointSpring>(Obj("Strut", car.transform), ("wheelTransform", wheel), ("springTop", top),
-                ("springBottom", bottom), ("springVisual", visual), ("topMovementFactor", 0.5f));
-
-            wheel.localPosition = new Vector3(0f, 0.2f, 0f);
+            EntityVehicle v = Tank((root, wheels) =>
+            {
+                Transform a = Obj("StrutA", root).transform, b = Obj("StrutB", root).transform, visual = Obj("Spring", a).transform;
+                foreach (Transform s in new[] { a, b })
+                {
+                    Obj("Top", s, new Vector3(0f, 1f, 0f));
+                    Obj("Bottom", s, new Vector3(0f, 0.5f, 0f));
+                }
+                visual.localScale = new Vector3(1f, 2f, 1f);
+                Mount<SuspensionThreePointSpring>(a.gameObject, ("wheelTransform", wheels[0].transform.GetChild(0)), ("springTop", a.Find("Top")),
+                    ("springBottom", a.Find("Bottom")), ("springVisual", visual), ("topMovementFactor", 0.5f));
+                Mount<SuspensionThreePointSpring>(b.gameObject, ("wheelPath", "Wheel1/Tire"), ("springTop", b.Find("Top")), ("springBottom", b.Find("Bottom")),
+                    ("bottomFollowers", new[] { Obj("BallJoint", b, new Vector3(1f, 0f, 0f)).transform }), ("minTravel", -0.1f), ("smoothing", 0f));
+            });
+            Lift(v, 0.2f);
             Engine.Step(100);
-            Near(new Vector3(0f, 1.1f, 0f), top.localPosition);
-            Near(new Vector3(0f, 0.7f, 0f), bottom.localPosition);
-            Near(new Vector3(1f, 2f * 0.4f / 0.5f, 1f), visual.localScale); // 0.4 of the 0.5 rest length
-        }
-
-        [Fact]
-        public void ThreePointSpringFindsItsWheelByPathClampsTravelAndMovesFollowers()
-        {
-            Host.NewGame();
-            var (wheel, top, bottom) = SpringRig(out GameObject car);
-            Transform joint = Obj("BallJoint", car.transform, new Vector3(1f, 0f, 0f)).transform;
-            wheel.name = "WheelFL";
-            Mount<SuspensionThreePointSpring>(Obj("Strut", Obj("Suspension", car.transform).transform), ("wheelPath", "WheelFL"),
-                ("springTop", top), ("springBottom", bottom), ("bottomFollowers", new[] { joint }), ("maxTravel", 0.1f), ("smoothing", 0f));
-
-            wheel.localPosition = new Vector3(0f, 0.3f, 0f);
-            Engine.Step();
-            Near(new Vector3(0f, 0.6f, 0f), bottom.localPosition);
-            Near(new Vector3(1f, 0.1f, 0f), joint.localPosition);
-            Near(new Vector3(0f, 1f, 0f), top.localPosition);
-        }
-
-        private const string WheeledVehicle = "vehicle4WS";
-
-        // A spawned vehicle, active, with ground just under its first wheel.
-        private static (EntityVehicle v, EntityVehicle.Wheel w, GameObject ground) WheeledOnGround()
-        {
-            var v = (EntityVehicle)GameManager.Instance.World.SpawnEntity(WheeledVehicle, new Vector3(0f, 5f, 0f));
-            v.RBActive = true;
-            EntityVehicle.Wheel w = v.wheels[0];
-            var ground = Obj("Ground", null, w.wheelC.transform.position + Vector3.down * 0.6f);
-            ground.AddComponent<BoxCollider>().size = new Vector3(0.5f, 0.2f, 0.5f);
-            return (v, w, ground);
+            Transform sa = v.transform.Find("StrutA"), sb = v.transform.Find("StrutB");
+            Near(new Vector3(0f, 0.9f, 0f), sa.Find("Top").localPosition);
+            Near(new Vector3(0f, 0.3f, 0f), sa.Find("Bottom").localPosition);
+            Near(new Vector3(1f, 2f * 0.6f / 0.5f, 1f), sa.Find("Spring").localScale); // 0.6 of the 0.5 rest length
+            // Found by its path from the root, its 0.2 of travel clamped to 0.1.
+            Near(new Vector3(0f, 0.4f, 0f), sb.Find("Bottom").localPosition);
+            Near(new Vector3(1f, -0.1f, 0f), sb.Find("BallJoint").localPosition);
+            Near(new Vector3(0f, 1f, 0f), sb.Find("Top").localPosition);
         }
 
         [Fact]
         public void WheelSmoothingEasesAGroundedTyreAndHoldsItInTheAir()
         {
             Host.NewGame();
-            var (v, w, ground) = WheeledOnGround();
+            EntityVehicle v = Tank((root, wheels) => { });
+            Transform tire = v.wheels[0].tireT;
             Engine.Step();
-            Near(0f, w.tireT.localPosition.y);
+            Near(0f, tire.localPosition.y);
 
-            w.tireT.localPosition = new Vector3(0f, 0.2f, 0f);
+            Lift(v, 0.2f); // the stand-in hangs the tyre 0.2 lower at once
             Engine.Step();
-            float eased = w.tireT.localPosition.y;
-            Assert.InRange(eased, 0.01f, 0.19f);
-            for (int i = 0; i < 20; i++)
-            {
-                w.tireT.localPosition = new Vector3(0f, 0.2f, 0f); // the vanilla pose, set again each frame
-                Engine.Step();
-            }
-            Near(0.2f, w.tireT.localPosition.y);
+            Assert.InRange(tire.localPosition.y, -0.19f, -0.01f);
+            Engine.Step(20);
+            Near(-0.2f, tire.localPosition.y);
 
-            ground.SetActive(false);
-            w.tireT.localPosition = new Vector3(0f, -0.3f, 0f);
+            Lift(v, 0.5f); // off the ground it would drop to full droop
             Engine.Step();
-            Near(0.2f, w.tireT.localPosition.y);
+            Near(-0.2f, tire.localPosition.y);
         }
 
         [Fact]
         public void WheelSmoothingHoldsADisabledWheelAndLeavesWheelsWithoutTravel()
         {
             Host.NewGame();
-            var (v, w, ground) = WheeledOnGround();
+            EntityVehicle v = Tank((root, wheels) => { });
+            EntityVehicle.Wheel w = v.wheels[0];
             Engine.Step();
-            w.wheelC.enabled = false;
-            w.tireT.localPosition = new Vector3(0f, -0.3f, 0f);
+            w.wheelC.enabled = false; // it finds no ground: the stand-in drops its tyre to full droop
             Engine.Step();
             Near(0f, w.tireT.localPosition.y);
 
             w.wheelC.enabled = true;
             w.tireSuspensionPercent = 0f;
-            w.tireT.localPosition = new Vector3(0f, -0.3f, 0f);
+            Lift(v, 0.2f);
             Engine.Step();
-            Near(-0.3f, w.tireT.localPosition.y);
+            Near(-0.2f, w.tireT.localPosition.y);
         }
 
         // Jet bones, a physics child and an FX root as the prefab names them.
