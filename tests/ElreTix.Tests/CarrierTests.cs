@@ -8,21 +8,27 @@ namespace ElreTix.Tests
     {
         static ConnectionManager Cm => ConnectionManager.Instance;
 
-        static EntityVehicle Bed(EntityVehicle carrier)
+        static EntityVehicle Spawn(string cls, Vector3 pos) => (EntityVehicle)GameManager.Instance.World.SpawnEntity(cls, pos);
+
+        // The tow truck as a carrier: its placeholder model holds the "Carrier" bed (top at y 1.25).
+        static EntityVehicle Carrier(Vector3 pos)
         {
-            var bed = new GameObject("Carrier").AddComponent<BoxCollider>();
-            bed.transform.SetParent(carrier.transform, false);
-            bed.transform.localPosition = new Vector3(0f, 1f, -1f);
-            bed.size = new Vector3(3f, 0.5f, 6f);
-            return carrier;
+            Host.Model("vehicleTowTruck", root =>
+            {
+                var bed = new GameObject("Carrier").AddComponent<BoxCollider>();
+                bed.transform.SetParent(root, false);
+                bed.transform.localPosition = new Vector3(0f, 1f, -1f);
+                bed.size = new Vector3(3f, 0.5f, 6f);
+            });
+            return Spawn("vehicleTowTruck", pos);
         }
 
-        // A carrier with its prefab's "Carrier" bed (top at y 1.25) and a driven vehicle standing on it.
+        // A carrier and a driven vehicle (the crane) standing on its bed.
         static (EntityVehicle carrier, EntityVehicle cargo) OnBed(bool client = false, float x = 0f, float y = 2.3f)
         {
             Host.NewGame(client);
-            var carrier = Bed((EntityVehicle)GameManager.Instance.World.SpawnEntity("vehicleTowTruck", Vector3.zero));
-            var cargo = (EntityVehicle)GameManager.Instance.World.SpawnEntity("vehicleTowTruck", new Vector3(x, y, -1f));
+            var carrier = Carrier(Vector3.zero);
+            var cargo = Spawn("vehicleTowCrane", new Vector3(x, y, -1f));
             Host.Player.StartAttachToEntity(cargo, 0);
             return (carrier, cargo);
         }
@@ -136,9 +142,8 @@ namespace ElreTix.Tests
         public void ClientAppliesNotifiesAndOnlyNewerStateSyncs()
         {
             Host.NewGame(client: true);
-            var world = GameManager.Instance.World;
-            var carrier = Bed((EntityVehicle)world.SpawnEntity("vehicleTowTruck", new Vector3(2f, 0f, 0f)));
-            var cargo = (EntityVehicle)world.SpawnEntity("vehicleTowTruck", new Vector3(9f, 0f, 9f));
+            var carrier = Carrier(new Vector3(2f, 0f, 0f));
+            var cargo = Spawn("vehicleTowCrane", new Vector3(9f, 0f, 9f));
             var up = new Vector3(0f, 2f, -1f);
             Host.Player.StartAttachToEntity(carrier, 1);
             Engine.Step(20);
@@ -193,9 +198,8 @@ namespace ElreTix.Tests
         {
             Host.NewGame();
             Cm.Clients.Add(new ClientInfo { entityId = 99 });
-            var world = GameManager.Instance.World;
-            var carrier = Bed((EntityVehicle)world.SpawnEntity("vehicleTowTruck", Vector3.zero));
-            var cargo = (EntityVehicle)world.SpawnEntity("vehicleTowTruck", new Vector3(0f, 2.3f, -1f));
+            var carrier = Carrier(Vector3.zero);
+            var cargo = Spawn("vehicleTowCrane", new Vector3(0f, 2.3f, -1f));
 
             Deliver(NetPackageManager.GetPackage<NetPackageVehicleCarrierRequest>().Setup(VehicleCarrierAction.Attach, 0, cargo.entityId, false));
             Assert.True(VehicleCarrier.IsCargoVehicle(cargo));
@@ -218,8 +222,8 @@ namespace ElreTix.Tests
         {
             Host.NewGame(client: true);
             var world = GameManager.Instance.World;
-            var carrier = (EntityVehicle)world.SpawnEntity("vehicleTowTruck", Vector3.zero);
-            var cargo = (EntityVehicle)world.SpawnEntity("vehicleTowTruck", new Vector3(9f, 0f, 9f));
+            var carrier = Spawn("vehicleTowTruck", Vector3.zero);
+            var cargo = Spawn("vehicleTowTruck", new Vector3(9f, 0f, 9f));
             world.RemoveEntity(cargo.entityId);
 
             Deliver(Notify(VehicleCarrierAction.Attach, carrier, cargo, 1, Vector3.up));

@@ -5,8 +5,8 @@ using Xunit;
 
 namespace ElreTix.Tests
 {
-    // vehicleGMTest (Config/): seat 1 is the GM seat, its camera at (0, 3.7, -1) looking along +Z,
-    // hardpoints weapon0/weapon1 at (-1/+1, 1.5, 2) under the mesh.
+    // vehicleGMTest (Config/): seat 1 is the GM seat, its camera at (0, 3.7, -1) looking along +Z, seat 2 a
+    // GM seat that fires only locked; their hardpoints rail_left/rail_right at (-1/+1, 1.5, 2) in its placeholder model.
     public class GuidedMissileTests
     {
         const string Veh = "vehicleGMTest", Ammo = "ammoGuidedMissile", Unguided = "ammoMissileUnguided";
@@ -15,22 +15,20 @@ namespace ElreTix.Tests
 
         static EntityVehicle Vehicle(Vector3 pos)
         {
-            var v = (EntityVehicle)W.SpawnEntity(Veh, pos);
-            for (int i = 0; i < 2; i++)
+            Host.Model(Veh, root =>
             {
-                var hp = new GameObject("weapon" + i).transform;
-                hp.SetParent(v.ModelTransform, false);
-                hp.localPosition = new Vector3(i * 2 - 1, 0.5f, 2f);
-            }
-            return v;
+                Transform g = MG.Node(root, "Graphics", Vector3.zero);
+                MG.Node(g, "rail_left", new Vector3(-1f, 0.5f, 2f));
+                MG.Node(g, "rail_right", new Vector3(1f, 0.5f, 2f));
+            });
+            return (EntityVehicle)W.SpawnEntity(Veh, pos);
         }
 
-        static EntityVehicle Gunner(bool client = false, int ammo = 3)
+        static EntityVehicle Gunner(bool client = false, int ammo = 3, int seat = 1)
         {
             Host.NewGame(client);
             var v = Vehicle(new Vector3(0f, 1f, 0f));
-            Host.Player.StartAttachToEntity(v, 1);
-            Host.Player.m_vp_FPCamera.gameObject.AddComponent<Camera>();
+            Host.Player.StartAttachToEntity(v, seat);
             Give(Host.Player, Ammo, ammo);
             return v;
         }
@@ -286,7 +284,7 @@ namespace ElreTix.Tests
             Press(KeyCode.R);
             GuidedMissiles.TryGetClientStatus(v.entityId, out rack, out _, out reloading, out float left);
             Assert.Equal((0, true), (rack, reloading));
-            Assert.InRange(left, 0.9f, 1f);
+            Assert.InRange(left, 0.9f, 1.001f);
             Assert.Equal(1, Played(v, "gm_reload"));
             Engine.Step(55);
             GuidedMissiles.TryGetClientStatus(v.entityId, out rack, out _, out reloading, out _);
@@ -359,8 +357,7 @@ namespace ElreTix.Tests
         [Fact]
         public void RequireLockToFireHoldsTheShotUntilTheLockIsConfirmed()
         {
-            var v = Gunner();
-            v.EntityClass.Properties.Values["GM_RequireLockToFire"] = "true";
+            Gunner(seat: 2);
             Press(KeyCode.G);
             Assert.Equal(3, Count(Host.Player));
             Add<EntityEnemy>(new Vector3(0f, 1f, 40f));

@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
@@ -5,22 +6,33 @@ using Xunit;
 
 namespace ElreTix.Tests
 {
-    // The host's part for the gun tests: vehicleMGTest (Config/) with its gun nodes under the mesh,
-    // seat 1 is the MG seat, its muzzle at (0, 3.7, 1) looking along +Z like the seated camera.
+    // The host's part for the gun tests: vehicleMGTest (Config/) with its gun nodes in its placeholder model.
+    // Seat 1's muzzle is at (0, 3.7, 1) looking along +Z like the seated camera; seat 2's gun sits on its mount.
     internal static class MG
     {
-        public static EntityVehicle Gunner(string cfg = "", int ammo = 100, bool seat = true)
+        public static EntityVehicle Gunner(string cfg = "", int ammo = 100, int seat = 1, Action<Transform> model = null)
         {
+            Host.Model("vehicleMGTest", root =>
+            {
+                Transform g = Node(root, "Graphics", Vector3.zero);
+                Transform pitch = Node(Node(g, "mg_yaw", new Vector3(0f, 2.7f, 0f)), "mg_pitch", Vector3.zero);
+                Node(pitch, "mg_recoil", Vector3.zero);
+                Node(pitch, "mg_spin", Vector3.zero);
+                Node(Node(pitch, "mg_muzzle", Vector3.forward), "mg_flash", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
+                Transform pitch2 = Node(Node(Node(g, "mg2_mount", new Vector3(0f, 2.7f, 5f)), "mg2_yaw", Vector3.zero), "mg2_pitch", Vector3.zero);
+                Node(pitch2, "mg2_spin", Vector3.zero);
+                Node(pitch2, "mg2_muzzle", Vector3.forward);
+                model?.Invoke(g);
+            });
             var v = (EntityVehicle)GameManager.Instance.World.SpawnEntity("vehicleMGTest", new Vector3(0f, 1f, 0f));
-            if (cfg != "") v.EntityClass.Properties.Values["VW_Seat1"] += ";" + cfg;
-            Transform pitch = Node(Node(v.ModelTransform, "mg_yaw", new Vector3(0f, 2.7f, 0f)), "mg_pitch", Vector3.zero);
-            Node(pitch, "mg_recoil", Vector3.zero);
-            Node(pitch, "mg_spin", Vector3.zero);
-            Node(Node(pitch, "mg_muzzle", Vector3.forward), "mg_flash", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
-            if (seat) Host.Player.StartAttachToEntity(v, 1);
+            if (cfg != "") v.EntityClass.Properties.Values["VW_Seat" + seat] += ";" + cfg;
+            if (seat >= 0) Host.Player.StartAttachToEntity(v, seat);
             if (ammo > 0) Give("ammoVehicleMG", ammo);
             return v;
         }
+
+        // The gun mount mod that seat 2 requires, installed on the vehicle.
+        public static void Mount(EntityVehicle v) => v.vehicle.itemValue.Modifications = new[] { ItemClass.GetItem("modVehicleMGMount") };
 
         public static Transform Node(Transform parent, string name, Vector3 pos)
         {
@@ -77,31 +89,32 @@ namespace ElreTix.Tests
         public void WeaponsTickRunsTheSeatsGunOnlyWithItsModAndDrivesOtherSeatsVisuals()
         {
             Host.NewGame();
-            var v = MG.Gunner("VisualNode=mg_mount;RequiredMod=modVehicleMGMount");
-            v.EntityClass.Properties.Values["VW_Seat2"] = "Weapon=MG;SpinNode=rear_spin;MuzzleNode=rear_muzzle";
-            Transform mount = MG.Node(v.ModelTransform, "mg_mount", Vector3.zero);
-            Transform rearSpin = MG.Node(v.ModelTransform, "rear_spin", Vector3.zero);
+            var v = MG.Gunner(seat: 2);
+            Transform mount = MG.Find(v, "mg2_mount"), spin = MG.Find(v, "mg_spin");
 
-            MG.Hold(KeyCode.Mouse0, 5);
+            MG.Hold(KeyCode.Mouse0, 25);
             Assert.False(mount.gameObject.activeSelf);
             Assert.Equal(100, MG.Ammo());
 
-            v.vehicle.itemValue.Modifications = new[] { ItemClass.GetItem("modVehicleMGMount") };
-            MG.Hold(KeyCode.Mouse0, 5);
+            MG.Mount(v);
+            MG.Hold(KeyCode.Mouse0, 22);
             Assert.True(mount.gameObject.activeSelf);
             Assert.Equal(99, MG.Ammo());
 
-            MG.Deliver(new NetPackageVehicleMGFireFX().Setup(v.entityId, 2, Vector3.zero, Vector3.forward), v);
+            MG.Deliver(new NetPackageVehicleMGFireFX().Setup(v.entityId, 1, Vector3.zero, Vector3.forward), v);
             Engine.Step(3);
-            Assert.NotEqual(Quaternion.identity, rearSpin.localRotation);
+            Assert.NotEqual(Quaternion.identity, spin.localRotation);
         }
 
         [Fact]
-        public void HeldKeyFiresAtItsRateTakingAmmoAndDamagingWithSoundAndFxPackage()
+        public void HeldKeyFiresAtItsRateTakingAmmoAndDamagingWithSoundAndFxPackageWhileTheVehicleIsDriven()
         {
             Host.NewGame();
+            TowTests.Ground();
             var v = MG.Gunner();
+            MG.Add<EntityPlayer>(Vector3.zero).StartAttachToEntity(v, 0);
             var target = MG.Target();
+            Engine.Step(50);
 
             MG.Hold(KeyCode.Mouse0, 25);
 
@@ -112,12 +125,18 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void RackEmptiesIntoAReloadWithItsSound()
+        public void BelowSpinMinToFireTheGunWaitsThenItsRackEmptiesIntoAReloadWithItsSound()
         {
             Host.NewGame();
-            var v = MG.Gunner("RackSize=2;ReloadTime=0.4");
+            var v = MG.Gunner(seat: 2);
+            MG.Mount(v);
 
-            MG.Hold(KeyCode.Mouse0, 25);
+            MG.Hold(KeyCode.Mouse0, 15);
+            Assert.Equal(100, MG.Ammo());
+            MG.Hold(KeyCode.Mouse0, 7);
+            Assert.Equal(99, MG.Ammo());
+
+            MG.Hold(KeyCode.Mouse0, 20);
             Assert.Equal(98, MG.Ammo());
             Assert.Single(v.PlayedOneShots, "mg_reload");
 
@@ -142,8 +161,7 @@ namespace ElreTix.Tests
         public void ShotsPassTheOwnHullButNeverHitARider()
         {
             Host.NewGame();
-            var v = MG.Gunner();
-            MG.Node(v.ModelTransform, "hull", new Vector3(0f, 2.7f, 2.5f)).gameObject.AddComponent<BoxCollider>();
+            var v = MG.Gunner(model: g => MG.Node(g, "hull", new Vector3(0f, 2.7f, 2.5f)).gameObject.AddComponent<BoxCollider>());
             var target = MG.Target();
 
             MG.Hold(KeyCode.Mouse0, 1);
@@ -197,7 +215,7 @@ namespace ElreTix.Tests
         public void ServerAppliesASeatedClientsShotAcksItAndBroadcastsTheFx()
         {
             Host.NewGame();
-            var v = MG.Gunner(seat: false);
+            var v = MG.Gunner(seat: -1);
             var shooter = MG.Add<EntityPlayer>(Vector3.zero);
             shooter.StartAttachToEntity(v, 1);
             var target = MG.Target();
@@ -218,7 +236,7 @@ namespace ElreTix.Tests
         public void ServerDropsReplayedShotsAndForeignAmmo(int seq, string ammo)
         {
             Host.NewGame();
-            var v = MG.Gunner(seat: false);
+            var v = MG.Gunner(seat: -1);
             var shooter = MG.Add<EntityPlayer>(Vector3.zero);
             shooter.StartAttachToEntity(v, 1);
             var target = MG.Target();
@@ -236,7 +254,7 @@ namespace ElreTix.Tests
         public void TapReloadsAndALongHoldSwitchesToTheNextAmmoThePlayerHas()
         {
             Host.NewGame();
-            var v = MG.Gunner("ReloadTime=0.3");
+            var v = MG.Gunner();
             MG.Give("ammoVehicleMGAP", 5);
             var target = MG.Target();
 
@@ -277,18 +295,6 @@ namespace ElreTix.Tests
             Assert.Equal(a, spin.localRotation);
             Assert.True(loop.stopped);
             Assert.Single(v.PlayedOneShots, "mg_spin_stop");
-        }
-
-        [Fact]
-        public void BelowSpinMinToFireTheGunWaits()
-        {
-            Host.NewGame();
-            MG.Gunner("SpinMinToFire=0.5");
-
-            MG.Hold(KeyCode.Mouse0, 15);
-            Assert.Equal(100, MG.Ammo());
-            MG.Hold(KeyCode.Mouse0, 7);
-            Assert.Equal(99, MG.Ammo());
         }
 
         [Fact]
@@ -342,8 +348,8 @@ namespace ElreTix.Tests
         public void MuzzleParticleSitsAtFireFxNodeElseTheMuzzleFallbacks(string cfg, string node)
         {
             Host.NewGame();
-            var v = MG.Gunner(cfg);
-            var ps = MG.Node(MG.Node(v.ModelTransform, node, Vector3.zero), "mg_flash", Vector3.zero).gameObject.AddComponent<ParticleSystem>();
+            var v = MG.Gunner(cfg, model: g => MG.Node(MG.Node(g, node, Vector3.zero), "mg_flash", Vector3.zero).gameObject.AddComponent<ParticleSystem>());
+            var ps = MG.Find(v, node).Find("mg_flash").GetComponent<ParticleSystem>();
 
             MG.Hold(KeyCode.Mouse0, 1);
 
@@ -355,7 +361,7 @@ namespace ElreTix.Tests
         public void RemoteShotShowsParticleSoundLaserAndSpinUntilItLapses()
         {
             Host.NewGame(client: true);
-            var v = MG.Gunner(seat: false);
+            var v = MG.Gunner(seat: -1);
             Transform muzzle = MG.Find(v, "mg_muzzle"), spin = MG.Find(v, "mg_spin");
 
             MG.Deliver(new NetPackageVehicleMGFireFX().Setup(v.entityId, 1, muzzle.position, Vector3.forward), v);
@@ -377,13 +383,13 @@ namespace ElreTix.Tests
         public void SeatOverlayShowsAmmoRackAndReloadFromTheHudQueries()
         {
             Host.NewGame();
-            MG.Gunner("RackSize=3;ReloadTime=1", ammo: 10);
+            MG.Mount(MG.Gunner(seat: 2, ammo: 10));
 
-            MG.Hold(KeyCode.Mouse0, 8);
-            Assert.Contains(GUI.Drawn, d => d.Text == "Ammo: 8   (ammoVehicleMG)   Rack: 1/3");
+            MG.Hold(KeyCode.Mouse0, 22);
+            Assert.Contains(GUI.Drawn, d => d.Text == "Ammo: 9   (ammoVehicleMG)   Rack: 1/2");
 
-            MG.Hold(KeyCode.Mouse0, 20);
-            Assert.Contains(GUI.Drawn, d => d.Text.StartsWith("Ammo: 7   (ammoVehicleMG)   Rack: 3/3   Reload: 0."));
+            MG.Hold(KeyCode.Mouse0, 10);
+            Assert.Contains(GUI.Drawn, d => d.Text.StartsWith("Ammo: 8   (ammoVehicleMG)   Rack: 2/2   Reload: 0."));
         }
     }
 }

@@ -7,7 +7,7 @@ namespace ElreTix.Tests
     public class TowTests
     {
         // Ground under the vehicles so the driven tower stands on its wheels.
-        static void Ground()
+        internal static void Ground()
         {
             var g = new GameObject("Ground").AddComponent<BoxCollider>();
             g.size = new Vector3(200f, 1f, 200f);
@@ -185,19 +185,21 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void TowHitchModTheVehicleLacksRefusesWithDeniedSound()
+        public void TowHitchModTheVehicleLacksRefusesWithDeniedSoundAndOnceInstalledHitches()
         {
             Host.NewGame();
             Ground();
-            var truck = Host.SpawnSeated("vehicleTowTruck");
-            truck.vehicle.Properties.Values["TowHitchMod"] = "modTowWinch";
+            var truck = Host.SpawnSeated("vehicleTowTruckHitchMod");
             Spawn("vehicleTrailer", new Vector3(0f, 1f, -6f));
 
             Press();
-
             Assert.False(VehicleTowSystem.IsTowing(truck));
-            Assert.Equal("Required mod not installed: modTowWinch", GameManager.Tooltips.Single());
+            Assert.Equal("Required mod not installed: modVehicleTowHitch", GameManager.Tooltips.Single());
             Assert.True(Played("ui_denied"));
+
+            truck.vehicle.itemValue.Modifications = new[] { ItemClass.GetItem("modVehicleTowHitch") };
+            Press();
+            Assert.True(VehicleTowSystem.IsTowing(truck));
         }
 
         [Fact]

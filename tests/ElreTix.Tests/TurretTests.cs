@@ -40,8 +40,9 @@ namespace ElreTix.Tests
         public void TurretTurnsAtItsSpeedWithinItsPitchLimitCarryingTheSeat()
         {
             Host.NewGame();
-            var v = MG.Gunner("TurretYawSpeed=90;TurretPitchMin=-10;SeatFollowsTurret=true");
-            Transform yaw = MG.Find(v, "mg_yaw"), pitch = MG.Find(v, "mg_pitch");
+            var v = MG.Gunner("TurretYawSpeed=90;TurretPitchMin=-10", seat: 2);
+            MG.Mount(v);
+            Transform yaw = MG.Find(v, "mg2_yaw"), pitch = MG.Find(v, "mg2_pitch");
             Engine.Step();
             Host.Player.cameraTransform.rotation = Quaternion.Euler(-30f, 90f, 0f);
 
@@ -84,7 +85,7 @@ namespace ElreTix.Tests
         public void ServerTakesAimOnlyFromASeatedSenderAndRelaysIt(int seat, float yaw, int relayed)
         {
             Host.NewGame();
-            var v = MG.Gunner(seat: false);
+            var v = MG.Gunner(seat: -1);
             var sender = MG.Add<EntityPlayer>(Vector3.zero);
             if (seat >= 0) sender.StartAttachToEntity(v, seat);
 
