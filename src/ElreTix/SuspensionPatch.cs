@@ -119,5 +119,12 @@ namespace ElreTix
                 smoothGroundVel.Remove(wheel.tireT);
             }
         }
+
+        [HarmonyPatch(typeof(EntityVehicle), "OnEntityUnload")]
+        [HarmonyPostfix]
+        public static void Postfix_OnEntityUnload(EntityVehicle __instance)
+        {
+            CleanupEntity(__instance);
+        }
     }
 }

@@ -485,7 +485,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void WheelSmoothingEasesAGroundedTyreAndHoldsItInTheAir()
+        public void WheelSmoothingEasesAGroundedTyreHoldsItInTheAirAndForgetsItOnUnload()
         {
             Host.NewGame();
             EntityVehicle v = Tank((root, wheels) => { });
@@ -502,6 +502,10 @@ namespace ElreTix.Tests
             Lift(v, 0.5f); // off the ground it would drop to full droop
             Engine.Step();
             Near(-0.2f, tire.localPosition.y);
+
+            v.MarkToUnload();
+            foreach (string cache in new[] { "lastGroundedY", "smoothedGroundY", "smoothGroundVel" })
+                Assert.False(((System.Collections.IDictionary)typeof(SuspensionPatch).GetField(cache, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null)).Contains(tire));
         }
 
         [Fact]
