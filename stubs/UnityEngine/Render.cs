@@ -110,8 +110,9 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage = ReflectionProbeUsage.BlendProbes;
         public MotionVectorGenerationMode motionVectorGenerationMode = MotionVectorGenerationMode.Object;
-        private readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
-        private Material own;
+        // Each copy of a renderer gets its own property block and material.
+        [NonSerialized] private readonly MaterialPropertyBlock block = new MaterialPropertyBlock();
+        [NonSerialized] private Material own;
 
         // The renderer's own material: a copy of the shared one, made on first use.
         public Material material

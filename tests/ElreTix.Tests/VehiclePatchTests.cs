@@ -139,11 +139,15 @@ namespace ElreTix.Tests
         {
             Host.NewGame();
             var v = Staged(out var roots, out var bodies);
+            Spawn("vehicle4WS"); // an untinted one beside it
             Host.Player.StartAttachToEntity(v, 0);
+            var mpb = new MaterialPropertyBlock();
+            Engine.Step(30); // the tint is refreshed every 0.5 s
+            bodies[0].GetPropertyBlock(mpb);
+            Assert.Equal(Color.red, mpb.GetColor(Shader.PropertyToID("_Color")));
             v.Health = 500;
             Engine.Step(15);
             Assert.Equal(new[] { false, true, false }, roots.Select(r => r.activeSelf));
-            var mpb = new MaterialPropertyBlock();
             bodies[1].GetPropertyBlock(mpb);
             Assert.Equal(Color.red, mpb.GetColor(Shader.PropertyToID("_Color")));
 
