@@ -161,12 +161,12 @@ namespace ElreTix
             if (_externalInputActive)
             {
                 _externalInputActive = false;
-                // Maps spool 0..1 and collective −1..1 onto 0..1, averages them, and rescales the
-                // result to −1..1. For example, spool 1 with collective 0 gives 0.75, which
-                // returns 0.5.
+                // Maps spool 0..1 and collective −1..1 onto 0..1 and returns their average, so
+                // idle spool with full down collective gives 0. For example, spool 1 with
+                // collective 0 returns 0.75.
                 float spoolSigned = Mathf.Clamp01(_externalSpool01);
                 float inputSigned = Mathf.Clamp01((_externalCollective + 1f) * 0.5f);
-                return Mathf.Lerp(spoolSigned, inputSigned, 0.5f) * 2f - 1f;
+                return Mathf.Lerp(spoolSigned, inputSigned, 0.5f);
             }
 
             float result = 0f;

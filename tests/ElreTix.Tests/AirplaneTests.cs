@@ -303,13 +303,34 @@ namespace ElreTix.Tests
             });
             var heli = Air.Part<HelicopterRotorSoundController>(ap, "Rotor");
             var gearbox = Air.Part<VehicleGearboxAudio>(ap, "Gearbox");
-            Input.Hold(KeyCode.C);
+            Input.Hold(KeyCode.W);
             Engine.Step(30);
             Assert.True(heli.enabled && heli.rotorAudioSource.isPlaying);
             Assert.True(heli.rotorAudioSource.pitch > 1.2f);
             Assert.False(gearbox.engineOn);
             Assert.Contains("airplane_prop_decel", Audio.Manager.Played.Select(h => h.soundName));
             Assert.DoesNotContain("airplane_taxi_decel", Audio.Manager.Played.Select(h => h.soundName));
+        }
+
+        [Fact]
+        public void RotorPitchStaysLowWithSAtIdleAndRisesWithW()
+        {
+            Host.NewGame();
+            Air.Ground();
+            var ap = Air.Seated(new Vector3(0f, 1f, 0f), g =>
+            {
+                var r = Air.Add(g, "Rotor").gameObject;
+                r.AddComponent<HelicopterRotorSoundController>().rotorAudioSource = r.AddComponent<AudioSource>();
+            });
+            var src = Air.Part<HelicopterRotorSoundController>(ap, "Rotor").rotorAudioSource;
+            Input.Hold(KeyCode.S);
+            Engine.Step(60);
+            Assert.True(src.pitch < 0.7f, src.pitch.ToString());
+
+            Input.Release(KeyCode.S);
+            Input.Hold(KeyCode.W);
+            Engine.Step(60);
+            Assert.True(src.pitch > 1.6f, src.pitch.ToString());
         }
 
         [Fact]

@@ -119,7 +119,7 @@ namespace ElreTix.Tests
         }
 
         [Theory]
-        [InlineData("W", true, false, 0.6f)] // external input each frame wins over the keys
+        [InlineData("W", true, false, 1.125f)] // external input each frame wins over the keys
         [InlineData("W", true, true, 1.65f)] // it is read once, then the keys count again
         [InlineData("Jump", false, false, 1.65f)]
         [InlineData("Crouch", false, false, 1.65f)]
