@@ -52,10 +52,10 @@ namespace ElreTix
             Vector3 velocity = (targetRigidbody.position - previousPosition) / Time.deltaTime;
             previousPosition = targetRigidbody.position;
 
-            // Adjust particle emission while the wheel touches water
-            if (particleEmissions != null && IsWheelColliderTouchingWater())
+            // Adjust particle emission while the wheel touches water; off water, emission is off
+            if (particleEmissions != null)
             {
-                bool isMoving = velocity.sqrMagnitude > 0.01f;
+                bool isMoving = velocity.sqrMagnitude > 0.01f && IsWheelColliderTouchingWater();
 
                 for (int i = 0; i < particleEmissions.Length; i++)
                 {

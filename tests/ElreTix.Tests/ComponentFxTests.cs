@@ -322,6 +322,12 @@ namespace ElreTix.Tests
             rb.velocity = Vector3.zero;
             Engine.Step(2);
             Assert.False(ps.emission.enabled);
+
+            rb.velocity = new Vector3(0f, 0f, 5f);
+            Engine.Step();
+            Surface("shore", 0, 0.7f); // driven up onto land at speed
+            Engine.Step(2);
+            Assert.False(ps.emission.enabled);
         }
 
         // ---- BoatVariableCoM_Standalone ----
