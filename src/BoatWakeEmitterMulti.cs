@@ -95,6 +95,8 @@ public class BoatWakeEmitterMulti : MonoBehaviour
 
         [Tooltip("Si true, usa rotation3D. Si false, usa rotation (2D)")]
         public bool useRotation3D = true;
+
+        internal float emitAccumulator; // runtime (no serializar)
     }
 
     int waterLayer = -1;
@@ -310,11 +312,13 @@ public class BoatWakeEmitterMulti : MonoBehaviour
         {
             if (e == null || e.ps == null) continue;
 
-            // The per-emitter count is rounded from the shared base count, so a rateMul of 0.4 on
-            // a count of 1 rounds to 0 and that emitter skips the frame. A negative rateMul is
+            // Each emitter carries its own fraction of the shared base count across frames, so a
+            // rateMul of 0.5 on a count of 1 emits every other time. A negative rateMul is
             // treated as 0.
-            int thisCount = Mathf.RoundToInt(baseCount * Mathf. Max(0f, e.rateMul));
+            e.emitAccumulator += baseCount * Mathf. Max(0f, e.rateMul);
+            int thisCount = Mathf.FloorToInt(e.emitAccumulator);
             if (thisCount <= 0) continue;
+            e.emitAccumulator -= thisCount;
 
             Transform t = e.ps.transform;
 

@@ -457,11 +457,13 @@ namespace ElreTix.Tests
             var (rb, loop, splash) = WakeBoat(out GameObject boat, 0.5f);
             var a = Ps(boat, "wakeA");
             var b = Ps(boat, "wakeB");
+            var c = Ps(boat, "wakeC");
             var w = boat.AddComponent<BoatWakeEmitterMulti>();
             w.emitters = new[]
             {
                 new BoatWakeEmitterMulti.Emitter { ps = a },
-                new BoatWakeEmitterMulti.Emitter { ps = b, rateMul = 2f, sizeMul = 1.5f, localDir = Vector3.right }
+                new BoatWakeEmitterMulti.Emitter { ps = b, rateMul = 2f, sizeMul = 1.5f, localDir = Vector3.right },
+                new BoatWakeEmitterMulti.Emitter { ps = c, rateMul = 0.5f }
             };
             w.waterLoopSource = loop;
             w.splashOneShotSource = splash;
@@ -472,6 +474,7 @@ namespace ElreTix.Tests
             Assert.Equal(1, splash.oneShotCount);
             Assert.InRange(a.emittedCount, 69, 74);
             Assert.Equal(2 * a.emittedCount, b.emittedCount);
+            Assert.Equal(a.emittedCount / 2, c.emittedCount);
             Assert.Equal(0.875f, a.lastEmitParams.startSize, 3);
             Assert.Equal(1.3125f, b.lastEmitParams.startSize, 3);
             Assert.Equal(0.175f, a.lastEmitParams.startColor.a, 3);
