@@ -26,15 +26,13 @@ namespace ElreTix
             thisAudioSource.loop = true;
             thisAudioSource.volume = Min_Engine_Volume;
             thisAudioSource.pitch = Min_Engine_Pitch;
-            // Playback starts before the collider check, so with missing wheels the sound keeps
-            // looping at minimum pitch and volume.
-            thisAudioSource.Play();
 
             if (Left_Wheel_Collider == null || Right_Wheel_Collider == null)
             {
                 Debug.LogWarning("Los 'WheelColliders' no están asignados. El sonido del motor no funcionará.");
                 this.enabled = false;
             }
+            else thisAudioSource.Play();
         }
 
         void Update()

@@ -68,7 +68,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void EngineSoundWithoutBothWheelsLoopsAtMinimumAndSwitchesOff()
+        public void EngineSoundWithoutBothWheelsPlaysNoLoopAndSwitchesOff()
         {
             Host.NewGame();
             var car = Go("car");
@@ -78,7 +78,7 @@ namespace ElreTix.Tests
             Engine.Step(2);
             var src = car.GetComponent<AudioSource>();
             Assert.False(sc.enabled);
-            Assert.True(src.isPlaying);
+            Assert.False(src.isPlaying);
             Assert.Equal(1f, src.pitch);
             Assert.Equal(0.5f, src.volume);
         }
