@@ -68,7 +68,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void EngineSoundWithoutBothWheelsLoopsAtMinimumAndSwitchesOff()
+        public void EngineSoundWithoutBothWheelsPlaysNoLoopAndSwitchesOff()
         {
             Host.NewGame();
             var car = Go("car");
@@ -78,7 +78,7 @@ namespace ElreTix.Tests
             Engine.Step(2);
             var src = car.GetComponent<AudioSource>();
             Assert.False(sc.enabled);
-            Assert.True(src.isPlaying);
+            Assert.False(src.isPlaying);
             Assert.Equal(1f, src.pitch);
             Assert.Equal(0.5f, src.volume);
         }
@@ -119,7 +119,7 @@ namespace ElreTix.Tests
         }
 
         [Theory]
-        [InlineData("W", true, false, 0.6f)] // external input each frame wins over the keys
+        [InlineData("W", true, false, 1.125f)] // external input each frame wins over the keys
         [InlineData("W", true, true, 1.65f)] // it is read once, then the keys count again
         [InlineData("Jump", false, false, 1.65f)]
         [InlineData("Crouch", false, false, 1.65f)]
@@ -322,6 +322,12 @@ namespace ElreTix.Tests
             rb.velocity = Vector3.zero;
             Engine.Step(2);
             Assert.False(ps.emission.enabled);
+
+            rb.velocity = new Vector3(0f, 0f, 5f);
+            Engine.Step();
+            Surface("shore", 0, 0.7f); // driven up onto land at speed
+            Engine.Step(2);
+            Assert.False(ps.emission.enabled);
         }
 
         // ---- BoatVariableCoM_Standalone ----
@@ -451,11 +457,13 @@ namespace ElreTix.Tests
             var (rb, loop, splash) = WakeBoat(out GameObject boat, 0.5f);
             var a = Ps(boat, "wakeA");
             var b = Ps(boat, "wakeB");
+            var c = Ps(boat, "wakeC");
             var w = boat.AddComponent<BoatWakeEmitterMulti>();
             w.emitters = new[]
             {
                 new BoatWakeEmitterMulti.Emitter { ps = a },
-                new BoatWakeEmitterMulti.Emitter { ps = b, rateMul = 2f, sizeMul = 1.5f, localDir = Vector3.right }
+                new BoatWakeEmitterMulti.Emitter { ps = b, rateMul = 2f, sizeMul = 1.5f, localDir = Vector3.right },
+                new BoatWakeEmitterMulti.Emitter { ps = c, rateMul = 0.5f }
             };
             w.waterLoopSource = loop;
             w.splashOneShotSource = splash;
@@ -466,6 +474,7 @@ namespace ElreTix.Tests
             Assert.Equal(1, splash.oneShotCount);
             Assert.InRange(a.emittedCount, 69, 74);
             Assert.Equal(2 * a.emittedCount, b.emittedCount);
+            Assert.Equal(a.emittedCount / 2, c.emittedCount);
             Assert.Equal(0.875f, a.lastEmitParams.startSize, 3);
             Assert.Equal(1.3125f, b.lastEmitParams.startSize, 3);
             Assert.Equal(0.175f, a.lastEmitParams.startColor.a, 3);
