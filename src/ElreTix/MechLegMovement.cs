@@ -366,8 +366,8 @@ namespace ElreTix
 
             // Elevation angle of the target from hip
             Vector3 targetDir = toTarget.normalized;
-            // The elevation is positive when the target is below the hip, because y is negated.
-            float   targetElevation = Mathf.Asin(Mathf.Clamp(-targetDir.y, -1f, 1f));
+            // In the hip's pitch plane, from the leg's forward: a foot behind the hip is reached too.
+            float   targetElevation = Mathf.Atan2(-Vector3.Dot(targetDir, leg.hip.parent.up), Vector3.Dot(targetDir, leg.hip.parent.forward));
 
             float hipPitch  = (targetElevation + hipSpreadAngle) * Mathf.Rad2Deg;
             float kneePitch = (Mathf.PI        - kneeAngle)      * Mathf.Rad2Deg;

@@ -288,7 +288,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void WalkerPlansAStepSwingsTheFootOnAnArcTiltsTheBodyAndLandsWithAFootstep()
+        public void WalkerPlansAStepSwingsTheFootOnAnArcTiltsTheBodyLandsWithAFootstepAndHoldsItBehindTheHip()
         {
             Host.NewGame();
             MechLegMovement m = Walker(out Rigidbody rb, Vector3.zero);
@@ -310,6 +310,13 @@ namespace ElreTix.Tests
             Near(0f, Signed(m.legLeft.toes[0].localEulerAngles.x));
             Assert.InRange(foot.position.y, -0.1f, 0.1f);
             Assert.InRange(foot.position.z, 1.17f, 1.3f);
+
+            float landed = foot.position.z;
+            Engine.Step(6);
+            // The body walks on: the foot bone stays where it landed, now 0.48 behind the hip.
+            Near(landed + 0.48f, m.legLeft.hip.position.z, 0.01f);
+            Near(landed, foot.position.z, 0.01f);
+            Near(0f, foot.position.y, 0.01f);
         }
 
         [Theory]
