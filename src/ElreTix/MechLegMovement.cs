@@ -320,13 +320,12 @@ namespace ElreTix
         {
             // The ray starts 5 units above the wanted point and is 10 long by default. It
             // therefore finds ground from 5 above to 5 below.
-            Vector3 origin = GetOrigin();
-            Vector3 local  = worldPos - origin;
+            Vector3 local  = worldPos;
             local.y       += 5f;
 
             if (Physics.Raycast(local, Vector3.down, out RaycastHit hit, groundRayLength, groundMask))
             {
-                hitPoint  = hit.point  + origin;
+                hitPoint  = hit.point;
                 hitNormal = hit.normal;
                 return true;
             }
@@ -389,7 +388,6 @@ namespace ElreTix
         {
             if (leg.toes == null) return;
 
-            Vector3 origin = GetOrigin();
             foreach (Transform toe in leg.toes)
             {
                 if (toe == null) continue;
@@ -401,7 +399,7 @@ namespace ElreTix
                     continue;
                 }
 
-                Vector3 local = toe.position - origin;
+                Vector3 local = toe.position;
                 // The ray starts 0.3 above the toe and is 1 long, so it finds ground up to 0.7
                 // below the toe.
                 if (Physics.Raycast(local + Vector3.up * 0.3f, Vector3.down, out RaycastHit hit,

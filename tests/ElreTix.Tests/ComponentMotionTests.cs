@@ -319,6 +319,20 @@ namespace ElreTix.Tests
             Near(0f, foot.position.y, 0.01f);
         }
 
+        [Fact]
+        public void WalkerPlantsAFootOnAKerbAfterTheFloatingOriginMoved()
+        {
+            Host.NewGame();
+            MechLegMovement m = Walker(out Rigidbody rb, new Vector3(0f, 0f, 5f));
+            Origin.position = new Vector3(0f, 0f, 3f); // scene positions stay as they are
+            var kerb = Obj("Kerb", null, new Vector3(0f, 0.1f, 1.5f));
+            kerb.layer = 16;
+            kerb.AddComponent<BoxCollider>().size = new Vector3(100f, 0.2f, 1f);
+            Engine.Step(11);
+            Assert.True(m.footstepAudioSource.isPlaying);
+            Near(0.2f, m.legLeft.foot.position.y, 0.02f); // landed on the kerb's top
+        }
+
         [Theory]
         [InlineData(0f, false)] // standing still: no micro-steps
         [InlineData(2f, true)]  // turning in place: steps at 0.4 of the distance

@@ -23,6 +23,7 @@ namespace ElreTix.Tests
         {
             GameManager.Stop();
             Engine.Reset();
+            Origin.position = Vector3.zero; // a new world has not shifted its floating origin
             Engine.Step(25); // half a second passes between sessions, as in the game
             GameManager gm = client ? GameManager.StartClient(ModFolder) : GameManager.StartSinglePlayer(ModFolder);
             if (!modLoaded)
