@@ -175,7 +175,7 @@ namespace ElreTix
             float adjustedRPM = trackSpeed * 6;  // 6 times faster
 
             // Update offset value to move the chain links
-            offset = Mathf.Repeat(offset + adjustedRPM * chainSpeedMultiplier * Time.deltaTime, 100f);
+            offset += adjustedRPM * chainSpeedMultiplier * Time.deltaTime;
 
             // Calculate the perimeter length based on the guiding points
             float perimeter = 0;
@@ -186,6 +186,7 @@ namespace ElreTix
                 perimeter += Vector3.Distance(guidingPoints[i].position, guidingPoints[i + 1].position);
             }
             perimeter += Vector3.Distance(guidingPoints[guidingPoints.Length - 1].position, guidingPoints[0].position);
+            offset = Mathf.Repeat(offset, perimeter); // wrapped where the links wrap
 
             for (int i = 0; i < chainLinks.Length; i++)
             {

@@ -64,20 +64,20 @@ namespace ElreTix.Tests
 
         private static Vector3 Local(EntityVehicle v, Transform t) => v.transform.InverseTransformPoint(t.position);
 
-        // A square loop of side 2.5 (perimeter 10) in the YZ plane.
-        private static Transform[] Loop(Transform parent) => new[]
+        // A square loop of side s (2.5: perimeter 10) in the YZ plane.
+        private static Transform[] Loop(Transform parent, float s) => new[]
         {
-            Obj("G0", parent, new Vector3(0f, 0f, 0f)).transform, Obj("G1", parent, new Vector3(0f, 0f, 2.5f)).transform,
-            Obj("G2", parent, new Vector3(0f, 2.5f, 2.5f)).transform, Obj("G3", parent, new Vector3(0f, 2.5f, 0f)).transform,
+            Obj("G0", parent, new Vector3(0f, 0f, 0f)).transform, Obj("G1", parent, new Vector3(0f, 0f, s)).transform,
+            Obj("G2", parent, new Vector3(0f, s, s)).transform, Obj("G3", parent, new Vector3(0f, s, 0f)).transform,
         };
 
-        private static ChainMovement Track(Transform tank, WheelCollider[] wheels, bool left)
+        private static ChainMovement Track(Transform tank, WheelCollider[] wheels, bool left, float side = 2.5f)
         {
             var c = tank.gameObject.AddComponent<ChainMovement>();
             c.isLeftTrack = left;
             c.tankRigidbody = tank.GetComponent<Rigidbody>();
             c.referenceWheelColliders = wheels;
-            c.guidingPoints = Loop(tank);
+            c.guidingPoints = Loop(tank, side);
             c.chainLinks = new[] { Obj("L0", tank).transform, Obj("L1", tank).transform };
             c.rotatingWheels = new[] { Obj("Idler", tank).transform };
             return c;
@@ -115,7 +115,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void TracksBelowTheStoppedRpmTurnInPlaceInOppositeDirectionsAndAWheelInTheAirLetsGo()
+        public void TracksBelowTheStoppedRpmTurnInPlaceInOppositeDirectionsRunEvenlyPastAWrapAndAWheelInTheAirLetsGo()
         {
             Host.NewGame();
             var tank = Obj("Tank");
@@ -123,13 +123,15 @@ namespace ElreTix.Tests
             Obj("Ground", null, Vector3.down).AddComponent<BoxCollider>();
             WheelCollider road = Obj("W0", tank.transform).AddComponent<WheelCollider>(), air = Obj("W1", tank.transform, Vector3.up * 5f).AddComponent<WheelCollider>();
             air.motorTorque = 100f;
-            ChainMovement right = Track(tank.transform, new[] { road, air }, false), left = Track(tank.transform, new[] { road, air }, true);
+            ChainMovement right = Track(tank.transform, new[] { road, air }, false, 2.25f), left = Track(tank.transform, new[] { road, air }, true);
 
             Engine.Step();
             // The wheel in the air stands still; below minRPMToConsiderStopped the yaw drives the tracks, times 30: +-3.6 along the loop.
-            Near(new Vector3(0f, 3.6f - 2.5f, 2.5f), right.chainLinks[0].position);
+            Near(new Vector3(0f, 3.6f - 2.25f, 2.25f), right.chainLinks[0].position);
             Near(new Vector3(0f, 2.5f, 2.5f - (10f - 3.6f - 5f)), left.chainLinks[0].position);
             Near(81f, air.motorTorque); // each track lets its torque decay
+            Engine.Step(27);
+            Near(new Vector3(0f, 0f, 100.8f % 9f), right.chainLinks[0].position); // 28 * 3.6 = 100.8 along the 9-long loop, evenly across its wraps
         }
 
         [Fact]
