@@ -64,20 +64,20 @@ namespace ElreTix.Tests
 
         private static Vector3 Local(EntityVehicle v, Transform t) => v.transform.InverseTransformPoint(t.position);
 
-        // A square loop of side 2.5 (perimeter 10) in the YZ plane.
-        private static Transform[] Loop(Transform parent) => new[]
+        // A square loop of side s (2.5: perimeter 10) in the YZ plane.
+        private static Transform[] Loop(Transform parent, float s) => new[]
         {
-            Obj("G0", parent, new Vector3(0f, 0f, 0f)).transform, Obj("G1", parent, new Vector3(0f, 0f, 2.5f)).transform,
-            Obj("G2", parent, new Vector3(0f, 2.5f, 2.5f)).transform, Obj("G3", parent, new Vector3(0f, 2.5f, 0f)).transform,
+            Obj("G0", parent, new Vector3(0f, 0f, 0f)).transform, Obj("G1", parent, new Vector3(0f, 0f, s)).transform,
+            Obj("G2", parent, new Vector3(0f, s, s)).transform, Obj("G3", parent, new Vector3(0f, s, 0f)).transform,
         };
 
-        private static ChainMovement Track(Transform tank, WheelCollider[] wheels, bool left)
+        private static ChainMovement Track(Transform tank, WheelCollider[] wheels, bool left, float side = 2.5f)
         {
             var c = tank.gameObject.AddComponent<ChainMovement>();
             c.isLeftTrack = left;
             c.tankRigidbody = tank.GetComponent<Rigidbody>();
             c.referenceWheelColliders = wheels;
-            c.guidingPoints = Loop(tank);
+            c.guidingPoints = Loop(tank, side);
             c.chainLinks = new[] { Obj("L0", tank).transform, Obj("L1", tank).transform };
             c.rotatingWheels = new[] { Obj("Idler", tank).transform };
             return c;
@@ -115,7 +115,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void TracksBelowTheStoppedRpmTurnInPlaceInOppositeDirectionsAndAWheelInTheAirLetsGo()
+        public void TracksBelowTheStoppedRpmTurnInPlaceInOppositeDirectionsRunEvenlyPastAWrapAndAWheelInTheAirLetsGo()
         {
             Host.NewGame();
             var tank = Obj("Tank");
@@ -123,13 +123,15 @@ namespace ElreTix.Tests
             Obj("Ground", null, Vector3.down).AddComponent<BoxCollider>();
             WheelCollider road = Obj("W0", tank.transform).AddComponent<WheelCollider>(), air = Obj("W1", tank.transform, Vector3.up * 5f).AddComponent<WheelCollider>();
             air.motorTorque = 100f;
-            ChainMovement right = Track(tank.transform, new[] { road, air }, false), left = Track(tank.transform, new[] { road, air }, true);
+            ChainMovement right = Track(tank.transform, new[] { road, air }, false, 2.25f), left = Track(tank.transform, new[] { road, air }, true);
 
             Engine.Step();
             // The wheel in the air stands still; below minRPMToConsiderStopped the yaw drives the tracks, times 30: +-3.6 along the loop.
-            Near(new Vector3(0f, 3.6f - 2.5f, 2.5f), right.chainLinks[0].position);
+            Near(new Vector3(0f, 3.6f - 2.25f, 2.25f), right.chainLinks[0].position);
             Near(new Vector3(0f, 2.5f, 2.5f - (10f - 3.6f - 5f)), left.chainLinks[0].position);
             Near(81f, air.motorTorque); // each track lets its torque decay
+            Engine.Step(27);
+            Near(new Vector3(0f, 0f, 100.8f % 9f), right.chainLinks[0].position); // 28 * 3.6 = 100.8 along the 9-long loop, evenly across its wraps
         }
 
         [Fact]
@@ -288,7 +290,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void WalkerPlansAStepSwingsTheFootOnAnArcTiltsTheBodyAndLandsWithAFootstep()
+        public void WalkerPlansAStepSwingsTheFootOnAnArcTiltsTheBodyLandsWithAFootstepAndHoldsItBehindTheHip()
         {
             Host.NewGame();
             MechLegMovement m = Walker(out Rigidbody rb, Vector3.zero);
@@ -310,6 +312,27 @@ namespace ElreTix.Tests
             Near(0f, Signed(m.legLeft.toes[0].localEulerAngles.x));
             Assert.InRange(foot.position.y, -0.1f, 0.1f);
             Assert.InRange(foot.position.z, 1.17f, 1.3f);
+
+            float landed = foot.position.z;
+            Engine.Step(6);
+            // The body walks on: the foot bone stays where it landed, now 0.48 behind the hip.
+            Near(landed + 0.48f, m.legLeft.hip.position.z, 0.01f);
+            Near(landed, foot.position.z, 0.01f);
+            Near(0f, foot.position.y, 0.01f);
+        }
+
+        [Fact]
+        public void WalkerPlantsAFootOnAKerbAfterTheFloatingOriginMoved()
+        {
+            Host.NewGame();
+            MechLegMovement m = Walker(out Rigidbody rb, new Vector3(0f, 0f, 5f));
+            Origin.position = new Vector3(0f, 0f, 3f); // scene positions stay as they are
+            var kerb = Obj("Kerb", null, new Vector3(0f, 0.1f, 1.5f));
+            kerb.layer = 16;
+            kerb.AddComponent<BoxCollider>().size = new Vector3(100f, 0.2f, 1f);
+            Engine.Step(11);
+            Assert.True(m.footstepAudioSource.isPlaying);
+            Near(0.2f, m.legLeft.foot.position.y, 0.02f); // landed on the kerb's top
         }
 
         [Theory]
