@@ -222,7 +222,7 @@ public class EntityVehicle : EntityAlive
     }
 
     // Wheel visuals: tires posed on their suspension (at the ground hit, else at full droop),
-    // spin from the ground speed, steer pivots turned by the steer angle.
+    // spin from the ground speed, steer pivots turned by the steer angle only.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateMotors()
     {
@@ -240,11 +240,8 @@ public class EntityVehicle : EntityAlive
             w.tireSpinSpeed = speed / Mathf.Max(0.1f, w.wheelC.radius) * Mathf.Rad2Deg;
             w.tireSpin = (w.tireSpin + w.tireSpinSpeed * Time.deltaTime) % 360f;
             if (w.steerT != null)
-            {
-                Quaternion rot = w.steerBaseRot * Quaternion.Euler(0f, w.wheelC.steerAngle, 0f);
-                w.steerT.localRotation = w.isSteerParentOfTire ? rot : rot * Quaternion.Euler(w.tireSpin, 0f, 0f);
-            }
-            if (w.tireT != null && (w.steerT == null || w.isSteerParentOfTire))
+                w.steerT.localRotation = w.steerBaseRot * Quaternion.Euler(0f, w.wheelC.steerAngle, 0f);
+            if (w.tireT != null)
                 w.tireT.localRotation = Quaternion.Euler(w.tireSpin, 0f, 0f);
         }
     }

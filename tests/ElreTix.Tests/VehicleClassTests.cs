@@ -73,6 +73,28 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void AVehicleWhoseWheelsHaveNoTyreChildStaysOnTheGroundWhenDriven()
+        {
+            Host.NewGame();
+            Ground();
+            Host.Model("vehicle4WS", root =>
+            {
+                for (int i = 0; i < 4; i++)
+                {
+                    var w = new GameObject("Wheel" + i);
+                    w.transform.SetParent(root, false);
+                    w.transform.localPosition = new Vector3(i % 2 * 2 - 1, 0f, i < 2 ? 2f : 0f);
+                    w.AddComponent<WheelCollider>();
+                }
+            });
+            var v = Host.SpawnSeated("vehicle4WS");
+            Input.Hold(KeyCode.W);
+            Engine.Step(100);
+            Assert.True(v.vehicleRB.velocity.z > 1f);
+            Assert.InRange(v.position.y, 0.9f, 1.1f);
+        }
+
+        [Fact]
         public void SixWheelSteersPerAxleBiasesTorqueToTheOuterSideAndTurnsTheSteerPivots()
         {
             Host.NewGame();
