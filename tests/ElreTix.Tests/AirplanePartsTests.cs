@@ -93,15 +93,18 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void BuoyancyHoldsAnEmptyAirplaneAndTheSubLimitKeepsADrivenOneUnder()
+        public void BuoyancyHoldsAnEmptyAirplaneOrSubAndTheSubLimitKeepsADrivenOneUnder()
         {
             Host.NewGame();
             World w = GameManager.Instance.World;
             w.SetWater(new Vector3i(-5, -20, -5), new Vector3i(5, 9, 5));
             var floating = (EntityVehicle)w.SpawnEntity("vehicleAirplanePro", new Vector3(0f, 1f, 0f));
+            var drifting = (EntityVehicle)w.SpawnEntity("vehicleAirplaneSub", new Vector3(2f, 1f, 0f));
+            drifting.vehicleRB.velocity = new Vector3(0f, 0f, 2f); // left moving under water
             Engine.Step(50);
             Assert.InRange(floating.transform.position.y, 0.7f, 1f);
             Assert.True(floating.vehicleRB.velocity.magnitude < 0.25f);
+            Assert.InRange(drifting.transform.position.z, 0f, 0.3f);
 
             Host.NewGame();
             GameManager.Instance.World.SetWater(new Vector3i(-5, -20, -5), new Vector3i(5, 9, 5));

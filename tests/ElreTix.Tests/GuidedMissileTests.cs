@@ -132,10 +132,14 @@ namespace ElreTix.Tests
         public void FireKeyTakesAmmoLaunchesFromEachHardpointAndReloadsAfterTheRack()
         {
             var v = Gunner(ammo: 5);
+            TowTests.Ground();
+            MG.Add<EntityPlayer>(Vector3.zero).StartAttachToEntity(v, 0); // driven, it stands on its wheels
+            Engine.Step(50);
             Press(KeyCode.G);
             Assert.Equal(3, Count(Host.Player));
             Assert.Equal(1, Played(v, "gm_launch"));
             Assert.Equal(new[] { -1f, 1f }, Missiles().Select(m => (float)System.Math.Round(m.transform.position.x)).OrderBy(x => x));
+            Assert.All(Missiles(), m => Assert.InRange(m.transform.position.y, 1.3f, 1.7f)); // at the hardpoints, above ground
 
             Press(KeyCode.G);
             Assert.Equal(3, Count(Host.Player));
