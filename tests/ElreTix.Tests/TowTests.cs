@@ -122,6 +122,19 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void RopeLowersTheMagnetOfTheCranesModel()
+        {
+            Host.NewGame();
+            Ground();
+            Host.Model("vehicleTowCrane", root => new GameObject("TowMagnet").transform.SetParent(root, false));
+            var crane = Host.SpawnSeated("vehicleTowCrane");
+            Press();
+            Engine.Step(100);
+            Assert.Equal(crane.GetComponent<TowRopeRenderer>().TipPosition, GameObject.Find("TowMagnet").transform.position);
+            Assert.Null(GameObject.Find("TowMagnet_Generated"));
+        }
+
+        [Fact]
         public void TowedCargoStaysAwakeAndServerSendsItsSyncData()
         {
             var (_, trailer) = Hitched();
@@ -185,21 +198,29 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void TowHitchModTheVehicleLacksRefusesWithDeniedSoundAndOnceInstalledHitches()
+        public void TowHitchModTheVehicleLacksRefusesWithDeniedSoundAndATruckPlacedWithItHitches()
         {
-            Host.NewGame();
-            Ground();
-            var truck = Host.SpawnSeated("vehicleTowTruckHitchMod");
-            Spawn("vehicleTrailer", new Vector3(0f, 1f, -6f));
-
+            var truck = PlacedHitchModTruck();
             Press();
             Assert.False(VehicleTowSystem.IsTowing(truck));
             Assert.Equal("Required mod not installed: modVehicleTowHitch", GameManager.Tooltips.Single());
             Assert.True(Played("ui_denied"));
 
-            truck.vehicle.itemValue.Modifications = new[] { ItemClass.GetItem("modVehicleTowHitch") };
+            truck = PlacedHitchModTruck("modVehicleTowHitch");
             Press();
             Assert.True(VehicleTowSystem.IsTowing(truck));
+        }
+
+        // A vehicleTowTruckHitchMod placed from its item, its driver seated, a trailer 6 m behind.
+        static EntityVehicle PlacedHitchModTruck(params string[] mods)
+        {
+            Host.NewGame();
+            Ground();
+            Host.Player.SetRotation(Quaternion.Euler(30f, 0f, 0f));
+            var truck = VehiclePatchTests.SpawnFromItem("vehicleTowTruckHitchModPlaceable", mods);
+            Host.Player.StartAttachToEntity(truck, 0);
+            Spawn("vehicleTrailer", truck.position + new Vector3(0f, 1f, -6f));
+            return truck;
         }
 
         [Fact]
@@ -232,6 +253,7 @@ namespace ElreTix.Tests
             var truck = Host.SpawnSeated("vehicleTowTruck");
             Spawn("vehicleTrailer", new Vector3(0f, 1f, -6f));
 
+            Engine.Step(); // seated with the key up: the last session may have ended with it just released
             Input.Hold(KeyCode.H);
             Engine.Step(20);
 

@@ -297,10 +297,12 @@ namespace ElreTix.Tests
             Assert.False(cache.Contains(boat.entityId));
         }
 
-        static EntityVehicle SpawnFromItem(string item)
+        // Places the vehicle of a held item (with the given mods installed) along the player's look ray.
+        internal static EntityVehicle SpawnFromItem(string item, params string[] mods)
         {
             var action = (ItemActionSpawnVehicle)ItemClass.GetItemClass(item).Actions[0];
             Host.Player.inventory.holdingItemItemValue = ItemClass.GetItem(item);
+            Host.Player.inventory.holdingItemItemValue.Modifications = mods.Select(m => ItemClass.GetItem(m)).ToArray();
             var data = new ItemActionSpawnVehicle.ItemActionDataSpawnVehicle { invData = new ItemInventoryData { world = W, holdingEntity = Host.Player } };
             action.ExecuteAction(data, true);
             return W.Entities.list.OfType<EntityVehicle>().SingleOrDefault();
