@@ -130,8 +130,8 @@ namespace ElreTix
             this.blockRadius     = Mathf.Max(0.1f, resolved.blockRadius);
             // Ammo without a blast power falls back to 200.
             this.blastPower      = resolved.blastPower > 0 ? resolved.blastPower : 200;
-            // Ammo lifetime wins over the config lifetime when positive.
-            this.life            = resolved.lifeTime > 0 ? resolved.lifeTime : cfg.lifeTime;
+            // Ammo lifetime wins over the config lifetime when the ammo sets one.
+            this.life            = resolved.hasLifeTime ? resolved.lifeTime : cfg.lifeTime;
             this.exploded    = false;
 
             // Without a confirmed lock the passed target id is dropped.
@@ -207,7 +207,7 @@ namespace ElreTix
             life -= dt;
             // Lifetime ends the flight before any motion or raycast this frame.
             if (life <= 0f) { Explode(); return; }
-            // armTimer is counted down but nothing in this class reads it.
+            // armTimer counts down the arming delay; until it runs out a hit does not explode.
             if (armTimer > 0f) armTimer -= dt;
 
             TryForceNoFall();
@@ -272,9 +272,7 @@ namespace ElreTix
                 {
                     axis /= sinA;
 
-                    // Asin of the cross-product length only covers 0..90 degrees, so a target
-                    // behind the missile reads as a small angle and gets a small step.
-                    float angleDeg = Mathf.Asin(Mathf.Clamp(sinA, -1f, 1f)) * Mathf.Rad2Deg;
+                    float angleDeg = Vector3.Angle(fwd, toTarget);
 
                     // Speed ratio is floored at 0.35, so even a just-launched missile turns at a
                     // fixed minimum fraction of its cap; Max(1, maxSpeed) avoids dividing by zero.
@@ -383,7 +381,7 @@ namespace ElreTix
             RaycastHit hit;
             // Cast starts from the new position along the heading, so it checks ahead rather than
             // the path just flown.
-            if (Physics.Raycast(moveFrom, ForwardDir, out hit, rayLen, _rayMask, QueryTriggerInteraction.Ignore))
+            if (armTimer <= 0f && Physics.Raycast(moveFrom, ForwardDir, out hit, rayLen, _rayMask, QueryTriggerInteraction.Ignore))
             {
                 // Hitting the shooter or owner leaves the missile flying; the frame just ends.
                 if (IsOwnVehicleHit(hit))

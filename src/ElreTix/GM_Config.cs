@@ -55,9 +55,9 @@ public static class GM_Config
     /// </summary>
     public static void RefreshConfig(Entity shooter, MissileConfig cfg)
     {
-        // These fields are reset on every refresh so that a value from an earlier seat or entity
-        // does not carry over. Fields not reset here, such as enabled, key, the HUD settings and
-        // the beep sounds, start from whatever cfg already holds.
+        // These fields, requireLockToFire among them, are reset on every refresh so that a value
+        // from an earlier seat or entity does not carry over. Fields not reset here, such as
+        // enabled, key, the HUD settings and the beep sounds, start from whatever cfg already holds.
         cfg.sndLaunch = "";
         cfg.sndReload = "";
         cfg.visualModel = "";
@@ -84,6 +84,7 @@ public static class GM_Config
         // Zero means no extra confirmation time is set by default.
         cfg.lockConfirmTime = 0f;
         cfg.alternateFire = false;
+        cfg.requireLockToFire = false;
 
         // Entity properties (individual per-property, can be overridden by seat settings)
         cfg.enabled = GetBool(shooter, P_Enabled, cfg.enabled);

@@ -222,18 +222,13 @@ namespace ElreTix {
                 }
 
                 if (HasKeyAny(ic, "GM_LifeTime") || HasKeyAny(ic, "LifeTime")) {
-                    // GM_LifeTime is read only from item properties, while LifeTime also checks
-                    // actions. A GM_LifeTime set only on an action marks hasLifeTime but keeps the
-                    // default value.
-                    fx.lifeTime = GetFloat(ic, "GM_LifeTime", fx.lifeTime);
+                    fx.lifeTime = GetFloatAny(ic, "GM_LifeTime", fx.lifeTime);
                     fx.lifeTime = GetFloatAny(ic, "LifeTime", fx.lifeTime);
                     fx.hasLifeTime = true;
                 }
 
                 if (HasKeyAny(ic, "GM_Guided") || HasKeyAny(ic, "GM_IsGuided")) {
-                    // GetBoolAny checks actions only when the item value equals the default, so an
-                    // action value of "true" cannot override true here.
-                    fx.guided = GetBool(ic, "GM_Guided", fx.guided);
+                    fx.guided = GetBoolAny(ic, "GM_Guided", fx.guided);
                     fx.guided = GetBoolAny(ic, "GM_IsGuided", fx.guided);
                     fx.hasGuided = true;
                 }

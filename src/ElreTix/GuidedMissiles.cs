@@ -970,7 +970,7 @@ namespace ElreTix
                         Entity ecur = world.GetEntity(curId);
                         if (ecur != null && !(ecur is EntityAlive ac && ac.IsDead()))
                         {
-                            Vector3 tp = ecur.getHeadPosition() - camTf.position;
+                            Vector3 tp = ecur.getHeadPosition() - (camTf.position + Origin.position);
                             float curDist = tp.magnitude;
                             float curAngle = Vector3.Angle(camTf.forward, tp);
                             bool curValid = (curDist <= st.cfg.lockRange) && (curAngle <= st.cfg.coneAngle * 1.25f);

@@ -23,7 +23,7 @@ namespace ElreTix
         private int fireSeq;
         private string ammoName;
 
-        public override NetPackageDirection PackageDirection => NetPackageDirection.ToClient;
+        public override NetPackageDirection PackageDirection => NetPackageDirection.ToServer;
 
         /// <summary>
         /// This is a fixed length estimate; a long ammo name is still written in full.

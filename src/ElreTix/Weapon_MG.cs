@@ -740,7 +740,7 @@ private static bool PerformLocalHitscanFxOnly(World world, EntityPlayerLocal lp,
             int physicsMask = -2097153;
             Vector3 start = originW;
 
-            RaycastHit[] hits = Physics.RaycastAll(originW, dirW, maxSkip, physicsMask, QueryTriggerInteraction.Ignore);
+            RaycastHit[] hits = Physics.RaycastAll(originW - Origin.position, dirW, maxSkip, physicsMask, QueryTriggerInteraction.Ignore);
             if (hits != null && hits.Length > 0)
             {
                 System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));

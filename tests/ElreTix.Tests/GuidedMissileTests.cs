@@ -24,10 +24,11 @@ namespace ElreTix.Tests
             return (EntityVehicle)W.SpawnEntity(Veh, pos);
         }
 
-        static EntityVehicle Gunner(bool client = false, int ammo = 3, int seat = 1)
+        static EntityVehicle Gunner(bool client = false, int ammo = 3, int seat = 1, float x = 0f)
         {
             Host.NewGame(client);
-            var v = Vehicle(new Vector3(0f, 1f, 0f));
+            Origin.position = new Vector3(x, 0f, 0f);
+            var v = Vehicle(new Vector3(x, 1f, 0f));
             Host.Player.StartAttachToEntity(v, seat);
             Give(Host.Player, Ammo, ammo);
             return v;
@@ -126,6 +127,33 @@ namespace ElreTix.Tests
             Assert.True(hud.gameObject.activeSelf);
             Engine.Step(10);
             Assert.False(hud.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void HeldLockStaysOnItsTargetAfterTheFloatingOriginMoved()
+        {
+            var v = Gunner(x: 2000f);
+            Add<EntityEnemy>(new Vector3(2005f, 1f, 40f));
+            Engine.Step(40);
+            Add<EntityEnemy>(new Vector3(2000f, 1f, 40f)); // a newcomer nearer the centre
+            Engine.Step(40);
+            Assert.Equal(1, Played(v, "gm_locked"));
+        }
+
+        [Fact]
+        public void AmmoSettingLifeTimeAndGuidedOnItsActionLocksNothingAndFliesForThatLifetime()
+        {
+            var v = Gunner(ammo: 0);
+            Give(Host.Player, "ammoMissileActionSet", 1);
+            Add<EntityEnemy>(new Vector3(5f, 1f, 40f));
+            Engine.Step(60);
+            Press(KeyCode.G);
+            Assert.Equal(0, Played(v, "gm_beep"));
+            Engine.Step(140);
+            Assert.Single(Missiles());
+            Engine.Step(20);
+            Assert.Empty(Missiles());
+            Assert.Single(GameManager.Instance.Explosions);
         }
 
         [Fact]
@@ -359,13 +387,17 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void RequireLockToFireHoldsTheShotUntilTheLockIsConfirmed()
+        public void RequireLockToFireHoldsTheShotUntilTheLockIsConfirmedAndLeavesWithTheSeat()
         {
-            Gunner(seat: 2);
+            var v = Gunner(seat: 2, ammo: 5);
+            Press(KeyCode.G);
+            Assert.Equal(5, Count(Host.Player));
+            var z = Add<EntityEnemy>(new Vector3(0f, 1f, 40f));
+            Engine.Step(40);
             Press(KeyCode.G);
             Assert.Equal(3, Count(Host.Player));
-            Add<EntityEnemy>(new Vector3(0f, 1f, 40f));
-            Engine.Step(40);
+            z.Health = 0;
+            Host.Player.StartAttachToEntity(v, 1); // seat 1 fires without a lock
             Press(KeyCode.G);
             Assert.Equal(1, Count(Host.Player));
         }
@@ -470,22 +502,56 @@ namespace ElreTix.Tests
         }
 
         [Theory]
-        [InlineData(Ammo, 1)]
-        [InlineData("noSuchAmmo", 0)]
-        public void MissileEntityWithoutConfirmedLockFliesStraightToItsFallbackPoint(string ammo, int explosions)
+        [InlineData(Ammo, 1, 10f, 348f)]
+        [InlineData("noSuchAmmo", 0, 10f, 348f)]
+        [InlineData(Ammo, 1, 1f, 146f)] // the ammo sets no lifetime: the config's ends the flight
+        public void MissileEntityWithoutConfirmedLockFliesStraightToItsFallbackPointOrForItsLifetime(string ammo, int explosions, float life, float z)
         {
             Host.NewGame();
             var shooter = Vehicle(new Vector3(0f, 1f, 0f));
             var target = Vehicle(new Vector3(10f, 1f, 60f));
             GM_Hardpoints.SpawnOneMissile(W, EntityClass.FromString(GuidedMissiles.MissileEntityClassName), Host.Player.entityId, shooter.entityId,
-                target.entityId, target.GetPosition(), new MissileConfig { ammoItem = ammo }, new Vector3(0f, 2f, 3f), 0f, false);
+                target.entityId, target.GetPosition(), new MissileConfig { ammoItem = ammo, lifeTime = life }, new Vector3(0f, 2f, 3f), 0f, false);
             var m = W.Entities.list.OfType<EntityGuidedMissile>().Single();
             Vector3 last = m.GetPosition();
             for (int i = 0; i < 200 && m != null; i++, Engine.Step()) last = m.GetPosition();
             Assert.True(m == null);
             Assert.InRange(last.x, -0.1f, 0.1f);
-            Assert.InRange(last.z, 340f, 356f);
+            Assert.InRange(last.z, z - 8f, z + 8f);
             Assert.Equal(explosions, GameManager.Instance.Explosions.Count);
+        }
+
+        [Theory]
+        [InlineData(0f, 8f)]
+        [InlineData(2f, 400f)] // within its arming delay it passes the first wall
+        public void MissileEntityExplodesOnAWallOnlyOnceArmed(float delay, float z)
+        {
+            Host.NewGame();
+            var shooter = Vehicle(new Vector3(0f, 1f, 0f));
+            foreach (float wz in new[] { 8f, 400f })
+            {
+                var wall = new GameObject("wall").AddComponent<BoxCollider>();
+                wall.transform.position = new Vector3(0f, 2f, wz);
+                wall.size = new Vector3(10f, 10f, 1f);
+            }
+            var cfg = new MissileConfig { ammoItem = Ammo, armingDelay = delay, noTargetGravity = 0f, fallbackDistance = 1000f };
+            GM_Hardpoints.SpawnOneMissile(W, EntityClass.FromString(GuidedMissiles.MissileEntityClassName), Host.Player.entityId, shooter.entityId,
+                -1, Ahead, cfg, new Vector3(0f, 2f, 3f), 0f, false);
+            Engine.Step(200);
+            Assert.InRange(Assert.Single(GameManager.Instance.Explosions).pos.z, z - 5f, z);
+        }
+
+        [Fact]
+        public void MissileEntityTurnsWithTheLargeCorrectionStepTowardsATargetBehind()
+        {
+            Host.NewGame();
+            var shooter = Vehicle(new Vector3(0f, 1f, 0f));
+            var target = Vehicle(new Vector3(25f, 2f, 3f - 43.3f)); // 150 degrees off the heading
+            GM_Hardpoints.SpawnOneMissile(W, EntityClass.FromString(GuidedMissiles.MissileEntityClassName), Host.Player.entityId, shooter.entityId,
+                target.entityId, target.GetPosition(), new MissileConfig { ammoItem = Ammo, turnRate = 90f }, new Vector3(0f, 2f, 3f), 0f, true);
+            var m = W.Entities.list.OfType<EntityGuidedMissile>().Single();
+            Engine.Step(25);
+            Assert.Equal(33.5f, Vector3.Angle(Vector3.forward, m.qrotation * Vector3.forward), 1);
         }
     }
 }

@@ -157,10 +157,13 @@ namespace ElreTix.Tests
             Assert.DoesNotContain("mg_fire", v.PlayedOneShots);
         }
 
-        [Fact]
-        public void ShotsPassTheOwnHullButNeverHitARider()
+        [Theory]
+        [InlineData(0f)]
+        [InlineData(100f)] // the floating origin has moved
+        public void ShotsPassTheOwnHullButNeverHitARider(float originZ)
         {
             Host.NewGame();
+            Origin.position = new Vector3(0f, 0f, originZ);
             var v = MG.Gunner(model: g => MG.Node(g, "hull", new Vector3(0f, 2.7f, 2.5f)).gameObject.AddComponent<BoxCollider>());
             var target = MG.Target();
 
@@ -201,7 +204,7 @@ namespace ElreTix.Tests
 
             MG.Hold(KeyCode.Mouse0, 1);
             Assert.Equal(99, MG.Ammo());
-            Assert.Equal(1, MG.Sent<NetPackageVehicleMGFire>());
+            Assert.Equal(NetPackageDirection.ToServer, ConnectionManager.Instance.Sent.OfType<NetPackageVehicleMGFire>().Single().PackageDirection);
             Assert.Equal(1000, target.Health);
 
             ConnectionManager.Instance.Sent.Clear();
