@@ -161,10 +161,7 @@ public static class Patch_VehicleDamage_Visual
     {
         if (src == null) return false;
         var t = src.damageType;
-        var s = src.damageSource;
-        // Any External source counts, whatever its damage type.
-        return s == EnumDamageSource.External
-            || t == EnumDamageTypes.Crushing
+        return t == EnumDamageTypes.Crushing
             || t == EnumDamageTypes.Falling
             || t == EnumDamageTypes.BarbedWire;
     }
@@ -276,11 +273,11 @@ public static class Patch_VehicleDamage_Visual
 
         // Bajada de adherencia (stiffness) MUCHO más fuerte para que se note
         var f = col.forwardFriction;   // struct WheelFrictionCurve
-        f.stiffness = o.ForwardStiffness * 0.5f;
+        f.stiffness = w.forwardStiffnessBase = o.ForwardStiffness * 0.5f;
         col.forwardFriction = f;       // reasignar struct
 
         var s = col.sidewaysFriction;
-        s.stiffness = o.SidewaysStiffness * 0.4f;
+        s.stiffness = w.sideStiffnessBase = o.SidewaysStiffness * 0.4f;
         col.sidewaysFriction = s;
 
         // Visual: ocultar neumático SOLO para esta rueda (no todas)

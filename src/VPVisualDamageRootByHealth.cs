@@ -581,6 +581,19 @@ public class VPVisualDamageRootByHealth : VehiclePart
         CriticalPowerMulMap.Remove(id);
     }
 
+    // A vehicle in the maps drives with criticalPowerMul of its motor torque, and none while the
+    // stutter has its engine cut.
+    [HarmonyPatch(typeof(EntityVehicle), "SetWheelsForces")]
+    private class Patch_CriticalPowerSetWheelsForces
+    {
+        private static void Prefix(EntityVehicle __instance, ref float motorTorque)
+        {
+            float mul;
+            if (__instance == null || !CriticalPowerMulMap.TryGetValue(__instance.entityId, out mul)) return;
+            motorTorque *= CriticalEngineCut.GetValueOrDefault(__instance.entityId) ? 0f : mul;
+        }
+    }
+
     // ------------------------------------------------------------
     // HasDriver reflection
     // ------------------------------------------------------------

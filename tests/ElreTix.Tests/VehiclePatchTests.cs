@@ -69,12 +69,14 @@ namespace ElreTix.Tests
         public void HitOnAWheelPuncturesItsTyreAndAStrongHitOnAPanelHidesIt()
         {
             Host.NewGame();
-            var v = Spawn("vehicle4WS");
+            var v = Host.SpawnSeated("vehicle4WS");
             Transform m = v.ModelTransform;
             Renderer tyre = Mesh(m, "T1"), rim = Mesh(m, "R1"), otherTyre = Mesh(m, "T0"), panel = Mesh(m, "Box2");
             v.rand = new GameRandom(1); // first roll 0.25: within the 70% chance
             Hit(v, EnumDamageTypes.Piercing, "Wheel1", 10);
             Hit(v, EnumDamageTypes.Bashing, "Box2", 10);
+            Input.Hold(KeyCode.W);
+            Engine.Step(5); // driven: each physics step rebuilds the friction curves
             WheelCollider w = v.wheels[1].wheelC;
             Assert.Equal(0.3f, w.radius, 3);
             Assert.Equal(0.12f, w.suspensionDistance, 3);
@@ -97,7 +99,7 @@ namespace ElreTix.Tests
             Hit(v, EnumDamageTypes.Piercing, "Wheel7", 10);
             Hit(v, EnumDamageTypes.Bashing, "Box1", 4);
             v.rand = new GameRandom(0); // first roll 0.73: misses
-            Hit(v, EnumDamageTypes.Piercing, "Wheel0", 10);
+            Hit(v, EnumDamageTypes.Piercing, "Wheel0", 10, EnumDamageSource.External); // a bullet is no collision
             Assert.All(v.wheels, w => Assert.Equal(0.5f, w.wheelC.radius));
             Assert.All(panels, p => Assert.True(p.enabled));
 
@@ -135,7 +137,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void DamageStagesShowTheirTintedRootAndInCriticalTheEngineStuttersWithTheBeepUntilFuelRunsOut()
+        public void DamageStagesShowTheirTintedRootAndInCriticalTheEngineStuttersAtReducedPowerWithTheBeepUntilFuelRunsOut()
         {
             Host.NewGame();
             var v = Staged(out var roots, out var bodies);
@@ -158,6 +160,9 @@ namespace ElreTix.Tests
             Assert.Contains(true, running);
             Assert.Contains(Audio.Manager.Played, h => h.soundName == "ui_denied" && h.loop && !h.stopped);
 
+            Input.Hold(KeyCode.W); // full throttle gets criticalPowerMul (0.55) of the motor torque
+            for (int i = 0; i < 100 && v.wheels[0].wheelC.motorTorque == 0f; i++) Engine.Step();
+            Assert.Equal(0.55f * v.vehicle.MotorTorque, v.wheels[0].wheelC.motorTorque, 2);
             while (!v.IsEngineRunning) Engine.Step();
             v.vehicle.fuelLevel = 0.0001f;
             Engine.Step();
