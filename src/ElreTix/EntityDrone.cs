@@ -79,9 +79,9 @@ namespace ElreTix
             // Error rotation from the current attitude to level with the same heading. Yaw is
             // kept, so only pitch and roll are corrected.
             Quaternion rotationDifference = Quaternion.Inverse(currentRotation) * desiredRotation;
-            // Quaternion x and z hold sin(half angle) on each axis. Example: a 10 degree tilt
-            // gives about 0.087, times 5 is 0.44.
-            Vector3 torque = new Vector3(rotationDifference.x, 0, rotationDifference.z) * stabilizationForce;
+            // Quaternion x and z hold sin(half angle) on each axis, on the short path (w >= 0).
+            // Example: a 10 degree tilt gives about 0.087, times 5 is 0.44.
+            Vector3 torque = new Vector3(rotationDifference.x, 0, rotationDifference.z) * stabilizationForce * Mathf.Sign(rotationDifference.w);
             vehicleRB.AddRelativeTorque(torque, ForceMode.Acceleration);
         }
 

@@ -34,12 +34,14 @@ namespace ElreTix.Tests
             Assert.Equal(Mathf.Lerp(0.8f, 2f, vel.magnitude / 10f), src.pitch, 3);
         }
 
-        [Fact]
-        public void DroneTurnedAwayFromHeadingZeroLevelsItself()
+        [Theory]
+        [InlineData(90f)]
+        [InlineData(-9f)] // turned left: heading 351
+        public void DroneTurnedAwayFromHeadingZeroLevelsItself(float heading)
         {
             Host.NewGame();
             var d = Host.SpawnSeated("vehicleDrone");
-            d.SetRotation(Quaternion.Euler(10f, 90f, 0f));
+            d.SetRotation(Quaternion.Euler(10f, heading, 0f));
             Engine.Step(40);
             Assert.InRange(Tilt(d), 0f, 6f);
         }
