@@ -71,8 +71,8 @@ namespace ElreTix
 
             if (!st.isInWater) return;
 
-            // Neutralize gravity and damp all motion (no bobbing)
-            rb.AddForce(-Physics.gravity, ForceMode.Acceleration);
+            // Neutralize gravity where the body has it, and damp all motion (no bobbing)
+            if (rb.useGravity) rb.AddForce(-Physics.gravity, ForceMode.Acceleration);
 
             var vel = rb.velocity;
             // Above roughly 0.01 m/s the speed decays by Lerp; below it, it snaps to zero so it

@@ -105,6 +105,7 @@ namespace ElreTix.Tests
             Assert.InRange(floating.transform.position.y, 0.7f, 1f);
             Assert.True(floating.vehicleRB.velocity.magnitude < 0.25f);
             Assert.InRange(drifting.transform.position.z, 0f, 0.3f);
+            Assert.Equal(1f, drifting.transform.position.y, 2); // in TVOL, without gravity, it holds its height
 
             Host.NewGame();
             GameManager.Instance.World.SetWater(new Vector3i(-5, -20, -5), new Vector3i(5, 9, 5));
