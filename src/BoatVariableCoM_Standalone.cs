@@ -263,9 +263,9 @@ public class BoatVariableCoM_Standalone : MonoBehaviour
         float pitchDown = Vector3.Dot(rb.angularVelocity, rb.transform.right); // rad/s
 
         bool dip1 = vy <= splashVyThreshold;
-        // This value is negative when the boat is pitching nose-down about its right axis. The Abs
+        // This value is positive when the boat is pitching nose-down about its right axis. The Abs
         // means the threshold sign in the inspector does not matter.
-        bool dip2 = pitchDown <= -Mathf.Abs(splashPitchDownRate); // needs bigger negative
+        bool dip2 = pitchDown >= Mathf.Abs(splashPitchDownRate); // needs bigger positive
 
         if (!dip1 && !dip2) return;
 

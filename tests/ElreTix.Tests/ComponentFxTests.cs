@@ -382,6 +382,19 @@ namespace ElreTix.Tests
             Assert.Equal(0, splash.emittedCount);
         }
 
+        [Theory]
+        [InlineData(1f, 4f, true)] // nose-down while the hull climbs, so only the pitch rate can fire it
+        [InlineData(-1f, 0f, false)] // nose-up: the bow rises
+        public void BowSplashFiresOnNoseDownPitchAndNotNoseUp(float pitchRate, float climb, bool splashes)
+        {
+            Host.NewGame();
+            var (rb, splash, _) = ComBoat();
+            rb.velocity = new Vector3(0f, climb, 10f);
+            rb.angularVelocity = new Vector3(pitchRate, 0f, 0f);
+            Engine.Step(20);
+            Assert.Equal(splashes, splash.emittedCount > 0);
+        }
+
         // ---- Boat wakes ----
 
         private static (Rigidbody, AudioSource, AudioSource) WakeBoat(out GameObject boat, float y)
