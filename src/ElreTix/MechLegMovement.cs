@@ -287,9 +287,8 @@ namespace ElreTix
         {
             // Pitch: forward/back from foot height difference
             Vector3 diff  = rightFootCurrent - leftFootCurrent;
-            // The horizontal span is |dx| + |dz|, not the true distance. The result is limited to
-            // ±bodyTiltMax.
-            float pitch   = Mathf.Atan2(diff.y, Mathf.Abs(diff.x) + Mathf.Abs(diff.z)) * Mathf.Rad2Deg;
+            // The result is limited to ±bodyTiltMax.
+            float pitch   = Mathf.Atan2(diff.y, HDist(rightFootCurrent, leftFootCurrent)) * Mathf.Rad2Deg;
             pitch         = Mathf.Clamp(pitch, -bodyTiltMax, bodyTiltMax);
 
             // Roll: ground slope tilts the body sideways

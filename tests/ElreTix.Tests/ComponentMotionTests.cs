@@ -336,6 +336,19 @@ namespace ElreTix.Tests
         }
 
         [Theory]
+        [InlineData(0f)]  // facing north
+        [InlineData(45f)] // facing north-east
+        public void WalkerLeansTheSameAtEveryHeading(float heading)
+        {
+            Host.NewGame();
+            MechLegMovement m = Walker(out _, Vector3.zero);
+            m.transform.rotation = Quaternion.Euler(0f, heading, 0f);
+            m.legRight.hip.localPosition += Vector3.up * 0.1f; // feet 1 apart, the right one 0.1 higher
+            Engine.Step(100);
+            Near(5.71f, Signed(m.body.localEulerAngles.z), 0.05f);
+        }
+
+        [Theory]
         [InlineData(0f, false)] // standing still: no micro-steps
         [InlineData(2f, true)]  // turning in place: steps at 0.4 of the distance
         public void WalkerStepsWhileTurningInPlaceButNotWhenIdle(float yawRate, bool steps)
