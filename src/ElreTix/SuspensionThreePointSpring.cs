@@ -118,14 +118,14 @@ namespace ElreTix
         {
             if (wheelTransform == null)
             {
-                // A wheel found late keeps the rest position cached in Awake, which stays at zero
-                // when no wheel was present then.
                 ResolveWheelTransform();
 
                 if (wheelTransform == null)
                 {
                     return;
                 }
+
+                wheelBaseLocalPosition = wheelTransform.localPosition;
             }
 
             Vector3 wheelOffset = wheelTransform.localPosition - wheelBaseLocalPosition;

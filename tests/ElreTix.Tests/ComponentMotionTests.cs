@@ -521,6 +521,19 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void ThreePointSpringWhoseWheelAppearsAfterAwakeStaysAtRest()
+        {
+            Host.NewGame();
+            var car = Obj("Car");
+            Transform bottom = Obj("Bottom", car.transform, new Vector3(0f, 0.5f, 0f)).transform;
+            Mount<SuspensionThreePointSpring>(Obj("Strut", car.transform), ("wheelPath", "Wheel"), ("springBottom", bottom), ("smoothing", 0f));
+            Engine.Step();
+            Obj("Wheel", car.transform, new Vector3(1f, -0.4f, 2f)); // found by the next Update, at its rest place
+            Engine.Step(3);
+            Near(new Vector3(0f, 0.5f, 0f), bottom.localPosition);
+        }
+
+        [Fact]
         public void WheelSmoothingEasesAGroundedTyreHoldsItInTheAirAndForgetsItOnUnload()
         {
             Host.NewGame();
