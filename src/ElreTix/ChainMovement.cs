@@ -210,7 +210,7 @@ namespace ElreTix
             // Rotate the assigned wheels based on the reference wheel's angular velocity
             RotateWheels(adjustedRPM);               
 
-            UpdateTrackSound(trackSpeed);
+            UpdateTrackSound(adjustedRPM);
         }
 
         /// <summary>
@@ -302,9 +302,6 @@ namespace ElreTix
             }
         }
 
-        /// <summary>
-        /// The argument is trackSpeed, before the ×6 scaling.
-        /// </summary>
         void UpdateTrackSound(float adjustedRPM)
         {
             if (trackAudioSource == null || !trackAudioSource.enabled)

@@ -111,7 +111,7 @@ namespace ElreTix.Tests
             Near(link + Vector3.forward * speed * 0.01f * 0.02f, Local(v, c.chainLinks[0]), 1e-4f);
             Assert.True(Quaternion.Angle(idler * Quaternion.AngleAxis(-speed * 0.02f / 0.5f * Mathf.Rad2Deg, Vector3.right), c.rotatingWheels[0].localRotation) < 0.01f);
             Assert.True(c.trackAudioSource.isPlaying);
-            Near(Mathf.Lerp(pitch, Mathf.Lerp(0.5f, 2f, speed / 6f / 1000f), 0.04f), c.trackAudioSource.pitch, 1e-5f);
+            Near(Mathf.Lerp(pitch, Mathf.Lerp(0.5f, 2f, speed / 1000f), 0.04f), c.trackAudioSource.pitch, 1e-5f); // pitch from the adjusted rpm
         }
 
         [Fact]
