@@ -111,7 +111,7 @@ namespace ElreTix.Tests
             Near(link + Vector3.forward * speed * 0.01f * 0.02f, Local(v, c.chainLinks[0]), 1e-4f);
             Assert.True(Quaternion.Angle(idler * Quaternion.AngleAxis(-speed * 0.02f / 0.5f * Mathf.Rad2Deg, Vector3.right), c.rotatingWheels[0].localRotation) < 0.01f);
             Assert.True(c.trackAudioSource.isPlaying);
-            Near(Mathf.Lerp(pitch, Mathf.Lerp(0.5f, 2f, speed / 6f / 1000f), 0.04f), c.trackAudioSource.pitch, 1e-5f);
+            Near(Mathf.Lerp(pitch, Mathf.Lerp(0.5f, 2f, speed / 1000f), 0.04f), c.trackAudioSource.pitch, 1e-5f); // pitch from the adjusted rpm
         }
 
         [Fact]
@@ -336,6 +336,19 @@ namespace ElreTix.Tests
         }
 
         [Theory]
+        [InlineData(0f)]  // facing north
+        [InlineData(45f)] // facing north-east
+        public void WalkerLeansTheSameAtEveryHeading(float heading)
+        {
+            Host.NewGame();
+            MechLegMovement m = Walker(out _, Vector3.zero);
+            m.transform.rotation = Quaternion.Euler(0f, heading, 0f);
+            m.legRight.hip.localPosition += Vector3.up * 0.1f; // feet 1 apart, the right one 0.1 higher
+            Engine.Step(100);
+            Near(5.71f, Signed(m.body.localEulerAngles.z), 0.05f);
+        }
+
+        [Theory]
         [InlineData(0f, false)] // standing still: no micro-steps
         [InlineData(2f, true)]  // turning in place: steps at 0.4 of the distance
         public void WalkerStepsWhileTurningInPlaceButNotWhenIdle(float yawRate, bool steps)
@@ -505,6 +518,19 @@ namespace ElreTix.Tests
             Near(new Vector3(0f, 0.4f, 0f), sb.Find("Bottom").localPosition);
             Near(new Vector3(1f, -0.1f, 0f), sb.Find("BallJoint").localPosition);
             Near(new Vector3(0f, 1f, 0f), sb.Find("Top").localPosition);
+        }
+
+        [Fact]
+        public void ThreePointSpringWhoseWheelAppearsAfterAwakeStaysAtRest()
+        {
+            Host.NewGame();
+            var car = Obj("Car");
+            Transform bottom = Obj("Bottom", car.transform, new Vector3(0f, 0.5f, 0f)).transform;
+            Mount<SuspensionThreePointSpring>(Obj("Strut", car.transform), ("wheelPath", "Wheel"), ("springBottom", bottom), ("smoothing", 0f));
+            Engine.Step();
+            Obj("Wheel", car.transform, new Vector3(1f, -0.4f, 2f)); // found by the next Update, at its rest place
+            Engine.Step(3);
+            Near(new Vector3(0f, 0.5f, 0f), bottom.localPosition);
         }
 
         [Fact]
