@@ -751,7 +751,8 @@ public class VehicleCarrier
         var carrier = GetVehicleById(carrierId);
         if (carrier == null)
         {
-            // Carrier entity not in world yet — queue a pending entry for it.
+            // Carrier entity not in world yet — queue a pending entry that asks the server for
+            // its state once it arrives.
             pending.Add(new PendingAction{
                 action = VehicleCarrierAction.StateRequest,
                 carrierId = carrierId,
@@ -1191,6 +1192,8 @@ public class VehicleCarrier
                         Attach_Internal_WithData(carrier, cargo, pa.localOffset, pa.localRot);
                     else if (pa.action == VehicleCarrierAction.Release && cargo != null)
                         Release_Internal(carrier, cargo, pa.keepInPlace);
+                    else if (pa.action == VehicleCarrierAction.StateRequest)
+                        Client_RequestState(carrier);
 
                     pending.RemoveAt(i);
                 }

@@ -8,8 +8,8 @@ namespace ElreTix
     public class Patch_TowSystem_PlayerInput
     {
         /// <summary>
-        /// Edge latch for the hitch key, so holding the key toggles only once; cleared whenever
-        /// there is no hitched vehicle so a key held while mounting does not fire.
+        /// Edge latch for the hitch key, so holding the key toggles only once; held set whenever
+        /// there is no hitch vehicle mounted, so a key held while mounting must be released first.
         /// </summary>
         private static bool wasPressed;
 
@@ -42,14 +42,14 @@ namespace ElreTix
             EntityVehicle mounted = GetMounted(__instance);
             if (mounted == null)
             {
-                wasPressed = false;
+                wasPressed = true;
                 return;
             }
 
             // solo los props con TowHitch=true únicamente
             if (!HasHitch(mounted))
             {
-                wasPressed = false;
+                wasPressed = true;
                 return;
             }
 
@@ -69,7 +69,7 @@ namespace ElreTix
             }
             catch { }
 
-            KeyCode key = GetKey(mounted);
+            KeyCode key = VehicleKeybinds.GetKey(mounted, -1, "TowHitchKey", GetKey(mounted));
             bool pressed = Input.GetKey(key);
             // Toggles on the rising edge only: pressed now and not pressed on the previous frame.
             if (pressed && !wasPressed)
@@ -128,7 +128,7 @@ namespace ElreTix
             catch { return false; }
         }
 
-        static KeyCode GetKey(EntityVehicle v)
+        internal static KeyCode GetKey(EntityVehicle v)
         {
             try
             {

@@ -295,10 +295,12 @@ namespace ElreTix
             {
                 lr.enabled = false;
 
-                // В idle магнит следует за смещением хитча башни.
+                // В idle магнит следует за хитчем башни: за его смещением и поворотом башни по yaw.
                 if (magnetSetup && magnetT != null && magnetGO != null && magnetGO.activeSelf && magnetIdleSaved)
                 {
-                    magnetT.position = magnetIdlePos + (GetTowerHitchWorld() - magnetIdleHitchPos);
+                    Quaternion turn = Quaternion.Euler(0f, (tower.PhysicsTransform ?? tower.transform).eulerAngles.y - magnetIdleHitchYaw, 0f);
+                    magnetT.position = GetTowerHitchWorld() + turn * (magnetIdlePos - magnetIdleHitchPos);
+                    magnetT.rotation = turn * magnetIdleRot;
                 }
                 return;
             }

@@ -117,9 +117,9 @@ namespace ElreTix {
             if (veh.EntityClass?.entityClassName == "entityBlockSeat") { showing = false; return; }
 
             showing = GetTotalSeatsFromVehicleXml(veh) > 0;
-            // F7 cycles through three states, and OnGUI draws only in state 0, so two presses hide
-            // the overlay and the third press shows it again.
-            if (Input.GetKeyDown(KeyCode.F7)) f7State = (f7State + 1) % 3;
+            // F7 toggles between two states, and OnGUI draws only in state 0, so one press hides
+            // the overlay and the next press shows it again.
+            if (Input.GetKeyDown(KeyCode.F7)) f7State = (f7State + 1) % 2;
         }
 
         void OnGUI() {
@@ -623,11 +623,9 @@ namespace ElreTix {
         static string MakeInitials(string name) {
             if (string.IsNullOrEmpty(name)) return "";
             name = name.Trim();
-            // A name of one character, or a single word, is returned whole. Only names with spaces
-            // become uppercase initials, for example "Ann Lee" becomes "AL".
-            if (name.Length <= 1) return name;
+            // Each word gives its first letter in upper case, for example "Ann Lee" becomes "AL"
+            // and "Ann" becomes "A".
             string[] parts = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            if (parts.Length <= 1) return name;
             string res = "";
             foreach (var p in parts) {
                 if (string.IsNullOrEmpty(p)) continue;

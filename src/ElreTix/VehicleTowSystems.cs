@@ -37,10 +37,9 @@ namespace ElreTix
                 if (_mi == null) return;
 
                 // Calls DrawActionRow again from its own Postfix; the action is not LAST, so the
-                // recursion stops after one level. H is the shown key here, not the configured
-                // TowHitchKey.
+                // recursion stops after one level.
                 _mi.Invoke(__instance, new object[] {
-                    Localization.T("VK_ROW_TOW_HITCH"), ACT, KeyCode.H, KeyCode.None, uiScale, innerWidth
+                    Localization.T("VK_ROW_TOW_HITCH"), ACT, Patch_TowSystem_PlayerInput.GetKey(veh), KeyCode.None, uiScale, innerWidth
                 });
             }
             catch { }
@@ -154,7 +153,7 @@ namespace ElreTix
                     return false;
 
                 // retrocede 0.1 en la normal del punto de contacto para quedar dentro del block
-                Vector3 interior = rh.point - rh.normal * 0.1f;
+                Vector3 interior = rh.point + Origin.position - rh.normal * 0.1f;
                 blockPos = World.worldToBlockPos(interior);
 
                 Vector3 lpPos = lp.GetPosition();

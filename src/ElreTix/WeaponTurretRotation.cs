@@ -332,9 +332,9 @@ namespace ElreTix
                     modelTr.localPosition = s.seatBasePosition;
                 }
 
-                // The rotation is set absolutely from the turret angles, and the cached base
-                // rotation is not combined in, so any base tilt is replaced.
-                modelTr.localRotation = q;
+                // The turret angles are applied on top of the cached base rotation, so any base
+                // turn or tilt is kept.
+                modelTr.localRotation = q * s.seatBaseRotation;
                 s.seatFollowsActive = true;
             }
             catch

@@ -59,15 +59,16 @@ namespace ElreTix.Tests
             crate.transform.position = cam.position + cam.forward * 5.5f;
             var te = new TileEntityComposite { lootListName = "crate" };
             if (locked) te.Features.Add(new TEFeatureLockable { Locked = true });
-            GameManager.Instance.World.SetTileEntity(World.worldToBlockPos(crate.transform.position), te);
+            GameManager.Instance.World.SetTileEntity(World.worldToBlockPos(crate.transform.position + Origin.position), te);
             Engine.Step();
             return te;
         }
 
         [Fact]
-        public void LootArmHintsAndFOpensTheContainerUnderTheCrosshair()
+        public void LootArmHintsAndFOpensTheContainerUnderTheCrosshairOnAShiftedOrigin()
         {
             Host.NewGame();
+            Origin.position = new Vector3(64f, 0f, 32f);
             var te = Crate("");
             Assert.Contains("[F] Loot", GameManager.Tooltips);
             Air.Press(KeyCode.F);

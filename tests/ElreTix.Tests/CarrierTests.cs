@@ -218,6 +218,26 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void ClientMountingACarrierWhoseStateCameBeforeItSpawnedRequestsItAndCarriesTheCargo()
+        {
+            Host.NewGame(client: true);
+            var carrier = Carrier(new Vector3(2f, 0f, 0f));
+            var cargo = Spawn("vehicleTowCrane", new Vector3(9f, 0f, 9f));
+            GameManager.Instance.World.RemoveEntity(carrier.entityId);
+            Deliver(State(carrier, 1, (cargo, new Vector3(0f, 2f, -1f))));
+            Engine.Step(20);
+
+            GameManager.Instance.World.AddEntity(carrier);
+            Host.Player.StartAttachToEntity(carrier, 1);
+            Engine.Step(20);
+            Assert.Single(Cm.Sent.OfType<NetPackageVehicleCarrierStateRequest>());
+            Deliver(State(carrier, 2, (cargo, new Vector3(0f, 2f, -1f)))); // the server's answer
+            Engine.Step();
+            Assert.True(VehicleCarrier.IsCargoVehicle(cargo));
+            Assert.Equal(new Vector3(2f, 2f, -1f), cargo.position);
+        }
+
+        [Fact]
         public void ClientRetriesNotifyUntilTheCargoEntityArrives()
         {
             Host.NewGame(client: true);

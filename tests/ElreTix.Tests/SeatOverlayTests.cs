@@ -63,6 +63,9 @@ namespace ElreTix.Tests
             Host.Player.bag.AddItem(new ItemStack(ItemClass.GetItem("ammoGuidedMissile"), 3));
             Engine.Step();
             Assert.True(Drew("1") && Drew("2") && Drew("AL"));
+            ((EntityAlive)v.GetAttached(0)).EntityName = "ann";
+            Engine.Step();
+            Assert.True(Drew("A") && !Drew("ann"));
             Assert.True(Drew("Ammo: 3   (ammoGuidedMissile)   Rack: 3/4"));
 
             GUI.Click("GM: AUTO");
@@ -75,7 +78,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void OverlayIsHiddenOnFootShowsNoAmmoForAnUnarmedSeatAndF7CyclesThreeStates()
+        public void OverlayIsHiddenOnFootShowsNoAmmoForAnUnarmedSeatAndF7TogglesIt()
         {
             Host.NewGame();
             Engine.Step();
@@ -83,8 +86,6 @@ namespace ElreTix.Tests
 
             Seated(0);
             Assert.True(Drew("No Ammo") && Drew("GM: -") && Drew("SEATS (TAB frees mouse)"));
-            Press(KeyCode.F7);
-            Assert.False(Drew("SEATS (TAB frees mouse)"));
             Press(KeyCode.F7);
             Assert.False(Drew("SEATS (TAB frees mouse)"));
             Press(KeyCode.F7);
@@ -293,6 +294,31 @@ namespace ElreTix.Tests
             Host.SpawnSeated(vehicle);
             Keybinds(true);
             Assert.Equal(shown, Drew("Tow Hitch") && Drew("KB: H"));
+            Keybinds(false);
+        }
+
+        [Fact]
+        public void AReboundTowHitchKeyHitchesAndHDoesNotAndTheRowDefaultsToTheXmlKey()
+        {
+            Host.NewGame();
+            TowTests.Ground();
+            var truck = Host.SpawnSeated("vehicleTowTruck");
+            Keybinds(true);
+            Mouse(EventType.MouseDown, Inside(Drawn("Button", "KB: H")), 1);
+            Engine.Step(2);
+            Press(KeyCode.G);
+            Keybinds(false);
+            GameManager.Instance.World.SpawnEntity("vehicleTrailer", new Vector3(0f, 1f, -6f));
+            Press(KeyCode.H);
+            Assert.False(VehicleTowSystem.IsTowing(truck));
+            Press(KeyCode.G);
+            Assert.True(VehicleTowSystem.IsTowing(truck));
+
+            Keybinds(true);
+            Mouse(EventType.MouseDown, Inside(Drawn("Button", "KB: G"))); // back to the default, H
+            truck.vehicle.Properties.Values["TowHitchKey"] = "L";
+            Engine.Step();
+            Assert.True(Drew("KB: H") && Drew("(def: L)"));
             Keybinds(false);
         }
     }

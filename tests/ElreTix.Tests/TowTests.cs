@@ -122,16 +122,25 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void RopeLowersTheMagnetOfTheCranesModel()
+        public void RopeLowersTheMagnetOfTheCranesModelAndTheIdleMagnetTurnsWithTheCrane()
         {
             Host.NewGame();
             Ground();
-            Host.Model("vehicleTowCrane", root => new GameObject("TowMagnet").transform.SetParent(root, false));
+            Host.Model("vehicleTowCrane", root => MG.Node(root, "TowMagnet", new Vector3(0f, 1f, 1f)));
             var crane = Host.SpawnSeated("vehicleTowCrane");
+            Transform magnet = GameObject.Find("TowMagnet").transform;
+            Vector3 idle = crane.transform.InverseTransformPoint(magnet.position);
             Press();
             Engine.Step(100);
-            Assert.Equal(crane.GetComponent<TowRopeRenderer>().TipPosition, GameObject.Find("TowMagnet").transform.position);
+            Assert.Equal(crane.GetComponent<TowRopeRenderer>().TipPosition, magnet.position);
             Assert.Null(GameObject.Find("TowMagnet_Generated"));
+
+            Press();
+            Engine.Step(100); // retracted: idle again
+            crane.SetRotation(Quaternion.Euler(0f, 180f, 0f));
+            Engine.Step();
+            MG.Near(crane.transform.TransformPoint(idle), magnet.position);
+            Assert.True(Quaternion.Angle(crane.transform.rotation, magnet.rotation) < 0.01f);
         }
 
         [Fact]
@@ -246,14 +255,19 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void HoldingTheHitchKeyTogglesOnlyOnce()
+        public void HoldingTheHitchKeyTogglesOnlyOnceAndAKeyHeldWhileMountingMustBeReleasedFirst()
         {
             Host.NewGame();
             Ground();
-            var truck = Host.SpawnSeated("vehicleTowTruck");
             Spawn("vehicleTrailer", new Vector3(0f, 1f, -6f));
+            Input.Hold(KeyCode.H);
+            Engine.Step(); // on foot with the key held
+            var truck = Host.SpawnSeated("vehicleTowTruck");
+            Engine.Step(5);
+            Assert.False(VehicleTowSystem.IsTowing(truck));
 
-            Engine.Step(); // seated with the key up: the last session may have ended with it just released
+            Input.Release(KeyCode.H);
+            Engine.Step();
             Input.Hold(KeyCode.H);
             Engine.Step(20);
 

@@ -37,13 +37,15 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void TurretTurnsAtItsSpeedWithinItsPitchLimitCarryingTheSeat()
+        public void TurretTurnsAtItsSpeedWithinItsPitchLimitCarryingTheSeatOnItsBaseTurn()
         {
             Host.NewGame();
             var v = MG.Gunner("TurretYawSpeed=90;TurretPitchMin=-10", seat: 2);
             MG.Mount(v);
             Transform yaw = MG.Find(v, "mg2_yaw"), pitch = MG.Find(v, "mg2_pitch");
+            Host.Player.ModelTransform.localRotation = Quaternion.Euler(0f, 10f, 0f); // the occupant's base turn
             Engine.Step();
+            Assert.Equal(10f, Host.Player.ModelTransform.localEulerAngles.y, 1);
             Host.Player.cameraTransform.rotation = Quaternion.Euler(-30f, 90f, 0f);
 
             Engine.Step(10);
@@ -52,7 +54,7 @@ namespace ElreTix.Tests
             Engine.Step(50);
             Assert.Equal(90f, yaw.localEulerAngles.y, 1);
             Assert.Equal(-10f, Mathf.DeltaAngle(0f, pitch.localEulerAngles.x), 1);
-            Assert.Equal(90f, Host.Player.ModelTransform.localEulerAngles.y, 1);
+            Assert.Equal(100f, Host.Player.ModelTransform.localEulerAngles.y, 1);
         }
 
         [Fact]
