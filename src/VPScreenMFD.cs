@@ -332,10 +332,10 @@ public class VPScreenMFD : VehiclePart
         float hdg = Normalize360(vehEnt.transform.rotation.eulerAngles.y);
 
         Vector3 up = vehEnt.transform.up;
-        float rollDeg  =  Mathf.Atan2(up.x, up.y) * Mathf.Rad2Deg;
-        // Up.z is clamped because floating-point drift can push it just past ±1, which would make
-        // Asin return NaN.
-        float pitchDeg = -Mathf.Asin(Mathf.Clamp(up.z, -1f, 1f)) * Mathf.Rad2Deg;
+        float rollDeg  =  Mathf.Atan2(-vehEnt.transform.right.y, up.y) * Mathf.Rad2Deg;
+        // Forward.y is clamped because floating-point drift can push it just past ±1, which would
+        // make Asin return NaN.
+        float pitchDeg = Mathf.Asin(Mathf.Clamp(vehEnt.transform.forward.y, -1f, 1f)) * Mathf.Rad2Deg;
 
         pitchDeg = Mathf.Clamp(pitchDeg, -90f, 90f);
         rollDeg  = Mathf.Clamp(rollDeg,  -180f, 180f);

@@ -115,6 +115,7 @@ namespace ElreTix
                 {
                     if (h == null) continue;
                     h.enabled = isFlight;
+                    if (!isFlight && h.rotorAudioSource != null) h.rotorAudioSource.Stop();
                     if (isFlight && h.rotorAudioSource != null)
                     {
                         // Forzar que el AudioSource suene alto en modo vuelo
@@ -928,7 +929,7 @@ namespace ElreTix
                 netPropSpinAngle = propAngle;
                 netWheelSpinAngle = wheelAngle;
 
-                gearIsDown = gearDown;
+                SetGearDown(gearDown);
 
                 flapMode = (FlapMode)Mathf.Clamp(flapModeInt, 0, 2);
 
@@ -1373,7 +1374,7 @@ namespace ElreTix
                     // Angle of attack comes from the relative wind in the body's Y/Z plane. The
                     // forward term is floored at 0.001, so the atan2 never flips to the rear half
                     // when the vehicle is nearly stopped.
-                    float aoa = Mathf.Atan2(plane.y, Mathf.Max(0.001f, plane.x));
+                    float aoa = Mathf.Atan2(plane.y, Mathf.Max(0.001f, -plane.x));
 
                     float aoaDeg = Mathf.Clamp(aoa * Mathf.Rad2Deg, -maxAoADeg, maxAoADeg);
                     aoa = aoaDeg * Mathf.Deg2Rad;
@@ -1396,7 +1397,7 @@ namespace ElreTix
                     // Takeoff assist applies only while pitching up and slower than stallSpeed *
                     // takeoffAssistSpeedMul (default 21.6 m/s). Example: at 10.8 m/s, lowT = 0.5,
                     // so lift is multiplied by 1 + 0.35 * 0.5 = 1.175.
-                    if (takeoffAssistEnabled && pitchInput > 0f && vForward < (stallSpeed * takeoffAssistSpeedMul))
+                    if (takeoffAssistEnabled && pitchInput < 0f && vForward < (stallSpeed * takeoffAssistSpeedMul))
                     {
                         float lowT = 1f - Mathf.Clamp01(vForward / Mathf.Max(0.01f, stallSpeed * takeoffAssistSpeedMul));
                         assistAdd = takeoffAssistMax * lowT;
@@ -1986,9 +1987,9 @@ namespace ElreTix
                     Vector3 currentYawVel = Vector3.Project(currentAngVel, transform.up);
                     Vector3 yawVelError = targetAngVel - currentYawVel;
 
-                    // Only the yaw-rate error along body-up is corrected, scaled by mass and
-                    // applied as acceleration.
-                    rb.AddTorque(yawVelError * rb.mass, ForceMode.Acceleration);
+                    // Only the yaw-rate error along body-up is corrected, as one velocity change
+                    // per step, so the rate settles near tvolYawRateDeg.
+                    rb.AddTorque(yawVelError, ForceMode.VelocityChange);
                 }
                 else
                 {
@@ -3259,7 +3260,7 @@ namespace ElreTix
             }
             else
             {
-                netWheelSpinAngle = Mathf.LerpAngle(netWheelSpinAngle, wheelSpinAngle, Mathf.Clamp01(Time.deltaTime * 12f));
+                wheelSpinAngle = Mathf.LerpAngle(wheelSpinAngle, netWheelSpinAngle, Mathf.Clamp01(Time.deltaTime * 12f));
             }
             
             Vector3 axis = (wheelSpinAxisLocal.sqrMagnitude < 1e-6f) ? Vector3.right : wheelSpinAxisLocal.normalized;
@@ -3268,7 +3269,7 @@ namespace ElreTix
             {
                 Transform wt = wheelVisuals[i];
                 if (wt == null) continue;
-                float activeAngle = isEntityRemote ? netWheelSpinAngle : wheelSpinAngle;
+                float activeAngle = wheelSpinAngle;
                 wt.localRotation = baseWheelRotations[i] * Quaternion.AngleAxis(activeAngle, axis);
             }
         }
@@ -3417,9 +3418,9 @@ namespace ElreTix
             }
             else
             {
-                netPropSpinAngle = Mathf.LerpAngle(netPropSpinAngle, propSpinAngle, Mathf.Clamp01(Time.deltaTime * 12f));
+                propSpinAngle = Mathf.LerpAngle(propSpinAngle, netPropSpinAngle, Mathf.Clamp01(Time.deltaTime * 12f));
             }
-            baseDeg = isEntityRemote ? netPropSpinAngle : propSpinAngle;
+            baseDeg = propSpinAngle;
 
             Vector3 axis = (propSpinAxisLocal.sqrMagnitude < 1e-6f) ? Vector3.forward : propSpinAxisLocal.normalized;
 

@@ -206,6 +206,13 @@ namespace ElreTix.Tests
             Assert.Equal(ap.vehicle.GetFuelPercent(), Mpb(status, "_Fuel01"), 4);
             Assert.Equal((1f, 1f, 0f), (Mpb(status, "_Hull01"), Mpb(status, "_EngLOk"), Mpb(status, "_ModeTVOL")));
             Assert.Equal(Air.Spool(ap), Mpb(status, "_EngL01"), 4);
+            foreach (float hdg in new[] { 0f, 90f }) // 10° nose-up, 20° right bank, heading north and east
+            {
+                ap.transform.rotation = Quaternion.Euler(-10f, hdg, -20f);
+                ap.vehicleRB.angularVelocity = Vector3.zero;
+                Engine.Step();
+                Assert.Equal((10f, 20f), (System.MathF.Round(Mpb(pfd, "_PitchDeg")), System.MathF.Round(Mpb(pfd, "_RollDeg"))));
+            }
 
             Host.Player.SendDetach();
             Engine.Step();

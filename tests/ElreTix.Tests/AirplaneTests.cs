@@ -118,11 +118,27 @@ namespace ElreTix.Tests
             Assert.Equal(0f, Air.Spool(ap));
         }
 
+        // Body-up force (lift, a little vertical drag) of one plane step, the nose level and the path 5° below it.
+        [Theory]
+        [InlineData(30f, KeyCode.None, 6100f)]
+        [InlineData(15f, KeyCode.C, 1400f)]
+        [InlineData(15f, KeyCode.Space, 1270f)]
+        public void LiftFollowsTheAngleOfAttackAndTheTakeoffAssistHelpsWhilePullingUp(float speed, KeyCode key, float lift)
+        {
+            Host.NewGame();
+            var ap = Air.Seated(new Vector3(0f, 300f, 0f));
+            Input.Hold(key);
+            Engine.Step();
+            Vector3 v = ap.vehicleRB.velocity = Quaternion.AngleAxis(5f, Vector3.right) * Vector3.forward * speed;
+            Engine.Step();
+            Assert.InRange(1000f * ((ap.vehicleRB.velocity.y - v.y) / Time.fixedDeltaTime + 9.81f), lift - 40f, lift + 40f);
+        }
+
         [Fact]
         public void TvolHoldsAClimbRateStrafesOnQAndTiltsOnW()
         {
             Host.NewGame();
-            Air.Set("startInTVOL=true");
+            Air.Set("startInTVOL=true;tvolUseDirectYaw=true");
             var ap = (EntityAirplanePro)Host.SpawnSeated("vehicleAirplanePro");
             Rigidbody rb = ap.vehicleRB;
             Input.Hold(KeyCode.Space);
@@ -142,6 +158,11 @@ namespace ElreTix.Tests
             Assert.InRange(Vector3.Angle(ap.transform.up, Vector3.up), 10f, 20f);
             Vector3 heading = Vector3.ProjectOnPlane(ap.transform.forward, Vector3.up).normalized;
             Assert.True(ap.transform.forward.y < 0f && Vector3.Dot(rb.velocity, heading) > 2f, ap.transform.forward + " " + rb.velocity);
+
+            Input.Release(KeyCode.W);
+            Input.Hold(KeyCode.D); // direct yaw: D turns at about tvolYawRateDeg (90 °/s)
+            Engine.Step(50);
+            Assert.InRange(Vector3.Dot(rb.angularVelocity, ap.transform.up) * Mathf.Rad2Deg, 85f, 91f);
         }
 
         [Fact]
@@ -338,7 +359,11 @@ namespace ElreTix.Tests
         {
             Host.NewGame();
             Air.Set("vehicleFlightMode=delorean");
-            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g => Air.Add(g, "Rotor").gameObject.AddComponent<HelicopterRotorSoundController>());
+            var ap = Air.Seated(new Vector3(0f, 50f, 0f), g =>
+            {
+                var r = Air.Add(g, "Rotor").gameObject;
+                r.AddComponent<HelicopterRotorSoundController>().rotorAudioSource = r.AddComponent<AudioSource>();
+            });
             var heli = Air.Part<HelicopterRotorSoundController>(ap, "Rotor");
             var engine = (VPEngine)ap.vehicle.FindPart("engine");
             Air.Press(KeyCode.T);
@@ -346,7 +371,7 @@ namespace ElreTix.Tests
             Assert.True(heli.enabled);
             Air.Press(KeyCode.T);
             Assert.Equal("airplane_taxi_accel", engine.gears.Single().accelSoundName);
-            Assert.False(heli.enabled);
+            Assert.False(heli.enabled || heli.rotorAudioSource.isPlaying);
         }
 
         [Fact]
@@ -381,8 +406,9 @@ namespace ElreTix.Tests
         public void VisualsSyncFromTheDriverThroughTheServerToRemoteCopies()
         {
             Host.NewGame(client: true);
-            Action<Transform> model = g => { Air.Add(g, "M/AileronLeft"); Air.Add(g, "M/AileronRight"); };
-            var ap = Air.Seated(new Vector3(0f, 50f, 0f), model);
+            Air.Ground(99.3f); // a high runway: the gear retracts while the wheels roll
+            Action<Transform> model = g => { foreach (string p in new[] { "M/AileronLeft", "M/AileronRight", "M/Prop", "M/Wheel" }) Air.Add(g, p); Air.Anim(g, "GameObject/M/Fuselage", "Airplaneanim"); };
+            var ap = Air.Seated(new Vector3(0f, 100f, 0f), model);
             int id = ap.entityId;
             Input.Hold(KeyCode.D);
             Engine.Step(50);
@@ -398,11 +424,17 @@ namespace ElreTix.Tests
             Assert.True(Air.Angle(server.ModelTransform.Find("M/AileronLeft"), -30f, Vector3.forward) < 0.1f);
 
             Host.NewGame(client: true);
+            Air.Ground(49.3f);
             var remote = Air.Spawn(new Vector3(0f, 50f, 0f), model, id);
             remote.isEntityRemote = true;
+            remote.vehicleRB.isKinematic = true; // the network moves it: rolling at 1 m/s
+            remote.vehicleRB.velocity = Vector3.forward;
             relayed.ProcessPackage(GameManager.Instance.World, GameManager.Instance);
-            Engine.Step(25);
+            Engine.Step(60);
             Assert.True(Air.Angle(remote.ModelTransform.Find("M/AileronRight"), 30f, Vector3.forward) < 0.1f);
+            Assert.Equal(1f, Air.Part<Animator>(remote, "GameObject/M/Fuselage").normalizedTime); // synced gear-up below 60 m
+            foreach (var (part, angle, axis) in new[] { ("M/Prop", "propAngle", Vector3.forward), ("M/Wheel", "wheelAngle", Vector3.right) })
+                Assert.True(Air.Angle(remote.ModelTransform.Find(part), (float)Air.Get(relayed, angle), axis) < 0.1f, part + " " + Air.Get(relayed, angle));
         }
 
         [Theory]
