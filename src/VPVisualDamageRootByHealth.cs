@@ -457,6 +457,7 @@ public class VPVisualDamageRootByHealth : VehiclePart
 
         bool engineOn = !stutterEngineOff;
         bool callOk = SetEngineByVPEngine(engineOn, false);
+        PushCriticalMaps(lastState);
 
         if (stutterEngineOff)
             stutterTimer = UnityEngine.Random.Range(Mathf.Max(0.01f, Mathf.Min(criticalOffMin, criticalOffMax)), Mathf.Max(0.01f, Mathf.Max(criticalOffMin, criticalOffMax)));

@@ -1170,7 +1170,7 @@ public class VehicleCarrier
 
                 if (now < pa.nextTryAt) continue;
 
-                if (now - pa.createdAt > PENDING_MAX_AGE)
+                if (now - pa.createdAt > PENDING_MAX_AGE && pa.action != VehicleCarrierAction.StateRequest)
                 {
                     if (IsClient)
                     {

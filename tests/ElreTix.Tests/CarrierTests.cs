@@ -225,7 +225,7 @@ namespace ElreTix.Tests
             var cargo = Spawn("vehicleTowCrane", new Vector3(9f, 0f, 9f));
             GameManager.Instance.World.RemoveEntity(carrier.entityId);
             Deliver(State(carrier, 1, (cargo, new Vector3(0f, 2f, -1f))));
-            Engine.Step(20);
+            Engine.Step(500); // 10 s, past the pending retries' age limit
 
             GameManager.Instance.World.AddEntity(carrier);
             Host.Player.StartAttachToEntity(carrier, 1);

@@ -161,8 +161,13 @@ namespace ElreTix.Tests
             Assert.Contains(Audio.Manager.Played, h => h.soundName == "ui_denied" && h.loop && !h.stopped);
 
             Input.Hold(KeyCode.W); // full throttle gets criticalPowerMul (0.55) of the motor torque
-            for (int i = 0; i < 100 && v.wheels[0].wheelC.motorTorque == 0f; i++) Engine.Step();
-            Assert.Equal(0.55f * v.vehicle.MotorTorque, v.wheels[0].wheelC.motorTorque, 2);
+            Engine.Step();
+            for (int i = 0; i < 200; i++)
+            {
+                bool on = v.IsEngineRunning; // the wheels take their forces before the stutter's flip
+                Engine.Step();
+                Assert.Equal(on ? 0.55f * v.vehicle.MotorTorque : 0f, v.wheels[0].wheelC.motorTorque, 2);
+            }
             while (!v.IsEngineRunning) Engine.Step();
             v.vehicle.fuelLevel = 0.0001f;
             Engine.Step();
