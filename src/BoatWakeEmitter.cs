@@ -124,6 +124,8 @@ public class BoatWakeEmitter : MonoBehaviour
 
             // Por si estaba arrancado en la escena
             wakeParticles.Stop(true, ParticleSystemStopBehavior.StopEmitting);
+            var emission = wakeParticles.emission;
+            emission.enabled = false;
         }
 
         if (requireWater)

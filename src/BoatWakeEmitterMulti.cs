@@ -146,6 +146,8 @@ public class BoatWakeEmitterMulti : MonoBehaviour
                 // Particles are emitted only through Emit calls, so the system's own emission is
                 // stopped. World space lets released particles stay behind as the boat moves.
                 e.ps.Stop(true, ParticleSystemStopBehavior.StopEmitting);
+                var emission = e.ps.emission;
+                emission.enabled = false;
             }
         }
 
@@ -362,12 +364,12 @@ public class BoatWakeEmitterMulti : MonoBehaviour
             {
                 if (e.useRotation3D)
                 {
-                    Vector3 rEuler = e.fixedRotationEuler * Mathf.Deg2Rad;
+                    Vector3 rEuler = e.fixedRotationEuler;
                     ep.rotation3D = rEuler; // asignar DENTRO del struct
                 }
                 else
                 {
-                    ep.rotation = e.fixedRotationEuler.y * Mathf.Deg2Rad; // rotación Z
+                    ep.rotation = e.fixedRotationEuler.z; // rotación Z
                 }
             }
 
