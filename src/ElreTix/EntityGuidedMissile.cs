@@ -149,10 +149,13 @@ namespace ElreTix
 
             if (this.targetId == -1)
             {
-                // With no target the fallback point is rebuilt at least 5 blocks ahead, which
-                // keeps it outside the 3-block fuse.
+                // With no target the fallback point is rebuilt at least 5 blocks ahead
+                // horizontally, which keeps it outside the 3-block fuse.
                 float fallbackDist = Mathf.Max(5f, cfg.fallbackDistance);
                 this.fallbackWorld = spawnWorld + (straightDirWorld * fallbackDist);
+                Vector3 flatDir = new Vector3(straightDirWorld.x, 0f, straightDirWorld.z);
+                if (flatDir.magnitude * fallbackDist < 5f)
+                    this.fallbackWorld = spawnWorld + ((flatDir.sqrMagnitude > 0.0001f ? flatDir.normalized : Vector3.forward) * 5f);
             }
             else
             {
