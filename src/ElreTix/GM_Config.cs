@@ -291,16 +291,15 @@ public static class GM_Config
             for (int i = 0; i < parts.Length; i++) parts[i] = parts[i].Trim();
             cfg.ammoItems = parts;
             // Set initial selected
-            if (string.IsNullOrEmpty(cfg.ammoItem) && cfg.ammoItems.Length > 0)
+            if (cfg.ammoItems.Length > 0 && Array.IndexOf(cfg.ammoItems, cfg.ammoItem) < 0)
                 cfg.ammoItem = cfg.ammoItems[0];
         }
         else
         {
             // Clearing the list here means a seat without AmmoItems drops any list left on cfg by
-            // an earlier refresh. The single AmmoItem key is read only when no item is set yet.
+            // an earlier refresh. The single AmmoItem key, when set, replaces the current item.
             cfg.ammoItems = null;
-            if (string.IsNullOrEmpty(cfg.ammoItem))
-                cfg.ammoItem = seatCfg.GetString("AmmoItem", cfg.ammoItem);
+            cfg.ammoItem = seatCfg.GetString("AmmoItem", cfg.ammoItem);
         }
         cfg.ammoSwitchKey = seatCfg.GetKey("AmmoSwitchKey", cfg.ammoSwitchKey);
         cfg.ammoSwitchSnd = seatCfg.GetString("AmmoSwitchSnd", cfg.ammoSwitchSnd);
