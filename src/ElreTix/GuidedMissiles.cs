@@ -181,7 +181,7 @@ namespace ElreTix
                                     try { ab = AssetBundle.LoadFromFile(abPath); }
                                     catch { ab = null; }
                                 }
-                                if (ab != null) _impactFxBundleCache[abPath] = ab;
+                                if (ab != null && !fromLoaded) _impactFxBundleCache[abPath] = ab;
                             }
                             if (ab == null) continue;
                             prefab = LoadFxPrefabFromBundle(ab, assetName);
@@ -535,9 +535,12 @@ namespace ElreTix
             if (world == null) return;
             // host 自己不重复（host 自己发的时候会在 ServerHandleFire 里直接本地生成）
             if (!world.IsRemote()) return;
-            MarkAck(shooterId, fireSeqBase);
+            EntityPlayerLocal lpOwn = null;
+            try { lpOwn = world.GetPrimaryPlayer(); } catch { lpOwn = null; }
+            bool isOwn = lpOwn != null && lpOwn.entityId == ownerPlayerId;
+            if (isOwn) MarkAck(shooterId, fireSeqBase);
             long vk = Key(shooterId, fireSeqBase);
-            bool hasLocal = localVisualsByKey.TryGetValue(vk, out List<MissileVisualMP> li) && li != null && li.Count > 0;
+            bool hasLocal = localVisualsByKey.TryGetValue(vk, out List<MissileVisualMP> li) && li != null && li.Count > 0 && isOwn;
             if (hasLocal)
             {
                 try
@@ -693,7 +696,7 @@ namespace ElreTix
             if (!string.IsNullOrEmpty(ammoName))
             {
                 ammoName = ammoName.Trim();
-                if (!string.IsNullOrEmpty(ammoName))
+                if (!string.IsNullOrEmpty(ammoName) && Array.Exists(GetAmmoList(cfg), a => string.Equals(a, ammoName, StringComparison.OrdinalIgnoreCase)))
                     cfg.ammoItem = ammoName;
             }
 
