@@ -13,6 +13,8 @@ namespace ElreTix
         public WheelCollider targetWheelCollider; // Reference to the WheelCollider
 
         private Vector3 previousPosition;
+        private Vector3 measuredVelocity;
+        private int fixedSteps;
         private ParticleSystem.EmissionModule[] particleEmissions;
         private ParticleSystem.MainModule[] particleMainModules;
 
@@ -44,13 +46,24 @@ namespace ElreTix
             previousPosition = targetRigidbody.position;
         }
 
+        void FixedUpdate()
+        {
+            fixedSteps++;
+        }
+
         void Update()
         {
             if (targetRigidbody == null || targetWheelCollider == null) return;
 
-            // Calculate velocity based on the position change
-            Vector3 velocity = (targetRigidbody.position - previousPosition) / Time.deltaTime;
-            previousPosition = targetRigidbody.position;
+            // Calculate velocity based on the position change over the physics steps since the
+            // last measurement; a frame without a step keeps the last value
+            if (fixedSteps > 0)
+            {
+                measuredVelocity = (targetRigidbody.position - previousPosition) / (fixedSteps * Time.fixedDeltaTime);
+                previousPosition = targetRigidbody.position;
+                fixedSteps = 0;
+            }
+            Vector3 velocity = measuredVelocity;
 
             // Adjust particle emission while the wheel touches water; off water, emission is off
             if (particleEmissions != null)

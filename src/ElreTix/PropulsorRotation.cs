@@ -16,6 +16,8 @@ namespace ElreTix
         public float maxRotationAngle = 45f; // Maximum rotation angle in degrees
         public float rotationSmoothness = 5f; // Smoothness of rotation
         private Vector3 previousPosition;
+        private Vector3 measuredVelocity;
+        private int fixedSteps;
         private ParticleSystem.EmissionModule[] particleEmissions;
         private ParticleSystem.MainModule[] particleMainModules;
 
@@ -46,13 +48,24 @@ namespace ElreTix
             previousPosition = targetRigidbody.position;
         }
 
+        void FixedUpdate()
+        {
+            fixedSteps++;
+        }
+
         void Update()
         {
             if (targetRigidbody == null) return;
 
-            // Calculate velocity based on the position change
-            Vector3 velocity = (targetRigidbody.position - previousPosition) / Time.deltaTime;
-            previousPosition = targetRigidbody.position;
+            // Calculate velocity based on the position change over the physics steps since the
+            // last measurement; a frame without a step keeps the last value
+            if (fixedSteps > 0)
+            {
+                measuredVelocity = (targetRigidbody.position - previousPosition) / (fixedSteps * Time.fixedDeltaTime);
+                previousPosition = targetRigidbody.position;
+                fixedSteps = 0;
+            }
+            Vector3 velocity = measuredVelocity;
 
             // Adjust rotation to align with the velocity
             if (velocity.sqrMagnitude > 0.01f)
