@@ -296,9 +296,9 @@ namespace ElreTix
             if (debugLogs) Debug.Log("[RotorWashController] SetSurface requested: " + s + " (current=" + currentSurface + ")");
             currentSurface = s;
 
-            // Force immediate update - stops wrong emitters AND starts correct emitter immediately
+            // Force immediate update - stops wrong emitters AND, while enabled, starts correct emitter immediately
             // This ensures the effect switches instantly when leaving biome boundaries
-            ApplySurfaceImmediate(forceReset: true);
+            ApplySurfaceImmediate(forceReset: enabled);
         }
 
         public void SetIntensity(float v01) => intensity01 = Mathf.Clamp01(v01);
