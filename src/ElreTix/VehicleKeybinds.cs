@@ -102,7 +102,7 @@ namespace ElreTix
                 if (kv.Key.IndexOf(PREF_PREFIX + vehType + "_S", StringComparison.OrdinalIgnoreCase) >= 0)
                     toRemove.Add(kv.Key);
             foreach (string k in toRemove) cache.Remove(k);
-            // 同时通过写入 KeyCode.None 把磁盘值也清掉。
+            // 同时删除磁盘上的存储值。
             try
             {
                 // Only these names are reset on disk, and only at seat -1; "FreeLookToggle" and
@@ -117,8 +117,8 @@ namespace ElreTix
                 foreach (var n in names)
                 {
                     string id = MakeId(vehType, -1, n);
-                    // 0 is KeyCode.None, so later reads return None rather than the XML fallback.
-                    SdPlayerPrefs.SetInt(id, 0);
+                    // With the stored value removed, later reads return the XML fallback.
+                    SdPlayerPrefs.DeleteKey(id);
                 }
                 SdPlayerPrefs.Save();
             }
