@@ -325,13 +325,15 @@ namespace ElreTix
                     tb.swayDamping=GetFloatProp(ch,"TowHitchSwayDamping",0.08f);tb.approachSpeed=GetFloatProp(ch,"TowHitchApproachSpeed",3f);
     tb.aerialApproach=lnk.isAerial;
                     tb.targetTower=ch;tb.targetLocalOnTower=hf;tb.anchorLocalOnCargo=hb;tb.isClientSide=false;tb.isApproaching=false;
+                    Vector3 ha=hf;
+                    if(lnk.isAerial&&tb.aerialRopeLength>0f){var tt=ch.PhysicsTransform??ch.transform;ha=tt.InverseTransformPoint(tt.TransformPoint(hf)-Vector3.up*tb.aerialRopeLength);}
                     lnk.trailerBehaviour=tb;
                     // The scaled mass is based on the original mass, not the current one, so
                     // repeated repairs do not keep shrinking it. The mass is never below 0.5.
                     ccm.mass=Mathf.Max(0.5f,lnk.origMass>0f?lnk.origMass*GetFloatProp(cc,"TowableMassScale",0.15f):ccm.mass);
                     ccm.drag=0f;ccm.angularDrag=0.05f;
                     ccm.useGravity=true;ccm.detectCollisions=true;ccm.isKinematic=false;ccm.WakeUp();
-                    Attach_FinalizeJoint(ch,cc,lnk,hf,hb);
+                    Attach_FinalizeJoint(ch,cc,lnk,ha,hb);
                     // The attach is broadcast again so clients that missed the state, or hold a
                     // stale link, resynchronise.
                     BroadcastTowSync(lnk.towerId,lnk.cargoId,true);
@@ -613,7 +615,7 @@ namespace ElreTix
             if (lnk == null) return;
             // The pending arrival callback is cleared first, so an approach that is still running
             // cannot create a joint after detach.
-            if (lnk.trailerBehaviour != null) { lnk.trailerBehaviour.isApproaching = false; lnk.trailerBehaviour.onArrived = null; }
+            if (lnk.trailerBehaviour != null) { if (lnk.trailerBehaviour.isApproaching && !lnk.trailerBehaviour.isClientSide && lnk.cargoRB != null) lnk.cargoRB.isKinematic = false; lnk.trailerBehaviour.isApproaching = false; lnk.trailerBehaviour.onArrived = null; }
             if (IsServer) {
                 if (lnk.joint != null) { UnityEngine.Object.Destroy(lnk.joint); lnk.joint = null; }
                 if (lnk.cargoRB != null) {
