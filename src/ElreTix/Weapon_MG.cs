@@ -463,7 +463,7 @@ private static State Get(int vehicleId, int seat)
         }
         else
         {
-            // Final fallback: trust the packet seat (clamped).
+            // Final fallback: use the packet seat (clamped) only if the shooter occupies it.
             try
             {
                 int maxCount = Mathf.Max(1, vehicleEnt.GetAttachMaxCount());
@@ -475,6 +475,8 @@ private static State Get(int vehicleId, int seat)
             }
 
             try { mgEnt = vehicleEnt.GetAttached(serverSeat); } catch { mgEnt = null; }
+            if (mgEnt == null || mgEnt.entityId != shooter.entityId)
+                return;
         }
     }
 
