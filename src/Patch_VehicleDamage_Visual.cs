@@ -37,6 +37,7 @@ public static class Patch_VehicleDamage_Visual
     {
         public bool[] Punctured;
         public WheelOriginalData[] Original;
+        public EntityVehicle Owner;
 
         public VehiclePunctureState(int wheelCount)
         {
@@ -56,6 +57,7 @@ public static class Patch_VehicleDamage_Visual
         /// </summary>
         public readonly HashSet<string> DestroyedBoxes =
             new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        public EntityVehicle Owner;
     }
 
     private static readonly Dictionary<int, BodyState> BodyStates = new Dictionary<int, BodyState>();
@@ -73,12 +75,13 @@ public static class Patch_VehicleDamage_Visual
             return null;
 
         VehiclePunctureState state;
-        if (!WheelStates.TryGetValue(vehicle.entityId, out state) || state == null)
+        if (!WheelStates.TryGetValue(vehicle.entityId, out state) || state == null
+            || !object.ReferenceEquals(state.Owner, vehicle))
         {
             var wheels = vehicle.wheels;
             int count = wheels != null ? wheels.Length : 0;
 
-            state = new VehiclePunctureState(count);
+            state = new VehiclePunctureState(count) { Owner = vehicle };
 
             // Guardamos valores ORIGINALES una sola vez por vehículo
             for (int i = 0; i < count; i++)
@@ -111,9 +114,10 @@ public static class Patch_VehicleDamage_Visual
             return null;
 
         BodyState state;
-        if (!BodyStates.TryGetValue(vehicle.entityId, out state) || state == null)
+        if (!BodyStates.TryGetValue(vehicle.entityId, out state) || state == null
+            || !object.ReferenceEquals(state.Owner, vehicle))
         {
-            state = new BodyState();
+            state = new BodyState { Owner = vehicle };
             BodyStates[vehicle.entityId] = state;
         }
 
