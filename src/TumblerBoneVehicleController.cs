@@ -85,8 +85,14 @@ public class TumblerBoneVehicleController : MonoBehaviour
 
     private void OnEnable()
     {
-        // Both Awake and OnEnable call Initialize, so on the first enable it runs twice and rest
-        // poses are captured again.
+        // Awake already initializes. Later enables only re-seed the position, so rest poses and
+        // cached FX base values keep their original values.
+        if (initialized)
+        {
+            previousPosition = transform.position;
+            hasPreviousPose = true;
+            return;
+        }
         Initialize();
     }
 
