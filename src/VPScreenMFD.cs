@@ -36,6 +36,7 @@ public class VPScreenMFD : VehiclePart
     // cached
     private float lastAlt;
     private float vsMs;
+    private int lastVsFrame = -1;
     private Rigidbody cachedRb;
     private int cachedVehId = -1;
 
@@ -304,8 +305,9 @@ public class VPScreenMFD : VehiclePart
         float a = vehEnt.position.y;
 
         // VS aprox
-        if (dt > 0.0001f)
+        if (dt > 0.0001f && lastVsFrame != Time.frameCount)
         {
+            lastVsFrame = Time.frameCount;
             float instVs = (a - lastAlt) / dt; // m/s
             // The vertical speed is smoothed by moving 15% toward each new sample. A steady 10 m/s
             // climb reads about 1.5, then 2.8, then 3.9 m/s over the first three frames.
