@@ -91,6 +91,25 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void SecondPressWhileTheTrailerIsStillApproachingFreesItsBodySoItFallsOntoItsWheels()
+        {
+            Host.NewGame();
+            Ground();
+            var truck = Host.SpawnSeated("vehicleTowTruck");
+            var trailer = Spawn("vehicleTrailer", new Vector3(0f, 2f, -6f));
+            Press();
+            Engine.Step(5);
+            Assert.True(trailer.GetComponent<VehicleTowSystem.TowedTrailerBehaviour>().isApproaching);
+
+            Press();
+            Assert.False(VehicleTowSystem.IsTowing(truck));
+            Assert.False(trailer.vehicleRB.isKinematic);
+            Engine.Step(30);
+            Assert.True(trailer.position.y < 1.2f);
+            Assert.Equal(2, trailer.wheelsOnGround);
+        }
+
+        [Fact]
         public void RopeLowersMagnetThenHooksTowableInReachAndDrawsSaggingRopeFromXml()
         {
             Host.NewGame();
@@ -204,6 +223,25 @@ namespace ElreTix.Tests
             GameManager.Stop();
             Assert.Equal(-1, VehicleTowSystem.GetTowerIdForCargo(trailer.entityId));
             Assert.Equal(800f, rb.mass);
+        }
+
+        [Fact]
+        public void ServerRebuildsLostJointOfAnAerialTowAtTheRopeEndBelowTheHitch()
+        {
+            Host.NewGame();
+            Ground();
+            var crane = Host.SpawnSeated("vehicleTowCrane");
+            crane.vehicle.Properties.Values["TowHitchAerial"] = "true";
+            var trailer = Spawn("vehicleTrailer", new Vector3(0f, 1f, -7f));
+            Press();
+            Engine.Step(100);
+            Press();
+            for (int i = 0; i < 200 && trailer.GetComponent<ConfigurableJoint>() == null; i++) Engine.Step();
+            Object.Destroy(trailer.GetComponent<ConfigurableJoint>());
+
+            Engine.Step();
+            // The 3 m rope hangs from the hitch at (0, 3, -2): the load stays at its end.
+            MG.Near(new Vector3(0f, 0f, -2f), trailer.GetComponent<ConfigurableJoint>().connectedAnchor);
         }
 
         [Fact]
