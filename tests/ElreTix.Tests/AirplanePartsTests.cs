@@ -24,13 +24,14 @@ namespace ElreTix.Tests
         public void RotorWashFollowsSpoolHeightAndTheBiomeBelowUnlessTheVehicleTurnsItOff(string props, bool on)
         {
             Host.NewGame();
-            Air.Ground();
+            Air.Ground(0f, 16).name = "terrainCollider"; // ground the wash accepts
             GameManager.Instance.World.Biome = new BiomeDefinition(BiomeDefinition.BiomeType.desert);
             var wash = SpawnWithWash(3f, "startInTVOL=true;" + props);
             Assert.InRange(wash.intensity01, 0.55f, 0.7f);
             Assert.Equal("Desert", Air.Get(wash, "currentSurface").ToString());
             Assert.Equal(on, wash.enabled);
             Assert.Equal(on ? wash.intensity01 : 0f, (float)Air.Get(wash, "currentAlpha"), 3);
+            Assert.Equal(on, wash.desert.left.isPlaying); // the airplane's switch to Desert never restarts a wash turned off
         }
 
         [Theory]

@@ -387,7 +387,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void PropulsorTurnsTowardTravelWithinItsPitchLimitAndExhaustFollowsSpeed()
+        public void PropulsorTurnsTowardTravelWithinItsPitchLimitAndExhaustFollowsSpeedSteadilyWhenFramesOutrunPhysics()
         {
             Host.NewGame();
             PropulsorRotation p = Propulsor(new Vector3(0f, 3f, 4f));
@@ -402,6 +402,14 @@ namespace ElreTix.Tests
             Near(0.3f, ps.main.startSizeXMultiplier);
             Assert.True(ps.emission.enabled);
 
+            Time.timeScale = 0.5f; // frames outrun the physics: every second frame has no step
+            for (int i = 0; i < 6; i++)
+            {
+                Engine.Step();
+                Assert.True(ps.emission.enabled);
+                Near(50f, ps.emission.rateOverTime.constant, 0.05f);
+            }
+            Time.timeScale = 1f;
             p.targetRigidbody.velocity = Vector3.zero;
             Engine.Step();
             Assert.False(ps.emission.enabled);

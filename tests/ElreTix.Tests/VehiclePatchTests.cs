@@ -66,7 +66,7 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void HitOnAWheelPuncturesItsTyreAndAStrongHitOnAPanelHidesIt()
+        public void HitOnAWheelPuncturesItsTyreAndAStrongHitOnAPanelHidesItAgainOnTheVehicleLoadedBackUnderItsId()
         {
             Host.NewGame();
             var v = Host.SpawnSeated("vehicle4WS");
@@ -86,6 +86,20 @@ namespace ElreTix.Tests
             Assert.False(tyre.enabled);
             Assert.True(rim.enabled && otherTyre.enabled);
             Assert.False(panel.enabled);
+
+            int id = v.entityId; // unloaded and loaded again under its id: a fresh vehicle, whole again
+            v.MarkToUnload();
+            Engine.Step();
+            EntityFactory.nextEntityID = id;
+            v = Spawn("vehicle4WS");
+            Assert.Equal(id, v.entityId);
+            tyre = Mesh(v.ModelTransform, "T1");
+            panel = Mesh(v.ModelTransform, "Box2");
+            v.rand = new GameRandom(1);
+            Hit(v, EnumDamageTypes.Piercing, "Wheel1", 10);
+            Hit(v, EnumDamageTypes.Bashing, "Box2", 10);
+            Assert.Equal(0.3f, v.wheels[1].wheelC.radius, 3);
+            Assert.False(tyre.enabled || panel.enabled);
         }
 
         [Fact]
