@@ -209,6 +209,18 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void ServerFireNamingNoAmmoTakesTheFirstItemTheSeatListsOverTheVehiclesAmmoItem()
+        {
+            Host.NewGame();
+            var v = Vehicle(new Vector3(0f, 1f, 0f));
+            v.EntityClass.Properties.Values["GM_AmmoItem"] = Unguided;
+            var p = Rider(v, 2, 1); // seat 2 lists only the guided missile
+            Give(p, Unguided, 1);
+            Deliver(Fire(p, v, ammo: ""), p);
+            Assert.Equal((0, 1), (Count(p), Count(p, Unguided)));
+        }
+
+        [Fact]
         public void LockedMissileTurnsOntoItsTargetAndExplodesThere()
         {
             var v = Gunner();
@@ -285,6 +297,20 @@ namespace ElreTix.Tests
             Engine.Step(400);
             Assert.Equal(2, Net.Sent.OfType<NetPackageGuidedMissileImpact>().Count());
             Assert.Empty(GameManager.Instance.Explosions);
+        }
+
+        [Fact]
+        public void AnotherSeatsBroadcastWithTheSameSequenceLeavesThePredictedMissilesToTheirOwnBroadcast()
+        {
+            var v = Gunner(client: true);
+            var other = Rider(v, 2, 0);
+            Press(KeyCode.G);
+            var predicted = Missiles();
+            Deliver(new NetPackageGuidedMissileVisualSpawn().Setup(other.entityId, v.entityId, -1, 2, 2, Ahead, Ahead, 16, Ammo, false, null));
+            Assert.Equal(4, Missiles().Count);
+            Deliver(new NetPackageGuidedMissileVisualSpawn().Setup(Host.Player.entityId, v.entityId, -1, 1, 2, Ahead, Ahead, 16, Ammo, false, null));
+            Assert.All(predicted, m => Assert.True(m == null));
+            Assert.Equal(4, Missiles().Count);
         }
 
         [Fact]
@@ -421,6 +447,17 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void SeatsSingleAmmoItemReplacesTheVehiclesAmmoItemForTheFireKey()
+        {
+            var v = Gunner(ammo: 2);
+            Give(Host.Player, Unguided, 1); // its rack holds one
+            v.EntityClass.Properties.Values["GM_AmmoItem"] = Ammo;
+            v.EntityClass.Properties.Values["VW_Seat1"] = "Weapon=GM;AmmoItem=ammoMissileUnguided;WeaponNode=rail_left,rail_right";
+            Press(KeyCode.G);
+            Assert.Equal((2, 0), (Count(Host.Player), Count(Host.Player, Unguided)));
+        }
+
+        [Fact]
         public void AlternateFireLaunchesOneMissilePerShotFromTheNextHardpoint()
         {
             var v = Gunner();
@@ -519,6 +556,19 @@ namespace ElreTix.Tests
             Assert.InRange(last.x, -0.1f, 0.1f);
             Assert.InRange(last.z, z - 8f, z + 8f);
             Assert.Equal(explosions, GameManager.Instance.Explosions.Count);
+        }
+
+        [Fact]
+        public void MissileEntityFiredStraightUpWithoutALockClimbsInsteadOfFusingBesideTheShooter()
+        {
+            Host.NewGame();
+            var shooter = Vehicle(new Vector3(0f, 1f, 0f));
+            GM_Hardpoints.SpawnOneMissile(W, EntityClass.FromString(GuidedMissiles.MissileEntityClassName), Host.Player.entityId, shooter.entityId,
+                -1, Ahead, new MissileConfig { ammoItem = Ammo }, new Vector3(0f, 2f, 3f), new Vector3(-90f, 0f, 0f), false);
+            var m = W.Entities.list.OfType<EntityGuidedMissile>().Single();
+            Engine.Step(10);
+            Assert.Empty(GameManager.Instance.Explosions);
+            Assert.True(m.GetPosition().y > 10f);
         }
 
         [Theory]
