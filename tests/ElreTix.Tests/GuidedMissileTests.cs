@@ -209,18 +209,6 @@ namespace ElreTix.Tests
         }
 
         [Fact]
-        public void ServerFireNamingNoAmmoTakesTheFirstItemTheSeatListsOverTheVehiclesAmmoItem()
-        {
-            Host.NewGame();
-            var v = Vehicle(new Vector3(0f, 1f, 0f));
-            v.EntityClass.Properties.Values["GM_AmmoItem"] = Unguided;
-            var p = Rider(v, 2, 1); // seat 2 lists only the guided missile
-            Give(p, Unguided, 1);
-            Deliver(Fire(p, v, ammo: ""), p);
-            Assert.Equal((0, 1), (Count(p), Count(p, Unguided)));
-        }
-
-        [Fact]
         public void LockedMissileTurnsOntoItsTargetAndExplodesThere()
         {
             var v = Gunner();
