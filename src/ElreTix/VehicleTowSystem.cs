@@ -23,7 +23,7 @@ namespace ElreTix
             public bool isAerial;
         }
 
-        #region eventTW
+        #region Towed trailer behaviour
         public class TowedTrailerBehaviour : MonoBehaviour {
             public bool isApproaching;
             public float swayDamping = 0.08f, approachSpeed = 3f, approachMinDist = 0.08f;
@@ -182,7 +182,7 @@ namespace ElreTix
         }
 
         #endregion
-          #region eventCli
+          #region Client and network sync
         internal static readonly Dictionary<int, TowRopeRenderer> deployedRopes = new Dictionary<int, TowRopeRenderer>();
         private static readonly Dictionary<int, float> ropeTipSyncTimers = new Dictionary<int, float>();
 
@@ -366,7 +366,7 @@ namespace ElreTix
         private static bool IsServer => World != null && !World.IsRemote();
         private static bool IsClient => World != null && World.IsRemote();
 
-        #region tws
+        #region Hitch input
         /// <summary>Клиент или сервер — вызвать из Input.</summary>
         public static void ToggleHitch(EntityVehicle tower) {
             if (tower == null) return;
@@ -474,7 +474,7 @@ namespace ElreTix
             ShowHitchNotification(tower, false);
             BroadcastTowSync(tower.entityId, cid, false); }
 
-        #region oos
+        #region Attach and detach
         private static void Attach_Internal(EntityVehicle tower, EntityVehicle cargo) {
             if (tower == null || cargo == null) return;
             Rigidbody rbTower = GetVehicleRB(tower), rbCargo = GetVehicleRB(cargo);
@@ -644,7 +644,7 @@ namespace ElreTix
             activeTows.Remove(lnk.towerId); cargoToTower.Remove(lnk.cargoId);
         }
         #endregion
-        #region etee
+        #region Rope renderer
         private static TowRopeRenderer GetOrCreateRopeRenderer(EntityVehicle tower) {
             if (tower == null) return null;
             var x = tower.gameObject.GetComponent<TowRopeRenderer>(); if (x != null) return x;
@@ -667,7 +667,7 @@ namespace ElreTix
             } catch { return null; }
         }
         #endregion
-        #region wers
+        #region Cleanup
         public static void ForceDetachAll() {
             // The keys are copied because Detach removes entries from activeTows.
             foreach (int tid in new List<int>(activeTows.Keys))
@@ -679,7 +679,7 @@ namespace ElreTix
             deployedRopes.Clear(); ropeTipSyncTimers.Clear();
         }
         #endregion
-        #region eits
+        #region Helpers
         private static bool IsTowable(EntityVehicle v) {
             try { return string.Equals((v?.vehicle?.Properties?.GetString("Towable") ?? "").Trim(), "true", StringComparison.OrdinalIgnoreCase); }
             catch { return false; }
@@ -794,7 +794,7 @@ namespace ElreTix
             return v.GetComponentInChildren<Rigidbody>(true);
         }
         #endregion
-        #region twero
+        #region Wheels
         /// <summary>Физколеса прицепа: сначала vehicle.wheels, иначе WheelCollider под вехом.</summary>
         private static WheelCollider[] GetVehicleWheels(EntityVehicle v){
             if(v==null)return System.Array.Empty<WheelCollider>();
