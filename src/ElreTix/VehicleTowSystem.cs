@@ -57,12 +57,12 @@ namespace ElreTix
                         tAnchor=tR.TransformPoint(targetLocalOnTower);
                     }
                     Vector3 myA=rb.position+rb.rotation*anchorLocalOnCargo;
-                    Vector3 dt=tAnchor-myA; float dist=dt.magnitude;
+                    Vector3 toAnchor=tAnchor-myA; float dist=toAnchor.magnitude;
                     if(dist<=approachMinDist){
                         // On arrival the remaining gap is closed in one move and all velocity is
                         // cleared, so the joint created in onArrived starts with no offset and no
                         // stored momentum.
-                        rb.isKinematic=false;rb.position+=dt;
+                        rb.isKinematic=false;rb.position+=toAnchor;
                         rb.velocity=rb.angularVelocity=Vector3.zero;
                         // onArrived is cleared after it runs so that the joint is created only
                         // once, even if isApproaching is set again later.
@@ -73,9 +73,9 @@ namespace ElreTix
                         rb.isKinematic=true;
                         float step=approachSpeed*Time.fixedDeltaTime;
                         if(aerialApproach){
-                            rb.MovePosition(rb.position+dt.normalized*Mathf.Min(step,dist));
+                            rb.MovePosition(rb.position+toAnchor.normalized*Mathf.Min(step,dist));
                         } else {
-                            Vector3 hDir=new Vector3(dt.x,0f,dt.z);
+                            Vector3 hDir=new Vector3(toAnchor.x,0f,toAnchor.z);
                             if(hDir.magnitude>0.001f)rb.MovePosition(rb.position+hDir.normalized*Mathf.Min(step,hDir.magnitude));
                             float diffY=tAnchor.y-myA.y;
                             if(Mathf.Abs(diffY)>0.01f){
