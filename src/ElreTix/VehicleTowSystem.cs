@@ -322,7 +322,7 @@ namespace ElreTix
                     var tb=cc.gameObject.GetComponent<TowedTrailerBehaviour>()??cc.gameObject.AddComponent<TowedTrailerBehaviour>();
                     GetHitchWorldPos(ch,"TowHitch","TowHitchOffset",new Vector3(0f,-0.3f,-2f),out var hf);
                     GetHitchWorldPos(cc,"TowableHitch","TowableHitchOffset",new Vector3(0f,0.3f,1.8f),out var hb);
-                    tb.swayDamping=GetFloatProp(ch,"TowHitchSwayDamping",0.08f);tb.approachSpeed=GetFloatProp(ch,"TowHitchApproachSpeed",3f);
+                    tb.swayDamping=GetFloatProp(ch,"TowHitchSwayDamping",DEFAULT_SWAY_DAMPING);tb.approachSpeed=GetFloatProp(ch,"TowHitchApproachSpeed",3f);
     tb.aerialApproach=lnk.isAerial;
                     tb.targetTower=ch;tb.targetLocalOnTower=hf;tb.anchorLocalOnCargo=hb;tb.isClientSide=false;tb.isApproaching=false;
                     Vector3 ha=hf;
@@ -330,7 +330,7 @@ namespace ElreTix
                     lnk.trailerBehaviour=tb;
                     // The scaled mass is based on the original mass, not the current one, so
                     // repeated repairs do not keep shrinking it. The mass is never below 0.5.
-                    ccm.mass=Mathf.Max(0.5f,lnk.origMass>0f?lnk.origMass*GetFloatProp(cc,"TowableMassScale",0.15f):ccm.mass);
+                    ccm.mass=Mathf.Max(0.5f,lnk.origMass>0f?lnk.origMass*GetFloatProp(cc,"TowableMassScale",DEFAULT_MASS_SCALE):ccm.mass);
                     ccm.drag=0f;ccm.angularDrag=0.05f;
                     ccm.useGravity=true;ccm.detectCollisions=true;ccm.isKinematic=false;ccm.WakeUp();
                     Attach_FinalizeJoint(ch,cc,lnk,ha,hb);
@@ -494,13 +494,13 @@ namespace ElreTix
             if(isServer){
                 // Towed mass is the original mass times TowableMassScale (default 0.15), with a
                 // floor of 0.5. Example: 1200 gives 180.
-                rbCargo.mass=Mathf.Max(0.5f,rbCargo.mass*GetFloatProp(cargo,"TowableMassScale",0.15f));
+                rbCargo.mass=Mathf.Max(0.5f,rbCargo.mass*GetFloatProp(cargo,"TowableMassScale",DEFAULT_MASS_SCALE));
                 rbCargo.drag=0f;rbCargo.angularDrag=0.05f;
                 rbCargo.useGravity=true;rbCargo.detectCollisions=true;
             }
 
             var tb = cargo.gameObject.GetComponent<TowedTrailerBehaviour>() ?? cargo.gameObject.AddComponent<TowedTrailerBehaviour>();
-            tb.swayDamping = GetFloatProp(tower, "TowHitchSwayDamping", 0.08f);
+            tb.swayDamping = GetFloatProp(tower, "TowHitchSwayDamping", DEFAULT_SWAY_DAMPING);
             tb.approachSpeed = GetFloatProp(tower, "TowHitchApproachSpeed", 3f);
             tb.aerialApproach=string.Equals((tower.vehicle?.Properties?.GetString("TowHitchAerial")??"").Trim(),"true",StringComparison.OrdinalIgnoreCase);
             tb.targetTower = tower; tb.targetLocalOnTower = hTower; tb.anchorLocalOnCargo = hCargo; tb.isClientSide = IsClient;
@@ -554,8 +554,8 @@ namespace ElreTix
         private static void Attach_FinalizeJoint(EntityVehicle tower,EntityVehicle cargo,TowLink lnk,Vector3 hTower,Vector3 hCargo) {
             if(tower==null||cargo==null||lnk==null)return;
             var rbTower=GetVehicleRB(tower);var rbCargo=lnk.cargoRB;if(rbTower==null||rbCargo==null)return;
-            float spring=GetFloatProp(tower,"TowHitchSpring",2000f),damper=GetFloatProp(tower,"TowHitchDamper",200f),maxForce=GetFloatProp(tower,"TowHitchMaxForce",4000f);
-            float maxAngle=GetFloatProp(tower,"TowHitchMaxAngle",45f),friction=GetFloatProp(tower,"TowHitchWheelFriction",0.6f),roll=GetFloatProp(tower,"TowHitchRollLimit",15f);
+            float spring=GetFloatProp(tower,"TowHitchSpring",DEFAULT_SPRING),damper=GetFloatProp(tower,"TowHitchDamper",DEFAULT_DAMPER),maxForce=GetFloatProp(tower,"TowHitchMaxForce",DEFAULT_MAX_FORCE);
+            float maxAngle=GetFloatProp(tower,"TowHitchMaxAngle",DEFAULT_MAX_ANGLE),friction=GetFloatProp(tower,"TowHitchWheelFriction",DEFAULT_WHEEL_FRICTION),roll=GetFloatProp(tower,"TowHitchRollLimit",15f);
             // Solver iterations are raised for the jointed cargo; Detach sets them back to 6 and
             // 1.
             rbCargo.solverIterations=12;rbCargo.solverVelocityIterations=4;
