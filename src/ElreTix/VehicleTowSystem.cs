@@ -85,10 +85,9 @@ namespace ElreTix
                                 Vector3 lZero=new Vector3(anchorLocalOnCargo.x,-anchorLocalOnCargo.y,-anchorLocalOnCargo.z);
                                 Vector3 aZero=rb.position+rb.rotation*lZero;
                                 // Lever arm for the pitch step: horizontal distance between the
-                                // cargo anchor and its mirror point, floored at
-                                // ROPE_TIP_SYNC_INTERVAL (0.1) so the division and Asin below
-                                // never see zero or a tiny length.
-                                float aLen=Mathf.Max(ROPE_TIP_SYNC_INTERVAL,Vector3.Distance(new Vector3(myA.x,0f,myA.z),new Vector3(aZero.x,0f,aZero.z)));
+                                // cargo anchor and its mirror point, floored at 0.1 m so the
+                                // division and Asin below never see zero or a tiny length.
+                                float aLen=Mathf.Max(0.1f,Vector3.Distance(new Vector3(myA.x,0f,myA.z),new Vector3(aZero.x,0f,aZero.z)));
                                 // Pitch angle needed to close the height gap, clamped so the arc
                                 // travelled per tick never exceeds the linear step. Example: step
                                 // 0.06 and aLen 2 give at most about 1.72 degrees per tick.
