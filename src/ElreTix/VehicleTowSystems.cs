@@ -25,8 +25,8 @@ namespace ElreTix
                 EntityPlayerLocal lp = GameManager.Instance?.World?.GetPrimaryPlayer();
                 EntityVehicle veh = lp?.AttachedToEntity as EntityVehicle;
                 if (veh == null) return;
-                string hA = veh.vehicle?.Properties?.GetString("TowHitch") ?? "";
-                if (!string.Equals(hA.Trim(), "true", StringComparison.OrdinalIgnoreCase)) return;
+                string towHitch = veh.vehicle?.Properties?.GetString("TowHitch") ?? "";
+                if (!string.Equals(towHitch.Trim(), "true", StringComparison.OrdinalIgnoreCase)) return;
 
                 if (!_ref)
                 {
@@ -105,7 +105,7 @@ namespace ElreTix
             // key efectiva: la de VehicleKeybinds o la del XML por defecto
             string xmlName = vehicle.EntityClass?.entityClassName ?? "veh";
             // A user binding for LootArm overrides the XML key; the XML key is only its default.
-            KeyCode ruEff = VehicleKeybinds.GetKey(xmlName, -1, "LootArm", cfg.key);
+            KeyCode keyEff = VehicleKeybinds.GetKey(xmlName, -1, "LootArm", cfg.key);
             KeyCode padEff = VehicleKeybinds.GetKey(xmlName, -1, "LootArm_Pad", cfg.padKey);
 
             Vector3i hitPos;
@@ -115,14 +115,14 @@ namespace ElreTix
             if (found)
             {
                 // hint de la key visible en HUD
-                string hk = ruEff.ToString();
+                string hk = keyEff.ToString();
                 // Single-letter keys are upper-cased for the hint, e.g. "f" becomes "[F] Loot".
                 if (hk.Length == 1) hk = hk.ToUpper();
                 GameManager.ShowTooltip(lp, "[" + hk + "] Loot", false, false, 0f);
 
                 bool fire = false;
                 // GetKeyDown, no GetKey: no repite mientras se mantiene
-                if (ruEff != KeyCode.None && Input.GetKeyDown(ruEff)) fire = true;
+                if (keyEff != KeyCode.None && Input.GetKeyDown(keyEff)) fire = true;
                 if (padEff != KeyCode.None && Input.GetKeyDown(padEff)) fire = true;
 
                 if (fire && now >= nextInteractTime)
