@@ -367,8 +367,8 @@ namespace ElreTix
 
             // раскачка: swayAngle + swayVel от поперечной скорости середины троса
             float timeDelta = Time.deltaTime;
-            float swaySign  = Vector3.Dot((mid - lastMid) / timeDelta, perp);
-            swayVel  += (-8f * swayAngle - swaySign * swingFactor) * timeDelta;
+            float lateralSpeed  = Vector3.Dot((mid - lastMid) / timeDelta, perp);
+            swayVel  += (-8f * swayAngle - lateralSpeed * swingFactor) * timeDelta;
             swayVel  *= 0.85f;
             swayAngle += swayVel * timeDelta;
             swayAngle = Mathf.Clamp(swayAngle, -30f, 30f);
@@ -445,13 +445,13 @@ namespace ElreTix
             
             float horDist = new Vector3(diff.x, 0f, diff.z).magnitude;
             float horRatio = horDist / dist;
-            float wAt = sagAmt * horRatio;
+            float effectiveSag = sagAmt * horRatio;
             
             for (int i = 0; i < n; i++)
             {
                 float t = i / (float)(n - 1);
-                float sag = 4f * wAt * t * (1f - t);
-                Vector3 sagPoint = Vector3.Lerp(a, b, t) - Vector3.up * sag;
+                float drop = 4f * effectiveSag * t * (1f - t);
+                Vector3 sagPoint = Vector3.Lerp(a, b, t) - Vector3.up * drop;
                 Vector3 localProj = sagPoint - mid;
                 Vector3 rotated = rot * localProj;
                 Vector3 worldPos = mid + rotated;
@@ -490,8 +490,8 @@ namespace ElreTix
         {
             if (hitchOnCargo != null) return hitchOnCargo.position;
             if (cargo == null) return Vector3.zero;
-            var gm = GameManager.Instance?.World;
-            if (gm != null && gm.IsRemote())
+            var world = GameManager.Instance?.World;
+            if (world != null && world.IsRemote())
             {
                 // клиент: используем модель груза
                 Transform mt = cargo.ModelTransform ?? cargo.PhysicsTransform ?? cargo.transform;
