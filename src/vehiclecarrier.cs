@@ -416,8 +416,8 @@ public class VehicleCarrier
 
         if (target.PhysicsTransform != null)
         {
-            Vector3 render_ieb = target.position - Origin.position;
-            target.PhysicsTransform.position = render_ieb;
+            Vector3 renderPos = target.position - Origin.position;
+            target.PhysicsTransform.position = renderPos;
             target.PhysicsTransform.rotation = target.transform.rotation;
         }
 
@@ -1152,13 +1152,13 @@ public class VehicleCarrier
         private static void Postfix(EntityPlayerLocal __instance)
         {
             if (__instance == null || World == null) return;
-            EntityVehicle z;
+            EntityVehicle carrierVeh;
 
             foreach (var kv in carrierCargoById)
             {
-                z = GetVehicleById(kv.Key);
-                if (z != null && kv.Value != null && kv.Value.Count > 0)
-                    ApplyCarryTransform(z);
+                carrierVeh = GetVehicleById(kv.Key);
+                if (carrierVeh != null && kv.Value != null && kv.Value.Count > 0)
+                    ApplyCarryTransform(carrierVeh);
             }
 
             float now = Time.realtimeSinceStartup;
@@ -1174,8 +1174,8 @@ public class VehicleCarrier
                 {
                     if (IsClient)
                     {
-                        var cary = GetVehicleById(pa.carrierId);
-                        if (cary != null) Client_RequestState(cary);
+                        var staleCarrier = GetVehicleById(pa.carrierId);
+                        if (staleCarrier != null) Client_RequestState(staleCarrier);
                     }
                     pending.RemoveAt(i);
                     continue;
