@@ -4,7 +4,7 @@ using System.Linq;
 using UnityEngine;
 using HarmonyLib;
 
-// v23 — Vollständiges Eiswürfel-Cargo + stabile Netz-Spiegelung + per-Carrier Reihenfolge
+// Vollständiges Eiswürfel-Cargo + stabile Netz-Spiegelung + per-Carrier Reihenfolge
 // (Host ↔ Client 1:1 identisch)
 public class VehicleCarrier
 {
@@ -20,7 +20,7 @@ public class VehicleCarrier
     private const float CLIENT_STATE_REQUEST_INTERVAL = 1.5f;
 
     // ───────────────── Per-Carrier Daten ──────────────
-    // v23: жесткая привязка: carrierId -> (список cargo в строгом порядке)
+    // жесткая привязка: carrierId -> (список cargo в строгом порядке)
     private static readonly Dictionary<int, List<CargoData>> carrierCargoById = new Dictionary<int, List<CargoData>>();
 
     // Back-compat lookup: cargoId -> carrierId
@@ -616,7 +616,7 @@ public class VehicleCarrier
         }
 
         var carrier = GetVehicleById(carrierId);
-        // v23: authoritative handling for ReleaseLast
+        // authoritative handling for ReleaseLast
         if (a == VehicleCarrierAction.ReleaseLast)
         {
             if (carrier == null) return;
