@@ -689,11 +689,11 @@ namespace ElreTix {
             Rect rZp     = new Rect(x + zW + btnGap,                   zRow, zW, btnSize);
 
             if (GUI.Button(rUp,     "\u2191", styleApBtn)) AdjustCameraOffset(0f,     CamStep,   0f);
-            if (GUI.Button(rDown,   "\u2193", styleApBtn)) AdjustCameraOffset(0f,        -0.05f,   0f);
-            if (GUI.Button(rLeft,   "\u2190", styleApBtn)) AdjustCameraOffset(-0.05f, 0f,   0f);
+            if (GUI.Button(rDown,   "\u2193", styleApBtn)) AdjustCameraOffset(0f,        -CamStep,   0f);
+            if (GUI.Button(rLeft,   "\u2190", styleApBtn)) AdjustCameraOffset(-CamStep, 0f,   0f);
             if (GUI.Button(rRight,  "\u2192", styleApBtn)) AdjustCameraOffset( CamStep, 0f,   0f);
             if (GUI.Button(rResetXY,"R",      styleApBtn)) { ResetCameraOffset(); }
-            if (GUI.Button(rZm,     "Z-",     styleApBtn)) AdjustCameraOffset(0f,     0f,       -0.05f);
+            if (GUI.Button(rZm,     "Z-",     styleApBtn)) AdjustCameraOffset(0f,     0f,       -CamStep);
             if (GUI.Button(rZp,     "Z+",     styleApBtn)) AdjustCameraOffset(0f,     0f,        CamStep);
         }
 
