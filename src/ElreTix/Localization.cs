@@ -16,7 +16,7 @@ namespace ElreTix
     /// </summary>
     public static class Localization
     {
-        // Key -> language -> text
+        // Language -> key -> text
         private static readonly Dictionary<string, Dictionary<string, string>> dict = new Dictionary<string, Dictionary<string, string>>
         {
             {
