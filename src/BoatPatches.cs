@@ -23,16 +23,16 @@ public static class BoatPatches
                 // Only the entity class named MyBoat gets the behaviour.
                 if (ec != "MyBoat") return;
 
-                var go = __instance.PhysicsTransform; // entity transform
-                if (go == null) return;
+                var physT = __instance.PhysicsTransform; // entity transform
+                if (physT == null) return;
 
-                var phys = go.GetComponent<BoatVariableCoM_Standalone>();
+                var phys = physT.GetComponent<BoatVariableCoM_Standalone>();
                 if (phys == null) return; // entity must have the behavior baked
 
                 Cache[__instance.entityId] = phys;
 
                 if (phys.rb == null)
-                    phys.rb = go.GetComponent<Rigidbody>();
+                    phys.rb = physT.GetComponent<Rigidbody>();
 
                 // A near-zero baseMass falls back to the mass set on the Rigidbody.
                 if (phys.rb != null && phys.baseMass <= 0.01f)
@@ -113,8 +113,7 @@ public static class BoatPatches
                 if (veh.vehicle != null)
                 {
                     // Returned without clamping. ForceUpdate clamps fuel01 itself.
-                    float p = veh.vehicle.GetFuelPercent(); // 0..1
-                    return p;
+                    return veh.vehicle.GetFuelPercent(); // 0..1
                 }
             }
             catch { /* ignore and fallback */ }
