@@ -223,8 +223,8 @@ public class BoatWakeEmitter : MonoBehaviour
         waterLoopSource.volume = loopVol;
 
         // Pitch: velocidad → pitch (poderoso y barato)
-        float view = Mathf.InverseLerp(minSpeed, maxSpeed, Mathf.Max(speed, 0f));
-        float targetPitch = Mathf.Lerp(loopMinPitch, loopMaxPitch, Mathf.Clamp01(view));
+        float speed01 = Mathf.InverseLerp(minSpeed, maxSpeed, Mathf.Max(speed, 0f));
+        float targetPitch = Mathf.Lerp(loopMinPitch, loopMaxPitch, Mathf.Clamp01(speed01));
 
         float b = 1f - Mathf.Exp(-pitchSmooth * dt);
         loopPitch = Mathf.Lerp(loopPitch, targetPitch, b);
