@@ -364,8 +364,7 @@ public class BoatWakeEmitterMulti : MonoBehaviour
             {
                 if (e.useRotation3D)
                 {
-                    Vector3 rEuler = e.fixedRotationEuler;
-                    ep.rotation3D = rEuler; // asignar DENTRO del struct
+                    ep.rotation3D = e.fixedRotationEuler; // asignar DENTRO del struct
                 }
                 else
                 {
