@@ -302,21 +302,21 @@ public class VPScreenMFD : VehiclePart
     // -----------------------------
     private void FillPFD(EntityVehicle vehEnt, float dt, MaterialPropertyBlock mpb, Rigidbody rbCached)
     {
-        float a = vehEnt.position.y;
+        float alt = vehEnt.position.y;
 
         // VS aprox
         if (dt > 0.0001f && lastVsFrame != Time.frameCount)
         {
             lastVsFrame = Time.frameCount;
-            float instVs = (a - lastAlt) / dt; // m/s
+            float instVs = (alt - lastAlt) / dt; // m/s
             // The vertical speed is smoothed by moving 15% toward each new sample. A steady 10 m/s
             // climb reads about 1.5, then 2.8, then 3.9 m/s over the first three frames.
             vsMs = Mathf.Lerp(vsMs, instVs, 0.15f);
-            lastAlt = a;
+            lastAlt = alt;
         }
 
         // SPD en KM/H
-        float spdMs = 0f;
+        float spdKmh = 0f;
 
         Rigidbody rb = rbCached;
         if (rb == null)
@@ -328,7 +328,7 @@ public class VPScreenMFD : VehiclePart
             }
         }
         if (rb != null)
-            spdMs = rb.velocity.sqrMagnitude > 0f ? Mathf.Sqrt(rb.velocity.sqrMagnitude) * 3.6f : 0f;
+            spdKmh = rb.velocity.sqrMagnitude > 0f ? Mathf.Sqrt(rb.velocity.sqrMagnitude) * 3.6f : 0f;
 
         // HDG y pitch/roll (hacia arriba = positivo)
         float hdg = Normalize360(vehEnt.transform.rotation.eulerAngles.y);
@@ -342,8 +342,8 @@ public class VPScreenMFD : VehiclePart
         pitchDeg = Mathf.Clamp(pitchDeg, -90f, 90f);
         rollDeg  = Mathf.Clamp(rollDeg,  -180f, 180f);
 
-        mpb.SetFloat(ID_Alt,     a);
-        mpb.SetFloat(ID_Speed,   spdMs);
+        mpb.SetFloat(ID_Alt,     alt);
+        mpb.SetFloat(ID_Speed,   spdKmh);
         mpb.SetFloat(ID_Heading, hdg);
         mpb.SetFloat(ID_VS,      vsMs);
         mpb.SetFloat(ID_Pitch,   pitchDeg);
