@@ -151,10 +151,10 @@ namespace ElreTix
             int n = wheels.Length;
             // Rigidbody speed in world units per second, compared directly against
             // rearSteerFadeSpeed.
-            float speedKmh = vehicleRB != null ? vehicleRB.velocity.magnitude : 0f;
+            float speed = vehicleRB != null ? vehicleRB.velocity.magnitude : 0f;
             // Example with fade speed 8: at 2 the factor is 0.75, at 4 it is 0.5, at 8 or more it
             // is 0.
-            float fadeFactor = 1f - Mathf.Clamp01(speedKmh / rearSteerFadeSpeed);
+            float fadeFactor = 1f - Mathf.Clamp01(speed / rearSteerFadeSpeed);
             // fadeFactor: 1 at standstill → 0 at rearSteerFadeSpeed and above
 
             // Axle 1 (wheels 0-1): front steer = wheelDir
