@@ -1294,26 +1294,26 @@ namespace ElreTix
 
             // Target: current heading with wings level. The error axis is projected on the body
             // forward axis, so only the roll component is corrected.
-            Quaternion targetYaw = Quaternion.LookRotation(fwdFlat, worldUp);
-            Quaternion errYaw = targetYaw * Quaternion.Inverse(transform.rotation);
+            Quaternion targetLevel = Quaternion.LookRotation(fwdFlat, worldUp);
+            Quaternion errLevel = targetLevel * Quaternion.Inverse(transform.rotation);
 
-            float angYaw;
-            Vector3 axYaw;
-            errYaw.ToAngleAxis(out angYaw, out axYaw);
-            if (angYaw > 180f) angYaw -= 360f;
+            float angLevel;
+            Vector3 axLevel;
+            errLevel.ToAngleAxis(out angLevel, out axLevel);
+            if (angLevel > 180f) angLevel -= 360f;
 
             // Ruido mínimo → ignorar
-            if (Mathf.Abs(angYaw) < 0.01f || axYaw.sqrMagnitude < 1e-6f)
+            if (Mathf.Abs(angLevel) < 0.01f || axLevel.sqrMagnitude < 1e-6f)
                 return;
 
             // Aplica torque sobre el eje forward del cuerpo
-            Vector3 bodyUp = transform.forward.normalized;
+            Vector3 bodyForward = transform.forward.normalized;
 
             // angular error projected on body axis
-            float yawErrAligned = Vector3.Dot(axYaw.normalized, bodyUp) * angYaw;
-            float rad = yawErrAligned * Mathf.Deg2Rad;
+            float rollErrAligned = Vector3.Dot(axLevel.normalized, bodyForward) * angLevel;
+            float rad = rollErrAligned * Mathf.Deg2Rad;
 
-            Vector3 sasTorque = bodyUp * (rad * planeSASTorque);
+            Vector3 sasTorque = bodyForward * (rad * planeSASTorque);
 
             // Clamp sane
             float maxT = Mathf.Max(100f, planeSASTorque * 1.25f);
