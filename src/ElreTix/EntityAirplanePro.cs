@@ -707,10 +707,10 @@ namespace ElreTix
 
                     // Weapons tick only on clients. Seat index falls back to scanning attach slots
                     // when FindAttachSlot does not find the player.
-                    bool isLocalDriv = lp != null && lp.AttachedToEntity != null && lp.AttachedToEntity.entityId == entityId;
+                    bool isLocalAboard = lp != null && lp.AttachedToEntity != null && lp.AttachedToEntity.entityId == entityId;
 
                     int seatIdx = -1;
-                    if (isLocalDriv)
+                    if (isLocalAboard)
                     {
                         seatIdx = lp.AttachedToEntity.FindAttachSlot(lp);
                         if (seatIdx < 0)
@@ -727,7 +727,7 @@ namespace ElreTix
                     Transform fireT = transform;
                     try { fireT = GetVehicle()?.GetMeshTransform() ?? transform; } catch { }
 
-                    VehicleWeapons.Tick(entityId, fireT, isEntityRemote && !isLocalDriv, seatIdx, isLocalDriv);
+                    VehicleWeapons.Tick(entityId, fireT, isEntityRemote && !isLocalAboard, seatIdx, isLocalAboard);
                 }
             }
             catch { }
