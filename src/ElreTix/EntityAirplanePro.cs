@@ -889,7 +889,7 @@ namespace ElreTix
                                     .GetPackage<NetPackageAirplaneVisualsSync>()
                                     .Setup(entityId, eng, roll, pitch, prop, wheel, gDown, flap, yaw, flight);
 
-                                SingletonMonoBehaviour<ConnectionManager>.Instance?.SendToServer((NetPackage)pkg, false);
+                                SingletonMonoBehaviour<ConnectionManager>.Instance?.SendToServer(pkg, false);
                                 _netVisualLastSent = now;
                             }
                             catch { }
