@@ -3338,16 +3338,16 @@ namespace ElreTix
                 float yawTwistThisRotor = rotorYawTwistActive ? _smoothedRotorYawTwistDeg * sign : 0f;
 
                 // Target: base + tilt de modo + pitchTilt + yawTwist
-                Quaternion targetRotorDiv = baseRotorTilts[i];
-                targetRotorDiv *= Quaternion.AngleAxis(targetDeg, axis);
+                Quaternion targetRot = baseRotorTilts[i];
+                targetRot *= Quaternion.AngleAxis(targetDeg, axis);
                 if (isTVOL && Mathf.Abs(pitchTilt) > 0.01f)
-                    targetRotorDiv *= Quaternion.AngleAxis(pitchTilt, axis);
+                    targetRot *= Quaternion.AngleAxis(pitchTilt, axis);
                 if (rotorYawTwistActive && Mathf.Abs(yawTwistThisRotor) > 0.01f)
-                    targetRotorDiv *= Quaternion.AngleAxis(yawTwistThisRotor, twistAxis);
+                    targetRot *= Quaternion.AngleAxis(yawTwistThisRotor, twistAxis);
 
                 rotor.localRotation = Quaternion.RotateTowards(
                     rotor.localRotation,
-                    targetRotorDiv,
+                    targetRot,
                     step
                 );
             }
