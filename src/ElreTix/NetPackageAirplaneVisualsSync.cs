@@ -138,7 +138,7 @@ namespace ElreTix
  // Client applies on remote (proxy) entities; the driving client skips.
  if (world.IsRemote() ||
  (!GameManager.IsDedicatedServer &&
- (UnityEngine.Object)SingletonMonoBehaviour<ConnectionManager>.Instance != (UnityEngine.Object)null &&
+ SingletonMonoBehaviour<ConnectionManager>.Instance != null &&
  SingletonMonoBehaviour<ConnectionManager>.Instance.IsServer))
  {
  try
