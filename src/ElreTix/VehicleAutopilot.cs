@@ -290,7 +290,7 @@ namespace ElreTix
         {
             if (!ConnectionManager.Instance.IsServer) return;
 
-            var pkg = (NetPackageVehicleAutopilotSync)
+            var pkg =
                 NetPackageManager
                     .GetPackage<NetPackageVehicleAutopilotSync>()
                     .Setup(vehicleEntityId, on);
