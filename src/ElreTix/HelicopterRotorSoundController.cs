@@ -164,9 +164,9 @@ namespace ElreTix
                 // Maps spool 0..1 and collective −1..1 onto 0..1 and returns their average, so
                 // idle spool with full down collective gives 0. For example, spool 1 with
                 // collective 0 returns 0.75.
-                float spoolSigned = Mathf.Clamp01(_externalSpool01);
-                float inputSigned = Mathf.Clamp01((_externalCollective + 1f) * 0.5f);
-                return Mathf.Lerp(spoolSigned, inputSigned, 0.5f);
+                float spool01 = Mathf.Clamp01(_externalSpool01);
+                float collective01 = Mathf.Clamp01((_externalCollective + 1f) * 0.5f);
+                return Mathf.Lerp(spool01, collective01, 0.5f);
             }
 
             float result = 0f;
