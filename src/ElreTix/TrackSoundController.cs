@@ -299,11 +299,11 @@ namespace ElreTix
             // 0.75 ≈ 1.74.
             float targetPitch = Mathf.Lerp(rpmPitch, inputPitch, inputInfluence);
 
-            bool space = Input.GetKey(brakeKey);
+            bool braking = Input.GetKey(brakeKey);
 
             // Braking is also inferred when input opposes forward motion faster than
             // brakeDetectSpeed, which needs a Rigidbody.
-            if (!space && vehicleRb)
+            if (!braking && vehicleRb)
             {
                 float forwardSpeed = Vector3.Dot(vehicleRb.velocity, vehicleRb.transform.forward);
                 bool forwardMoving = Mathf.Abs(forwardSpeed) > brakeDetectSpeed;
@@ -311,12 +311,12 @@ namespace ElreTix
                 if (forwardMoving && Mathf.Abs(v) > 0.01f)
                 {
                     bool oppositeDir = Mathf.Sign(forwardSpeed) != Mathf.Sign(v);
-                    if (oppositeDir) space = true;
+                    if (oppositeDir) braking = true;
                 }
             }
 
             // Example: 1.74 - 0.35 ≈ 1.39, never below minPitch.
-            if (space) targetPitch = Mathf.Max(minPitch, targetPitch - brakeDrop);
+            if (braking) targetPitch = Mathf.Max(minPitch, targetPitch - brakeDrop);
             // A per-frame step from a freshly computed target: at 60 fps about 0.004.
             if (inAbs < 0.01f) targetPitch = Mathf.MoveTowards(targetPitch, minPitch, idleDropSpeed * dt);
 
