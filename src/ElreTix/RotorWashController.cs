@@ -500,7 +500,7 @@ namespace ElreTix
             }
 
             float minGroundDist = 0f;
-            bool blocked = false;
+            bool snapped = false;
             float mul;
             {
                 bool doSnap = true;
@@ -516,13 +516,13 @@ namespace ElreTix
                         if (wantOn && minGroundDist > 0f)
                         {
                             SnapPairToCachedGround(current);
-                            blocked = true;
+                            snapped = true;
                         }
                     }
                     else
                     {
                         minGroundDist = lastHeightGate;
-                        if (!blocked) UpdateGroundCache(); // keep cache fresh if not snapping
+                        if (!snapped) UpdateGroundCache(); // keep cache fresh if not snapping
                     }
                 }
                 else
