@@ -348,15 +348,13 @@ namespace ElreTix
                 // property.
                 if (pIsOn != null)
                 {
-                    bool isOn = (bool)pIsOn.GetValue(realVehicle);
-                    return isOn;
+                    return (bool)pIsOn.GetValue(realVehicle);
                 }
 
                 var pHasDriver = type.GetField("hasDriver", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                 if (pHasDriver != null)
                 {
-                    bool has = (bool)pHasDriver.GetValue(cachedVehicle);
-                    return has;
+                    return (bool)pHasDriver.GetValue(cachedVehicle);
                 }
             }
             catch { }
