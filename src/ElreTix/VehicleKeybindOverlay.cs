@@ -107,8 +107,8 @@ namespace ElreTix
         // =====================================================================
         private void Update()
         {
-            bool usr = false;
-            try { usr = Input.GetKeyDown(overlayToggleKey); } catch { usr = false; }
+            bool togglePressed = false;
+            try { togglePressed = Input.GetKeyDown(overlayToggleKey); } catch { togglePressed = false; }
 
             bool escKey = false;
             try { escKey = Input.GetKeyDown(KeyCode.Escape); } catch { escKey = false; }
@@ -117,7 +117,7 @@ namespace ElreTix
             bool paused = IsPauseMenuOpen();
 
             // 开关键切 manualShowing。在任何时刻生效
-            if (usr) manualShowing = !manualShowing;
+            if (togglePressed) manualShowing = !manualShowing;
             // The panel shows while paused even when the toggle is off; closing the pause menu
             // hides it again unless the toggle is on.
             showing = paused || manualShowing;
