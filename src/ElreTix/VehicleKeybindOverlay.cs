@@ -235,14 +235,14 @@ namespace ElreTix
             catch { }
             // Scale follows a 1080-pixel-high reference times the game UI scale, e.g. 1440p at UI
             // scale 1 gives 1.33, kept within 0.65..2.
-            float cacheAwareScale = Mathf.Clamp(Screen.height / 1080f * gsScale, 0.65f, 2f);
+            float uiScale = Mathf.Clamp(Screen.height / 1080f * gsScale, 0.65f, 2f);
 
             // Styles are rebuilt only on first use or when the scale changes, because GUIStyle
             // objects are created afresh each time.
-            if (!stylesReady || Mathf.Abs(cacheAwareScale - lastScale) > 0.001f)
-                BuildStyles(cacheAwareScale);
+            if (!stylesReady || Mathf.Abs(uiScale - lastScale) > 0.001f)
+                BuildStyles(uiScale);
 
-            float s = cacheAwareScale;
+            float s = uiScale;
 
             // ---------- 查找当前载具，用于"是否在车内"的显示 ----------
             EntityVehicle curVeh = null;
