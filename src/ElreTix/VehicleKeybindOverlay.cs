@@ -271,10 +271,10 @@ namespace ElreTix
             px = Mathf.Clamp(px, 0f, Mathf.Max(0f, Screen.width  - panelW));
             py = Mathf.Clamp(py, 0f, Mathf.Max(0f, Screen.height - panelH));
 
-            Rect p2 = new Rect(px, py, panelW, panelH);
+            Rect panelRect = new Rect(px, py, panelW, panelH);
 
             float dragHeight = 26f * s;
-            Rect dragBar = new Rect(p2.x, p2.y, p2.width, dragHeight);
+            Rect dragBar = new Rect(panelRect.x, panelRect.y, panelRect.width, dragHeight);
 
             // ==================================================
             // ◀▶ 主面板折叠按钮（点击隐藏整个 KEYBIND 主面板）
@@ -285,11 +285,11 @@ namespace ElreTix
             // 折叠按钮位置：
             //   showPanel=true  → 主面板顶部居中（collapseRect）
             //   showPanel=false → 屏幕左侧独立 ▸ 按钮（collapseBtn）
-            Rect toggleRect = new Rect(p2.x + pad, p2.y + pad, btnSize, btnSize);
-            Rect collapseRect = new Rect(p2.x + (p2.width - btnSize) * 0.5f, p2.y + pad, btnSize, btnSize);
+            Rect toggleRect = new Rect(panelRect.x + pad, panelRect.y + pad, btnSize, btnSize);
+            Rect collapseRect = new Rect(panelRect.x + (panelRect.width - btnSize) * 0.5f, panelRect.y + pad, btnSize, btnSize);
             // The collapsed button sits at the screen's left edge but at the panel's height, so it
             // stays near where the panel was.
-            Rect collapseBtn = new Rect(pad, p2.y + pad, btnSize, btnSize);
+            Rect collapseBtn = new Rect(pad, panelRect.y + pad, btnSize, btnSize);
 
             // 渲染正确的折叠按钮
             if (showPanel)
@@ -315,14 +315,14 @@ namespace ElreTix
                 return;
 
             // ---------- 绘制背景 ----------
-            GUI.Box(p2, "");
+            GUI.Box(panelRect, "");
             GUI.Box(dragBar, "");
 
             // ---------- 处理拖拽 ----------
-            HandleDrag(p2, dragBar, toggleR);
+            HandleDrag(panelRect, dragBar, toggleR);
 
-            GUILayout.BeginArea(new Rect(p2.x + 12, p2.y + 8, p2.width - 24, p2.height - 16));
-            scrollPos = GUILayout.BeginScrollView(scrollPos, GUILayout.Width(p2.width - 24), GUILayout.Height(p2.height - 16));
+            GUILayout.BeginArea(new Rect(panelRect.x + 12, panelRect.y + 8, panelRect.width - 24, panelRect.height - 16));
+            scrollPos = GUILayout.BeginScrollView(scrollPos, GUILayout.Width(panelRect.width - 24), GUILayout.Height(panelRect.height - 16));
 
             GUILayout.Label(L("VK_TITLE"), styleTitle);
             string scope = curVeh != null ? L("VK_IN_VEHICLE") : L("VK_ON_FOOT");
@@ -366,7 +366,7 @@ namespace ElreTix
 
             // 计算内部 innerW：为 "tag + 绑定 + (def XXX)" 整行预留可用宽度
             float lbl = 16f * s;
-            float innerW = p2.width - 24f - lbl;
+            float innerW = panelRect.width - 24f - lbl;
 
             DrawActionRow(L("VK_ROW_FIRE"), ACT_FIRE,       defFire, defFirePad, s, innerW);
             DrawActionRow(L("VK_ROW_AMMO"), ACT_AMMO,        defAmmo, defAmmoPad, s, innerW);
