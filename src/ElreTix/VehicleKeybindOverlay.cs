@@ -390,7 +390,7 @@ namespace ElreTix
             KeyCode kb  = VehicleKeybinds.GetKey(editingVehType, -1,
                                 action,         kbFallback);
             KeyCode pad = VehicleKeybinds.GetKey(editingVehType, -1,
-                                action + "_Pad", padFallback);
+                                action + PAD_SUFFIX, padFallback);
 
             // 理想（按钮们用最大宽度时）的总占位：kb(210) + pad(120) + gap(10) + def(160)*2
             float defKb = 210f * uiScale;
