@@ -376,10 +376,10 @@ namespace ElreTix
             {
                 // The values are copied into a list first so the dictionary is not changed while
                 // it is being walked.
-                var keys = new List<LaserState>(states.Values);
-                for (int i = 0; i < keys.Count; i++)
+                var laserStates = new List<LaserState>(states.Values);
+                for (int i = 0; i < laserStates.Count; i++)
                 {
-                    var s = keys[i];
+                    var s = laserStates[i];
                     if (s == null) continue;
                     if (s.lr != null) { try { s.lr.enabled = false; } catch { } }
                     if (s.dot != null) { try { s.dot.SetActive(false); } catch { } }
