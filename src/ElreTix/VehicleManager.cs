@@ -16,7 +16,7 @@ namespace ElreTix
         /// seat 1000 would collide with vehicle 6 seat 0.
         /// </summary>
         static int Key(int vehicleId, int seat) => vehicleId * 1000 + seat;
-        class S
+        class SendState
         {
             public float lastYaw;
             public float lastPitch;
@@ -24,7 +24,7 @@ namespace ElreTix
             public float lastAnySend;
             public bool hasSent;
         }
-        static readonly Dictionary<int, S> st = new Dictionary<int, S>();
+        static readonly Dictionary<int, SendState> st = new Dictionary<int, SendState>();
         public static void ClearAll() => st.Clear();
         /// <summary>
         /// This is a throttle: send at most sendHz times a second, and only when an angle moved
@@ -36,9 +36,9 @@ namespace ElreTix
             World world = GameManager.Instance?.World;
             if (world == null) return;
             int key = Key(vehicleId, seat);
-            if (!st.TryGetValue(key, out S s) || s == null)
+            if (!st.TryGetValue(key, out SendState s) || s == null)
             {
-                s = new S();
+                s = new SendState();
                 st[key] = s;
             }
             float now = Time.time;
