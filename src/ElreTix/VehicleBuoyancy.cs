@@ -278,8 +278,8 @@ namespace ElreTix
             // already in world space. Anything farther is treated as local and offset by the
             // position, e.g. center (0.5, 1, 0) with position (1000, 40, 2000) becomes (1000.5,
             // 41, 2000).
-            bool localLike = (dx < 20f && dz < 20f && dy < 20f);
-            if (localLike)
+            bool centreNearEntity = (dx < 20f && dz < 20f && dy < 20f);
+            if (centreNearEntity)
                 return b;
 
             Bounds bw = b;

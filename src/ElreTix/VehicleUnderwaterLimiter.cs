@@ -300,9 +300,9 @@ namespace ElreTix
             // The y axis compares against the position field, while x and z use GetPosition().
             float dy = Mathf.Abs(b.center.y - v.position.y);
 
-            bool localSmall = dx < 20f && dz < 20f && dy < 20f;
+            bool centreNearEntity = dx < 20f && dz < 20f && dy < 20f;
 
-            if (localSmall)
+            if (centreNearEntity)
             {
                 return b;
             }
