@@ -707,10 +707,10 @@ namespace ElreTix
 
                     // Weapons tick only on clients. Seat index falls back to scanning attach slots
                     // when FindAttachSlot does not find the player.
-                    bool isLocalDriv = lp != null && lp.AttachedToEntity != null && lp.AttachedToEntity.entityId == entityId;
+                    bool isLocalAboard = lp != null && lp.AttachedToEntity != null && lp.AttachedToEntity.entityId == entityId;
 
                     int seatIdx = -1;
-                    if (isLocalDriv)
+                    if (isLocalAboard)
                     {
                         seatIdx = lp.AttachedToEntity.FindAttachSlot(lp);
                         if (seatIdx < 0)
@@ -727,7 +727,7 @@ namespace ElreTix
                     Transform fireT = transform;
                     try { fireT = GetVehicle()?.GetMeshTransform() ?? transform; } catch { }
 
-                    VehicleWeapons.Tick(entityId, fireT, isEntityRemote && !isLocalDriv, seatIdx, isLocalDriv);
+                    VehicleWeapons.Tick(entityId, fireT, isEntityRemote && !isLocalAboard, seatIdx, isLocalAboard);
                 }
             }
             catch { }
@@ -889,7 +889,7 @@ namespace ElreTix
                                     .GetPackage<NetPackageAirplaneVisualsSync>()
                                     .Setup(entityId, eng, roll, pitch, prop, wheel, gDown, flap, yaw, flight);
 
-                                SingletonMonoBehaviour<ConnectionManager>.Instance?.SendToServer((NetPackage)pkg, false);
+                                SingletonMonoBehaviour<ConnectionManager>.Instance?.SendToServer(pkg, false);
                                 _netVisualLastSent = now;
                             }
                             catch { }
@@ -1294,26 +1294,26 @@ namespace ElreTix
 
             // Target: current heading with wings level. The error axis is projected on the body
             // forward axis, so only the roll component is corrected.
-            Quaternion targetYaw = Quaternion.LookRotation(fwdFlat, worldUp);
-            Quaternion errYaw = targetYaw * Quaternion.Inverse(transform.rotation);
+            Quaternion targetLevel = Quaternion.LookRotation(fwdFlat, worldUp);
+            Quaternion errLevel = targetLevel * Quaternion.Inverse(transform.rotation);
 
-            float angYaw;
-            Vector3 axYaw;
-            errYaw.ToAngleAxis(out angYaw, out axYaw);
-            if (angYaw > 180f) angYaw -= 360f;
+            float angLevel;
+            Vector3 axLevel;
+            errLevel.ToAngleAxis(out angLevel, out axLevel);
+            if (angLevel > 180f) angLevel -= 360f;
 
             // Ruido mínimo → ignorar
-            if (Mathf.Abs(angYaw) < 0.01f || axYaw.sqrMagnitude < 1e-6f)
+            if (Mathf.Abs(angLevel) < 0.01f || axLevel.sqrMagnitude < 1e-6f)
                 return;
 
             // Aplica torque sobre el eje forward del cuerpo
-            Vector3 bodyUp = transform.forward.normalized;
+            Vector3 bodyForward = transform.forward.normalized;
 
             // angular error projected on body axis
-            float yawErrAligned = Vector3.Dot(axYaw.normalized, bodyUp) * angYaw;
-            float rad = yawErrAligned * Mathf.Deg2Rad;
+            float rollErrAligned = Vector3.Dot(axLevel.normalized, bodyForward) * angLevel;
+            float rad = rollErrAligned * Mathf.Deg2Rad;
 
-            Vector3 sasTorque = bodyUp * (rad * planeSASTorque);
+            Vector3 sasTorque = bodyForward * (rad * planeSASTorque);
 
             // Clamp sane
             float maxT = Mathf.Max(100f, planeSASTorque * 1.25f);
@@ -3338,16 +3338,16 @@ namespace ElreTix
                 float yawTwistThisRotor = rotorYawTwistActive ? _smoothedRotorYawTwistDeg * sign : 0f;
 
                 // Target: base + tilt de modo + pitchTilt + yawTwist
-                Quaternion targetRotorDiv = baseRotorTilts[i];
-                targetRotorDiv *= Quaternion.AngleAxis(targetDeg, axis);
+                Quaternion targetRot = baseRotorTilts[i];
+                targetRot *= Quaternion.AngleAxis(targetDeg, axis);
                 if (isTVOL && Mathf.Abs(pitchTilt) > 0.01f)
-                    targetRotorDiv *= Quaternion.AngleAxis(pitchTilt, axis);
+                    targetRot *= Quaternion.AngleAxis(pitchTilt, axis);
                 if (rotorYawTwistActive && Mathf.Abs(yawTwistThisRotor) > 0.01f)
-                    targetRotorDiv *= Quaternion.AngleAxis(yawTwistThisRotor, twistAxis);
+                    targetRot *= Quaternion.AngleAxis(yawTwistThisRotor, twistAxis);
 
                 rotor.localRotation = Quaternion.RotateTowards(
                     rotor.localRotation,
-                    targetRotorDiv,
+                    targetRot,
                     step
                 );
             }

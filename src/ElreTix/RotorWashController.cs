@@ -348,15 +348,13 @@ namespace ElreTix
                 // property.
                 if (pIsOn != null)
                 {
-                    bool isOn = (bool)pIsOn.GetValue(realVehicle);
-                    return isOn;
+                    return (bool)pIsOn.GetValue(realVehicle);
                 }
 
                 var pHasDriver = type.GetField("hasDriver", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public);
                 if (pHasDriver != null)
                 {
-                    bool has = (bool)pHasDriver.GetValue(cachedVehicle);
-                    return has;
+                    return (bool)pHasDriver.GetValue(cachedVehicle);
                 }
             }
             catch { }
@@ -500,7 +498,7 @@ namespace ElreTix
             }
 
             float minGroundDist = 0f;
-            bool blocked = false;
+            bool snapped = false;
             float mul;
             {
                 bool doSnap = true;
@@ -516,13 +514,13 @@ namespace ElreTix
                         if (wantOn && minGroundDist > 0f)
                         {
                             SnapPairToCachedGround(current);
-                            blocked = true;
+                            snapped = true;
                         }
                     }
                     else
                     {
                         minGroundDist = lastHeightGate;
-                        if (!blocked) UpdateGroundCache(); // keep cache fresh if not snapping
+                        if (!snapped) UpdateGroundCache(); // keep cache fresh if not snapping
                     }
                 }
                 else
