@@ -1045,8 +1045,8 @@ namespace ElreTix
             // ------------------------------
             // Input：键盘 / 手柄都支持
             // ------------------------------
-            string vehAbbr = shooter?.EntityClass?.entityClassName ?? "veh";
-            bool fireDown = VehicleInput.GetDown(vehAbbr, "Key", st.cfg.key, KeyCode.JoystickButton5);
+            string vehType = shooter?.EntityClass?.entityClassName ?? "veh";
+            bool fireDown = VehicleInput.GetDown(vehType, "Key", st.cfg.key, KeyCode.JoystickButton5);
             if (!fireDown) return;
 
             // Lock-before-fire gate:
@@ -1065,10 +1065,10 @@ namespace ElreTix
             ItemValue iv = GM_Utils.ResolveItemValue(activeAmmoName);
             if (iv == null || iv == ItemValue.None || iv.type <= 0) return;
 
-            int count2 = 0;
-            try { count2 = lp.bag.GetItemCount(iv); } catch { count2 = 0; }
-            if (count2 <= 0) return;
-            shotsToFire = Mathf.Min(shotsToFire, count2);
+            int ammoInBag = 0;
+            try { ammoInBag = lp.bag.GetItemCount(iv); } catch { ammoInBag = 0; }
+            if (ammoInBag <= 0) return;
+            shotsToFire = Mathf.Min(shotsToFire, ammoInBag);
 
             // 弹仓消耗与自动换弹
             if (st.rackRemaining < shotsToFire)
@@ -1733,9 +1733,9 @@ namespace ElreTix
                     bool hasMesh = go.GetComponentInChildren<MeshFilter>(true) != null ||
                                    go.GetComponentInChildren<SkinnedMeshRenderer>(true) != null ||
                                    go.GetComponentInChildren<MeshRenderer>(true) != null;
-                    bool hasParticleOnly = go.GetComponentInChildren<ParticleSystem>(true) != null;
-                    if (!hasMesh && hasParticleOnly) return false;
-                    return hasMesh || !hasParticleOnly;
+                    bool hasParticles = go.GetComponentInChildren<ParticleSystem>(true) != null;
+                    if (!hasMesh && hasParticles) return false;
+                    return hasMesh || !hasParticles;
                 }
                 catch { return true; }
             }
