@@ -761,8 +761,7 @@ namespace ElreTix
             // 解析目标：保证是 Entity（必须存在）
             if (targetId != -1)
             {
-                Entity __e = world.GetEntity(targetId);
-                if (__e == null) targetId = -1;
+                if (world.GetEntity(targetId) == null) targetId = -1;
             }
 
             Vector3 serverAim = (aimWorldPos != Vector3.zero) ? aimWorldPos : fallbackWorldPos;
@@ -823,8 +822,7 @@ namespace ElreTix
             {
                 // 远端载具：不算本地驾驶员，只处理 visual
                 GuidedMissileHud.Hide(shooterEntityId);
-                var stTmp = GetClient(shooterEntityId);
-                ResetClientLock(stTmp);
+                ResetClientLock(GetClient(shooterEntityId));
                 return;
             }
 
@@ -1269,8 +1267,7 @@ namespace ElreTix
             // 记录本地等待 ack 的视觉集合（服务器 ACK 后会被 MarkAck 标记为 acked）
             if (requireAck && createdList != null && createdList.Count > 0)
             {
-                long outKey = Key(shooterId, fireSeqBase);
-                localVisualsByKey[outKey] = createdList;
+                localVisualsByKey[Key(shooterId, fireSeqBase)] = createdList;
             }
 
             // 发射音效：仅远端/联机客户端。
@@ -2216,8 +2213,7 @@ namespace ElreTix
                     if (IsOwnVehicleHit(hit))
                     {
                         const float SAFE_DIST_SQR = 12f * 12f;
-                        float d2 = (posUnity - spawnPosUnity).sqrMagnitude;
-                        if (Time.time < safeUntil || d2 < SAFE_DIST_SQR)
+                        if (Time.time < safeUntil || dSpawn < SAFE_DIST_SQR)
                             return;
                     }
 
