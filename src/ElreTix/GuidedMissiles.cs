@@ -297,12 +297,12 @@ namespace ElreTix
         private static long VisualSeqKey(int shooterId, int ownerPlayerId, int seatLocal)
         {
             // 兼容打包：visual seq 绑定 (shooter,owner,seat)，避免不同 owner 的同 shooter seq 互相吃掉
-            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << FIRESEQ_STRIDE) ^ (uint)(seatLocal & 0xFFFF);
+            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << 16) ^ (uint)(seatLocal & 0xFFFF);
         }
 
         private static long ServerSeqKey(int shooterId, int ownerPlayerId, int seatLocal)
         {
-            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << FIRESEQ_STRIDE) ^ (uint)(seatLocal & 0xFFFF);
+            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << 16) ^ (uint)(seatLocal & 0xFFFF);
         }
 
         private static long ServerShotKey(int ownerPlayerId, int shooterId, int shotSeq)
@@ -1999,7 +1999,7 @@ namespace ElreTix
 
                 mv.hadTargetPrev = lockConfirmedAtFire && (targetId != -1);
                 mv.noHomingUntil = Time.time + 0.1f;
-                mv.safeUntil = Time.time + MISSILE_MODEL_SCALE;
+                mv.safeUntil = Time.time + 0.25f;
                     mv.armAt = Time.time + Mathf.Max(0f, cfg.armingDelay);
                 mv.dieAt = Time.time + Mathf.Clamp(cfg.lifeTime, 0.8f, 12f);
                 mv.spawnPosUnity = go.transform.position;
@@ -2212,7 +2212,6 @@ namespace ElreTix
                     // Prevent early self-hit shortly after spawn
                     if (IsOwnVehicleHit(hit))
                     {
-                        const float SAFE_DIST_SQR = 12f * 12f;
                         if (Time.time < safeUntil || dSpawn < SAFE_DIST_SQR)
                             return;
                     }
