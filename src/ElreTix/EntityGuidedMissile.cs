@@ -355,12 +355,12 @@ namespace ElreTix
 
                 // Vertical drop is added on top of the level straight direction; the heading is
                 // then turned to match, so the nose dips as it falls.
-                Vector3 motion = (ForwardDir * speed) + (Vector3.up * noTargetVelY);
-                nextPos = position + (motion * dt);
+                Vector3 flightVelocity = (ForwardDir * speed) + (Vector3.up * noTargetVelY);
+                nextPos = position + (flightVelocity * dt);
 
-                if (motion.sqrMagnitude > 0.0001f)
+                if (flightVelocity.sqrMagnitude > 0.0001f)
                 {
-                    Vector3 motionDir = motion.normalized;
+                    Vector3 motionDir = flightVelocity.normalized;
                     newRot = Quaternion.LookRotation(motionDir, Vector3.up);
                     ForceFullRotation(newRot, newRot * ModelRotOffset);
                     ForwardDir = motionDir;
@@ -865,8 +865,7 @@ namespace ElreTix
                 }
 
                 // If health didn't change, call EntityVehicle.ApplyDamage(int) directly
-                var veh2 = e as EntityVehicle;
-                if (veh2 != null && before >= 0 && veh2.Health == before)
+                if (veh != null && before >= 0 && veh.Health == before)
                 {
                     MethodInfo ad = ResolveVehicleApplyDamageMethod(e.GetType());
                     if (ad != null) ad.Invoke(e, new object[] { dmg });
