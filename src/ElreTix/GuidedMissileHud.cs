@@ -18,7 +18,7 @@ namespace ElreTix
         {
             private void Update()
             {
-                if ((UnityEngine.Object)GuidedMissileHud.go != (UnityEngine.Object)null && GuidedMissileHud.go.activeSelf)
+                if (GuidedMissileHud.go != null && GuidedMissileHud.go.activeSelf)
                 {
                     // The marker stays up only while Set or SetActive(true) keeps refreshing
                     // lastSetTime; after 0.2 s without one it hides itself.
@@ -49,17 +49,17 @@ namespace ElreTix
         {
             // A destroyed Unity object compares equal to null, so these checks also catch objects
             // lost to a scene change or an outside Destroy.
-            if (IsUnityAlive((UnityEngine.Object)go) && IsUnityAlive((UnityEngine.Object)lr))
+            if (IsUnityAlive(go) && IsUnityAlive(lr))
                 return;
-            if (IsUnityAlive((UnityEngine.Object)go) && !IsUnityAlive((UnityEngine.Object)lr))
+            if (IsUnityAlive(go) && !IsUnityAlive(lr))
             {
                 try { lr = go.GetComponent<LineRenderer>(); }
                 catch { lr = null; }
                 // An existing object that still has its LineRenderer is reused instead of being
                 // rebuilt.
-                if (IsUnityAlive((UnityEngine.Object)lr)) return;
+                if (IsUnityAlive(lr)) return;
             }
-            try { if (IsUnityAlive((UnityEngine.Object)go)) UnityEngine.Object.Destroy((UnityEngine.Object)go); }
+            try { if (IsUnityAlive(go)) UnityEngine.Object.Destroy(go); }
             catch { }
             go = new GameObject("Zenvovan_GuidedMissileHud");
             go.transform.SetParent(GetPersistentRoot(), false); // persistent root, not DontDestroyOnLoad
@@ -78,7 +78,7 @@ namespace ElreTix
             {
                 if (mat != null)
                 {
-                    try { UnityEngine.Object.Destroy((UnityEngine.Object)mat); }
+                    try { UnityEngine.Object.Destroy(mat); }
                     catch { }
                     mat = null;
                 }
