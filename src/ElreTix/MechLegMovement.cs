@@ -319,10 +319,10 @@ namespace ElreTix
         {
             // The ray starts 5 units above the wanted point and is 10 long by default. It
             // therefore finds ground from 5 above to 5 below.
-            Vector3 local  = worldPos;
-            local.y       += 5f;
+            Vector3 rayStart = worldPos;
+            rayStart.y      += 5f;
 
-            if (Physics.Raycast(local, Vector3.down, out RaycastHit hit, groundRayLength, groundMask))
+            if (Physics.Raycast(rayStart, Vector3.down, out RaycastHit hit, groundRayLength, groundMask))
             {
                 hitPoint  = hit.point;
                 hitNormal = hit.normal;
@@ -398,10 +398,10 @@ namespace ElreTix
                     continue;
                 }
 
-                Vector3 local = toe.position;
+                Vector3 toePos = toe.position;
                 // The ray starts 0.3 above the toe and is 1 long, so it finds ground up to 0.7
                 // below the toe.
-                if (Physics.Raycast(local + Vector3.up * 0.3f, Vector3.down, out RaycastHit hit,
+                if (Physics.Raycast(toePos + Vector3.up * 0.3f, Vector3.down, out RaycastHit hit,
                                     1f, groundMask))
                 {
                     float angle = Vector3.Angle(hit.normal, Vector3.up);
