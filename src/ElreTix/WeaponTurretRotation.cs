@@ -323,8 +323,8 @@ namespace ElreTix
                     // moves the model from base to base+(-1,0,1).
                     var pivotOffset = ParseVec3(pivotStr);
                     var pivot = s.seatBasePosition + pivotOffset;
-                    var rotated = s.seatBasePosition - pivot;
-                    var rotatedDelta = q * rotated;
+                    var offsetFromPivot = s.seatBasePosition - pivot;
+                    var rotatedDelta = q * offsetFromPivot;
                     modelTr.localPosition = pivot + rotatedDelta;
                 }
                 else
