@@ -188,10 +188,10 @@ namespace ElreTix
             {
                 foreach (var kv in st)
                 {
-                    var z = kv.Value;
-                    if (z == null) continue;
+                    var s = kv.Value;
+                    if (s == null) continue;
                     // Key / 1000 recovers the vehicle id packed by Key.
-                    try { StopLoopHandle(z, kv.Key / 1000); } catch { }
+                    try { StopLoopHandle(s, kv.Key / 1000); } catch { }
                 }
             }
             catch { }
