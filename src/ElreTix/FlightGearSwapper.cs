@@ -199,7 +199,7 @@ namespace ElreTix
         {
             try
             {
-                var att = CultureInfo.InvariantCulture;
+                var culture = CultureInfo.InvariantCulture;
                 var styles = NumberStyles.Float;
                 var part = raw.Split(',');
 
@@ -207,14 +207,14 @@ namespace ElreTix
                 int pos = 0;
                 // A failed TryParse leaves the field at 0, so bad numbers become zero instead of
                 // rejecting the gear. Fewer than ten fields throws and the gear is dropped.
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmMin);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmMax);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmDecel);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmDownShiftPoint);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmDownShiftTo);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmAccel);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmUpShiftPoint);
-                float.TryParse(part[pos++].Trim(), styles, att, out gear.rpmUpShiftTo);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmMin);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmMax);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmDecel);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmDownShiftPoint);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmDownShiftTo);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmAccel);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmUpShiftPoint);
+                float.TryParse(part[pos++].Trim(), styles, culture, out gear.rpmUpShiftTo);
                 gear.accelSoundName = part[pos++].Trim();
                 gear.decelSoundName = part[pos++].Trim();
 
@@ -229,13 +229,13 @@ namespace ElreTix
                         var sr = new VPEngine.SoundRange();
                         gear.soundRanges[r] = sr;
                         int off = pos + r * 8;
-                        float.TryParse(part[off + 0].Trim(), styles, att, out sr.pitchMin);
-                        float.TryParse(part[off + 1].Trim(), styles, att, out sr.pitchMax);
-                        float.TryParse(part[off + 2].Trim(), styles, att, out sr.volumeMin);
-                        float.TryParse(part[off + 3].Trim(), styles, att, out sr.volumeMax);
-                        float.TryParse(part[off + 4].Trim(), styles, att, out sr.pitchFadeMin);
-                        float.TryParse(part[off + 5].Trim(), styles, att, out sr.pitchFadeMax);
-                        float.TryParse(part[off + 6].Trim(), styles, att, out sr.pitchFadeRange);
+                        float.TryParse(part[off + 0].Trim(), styles, culture, out sr.pitchMin);
+                        float.TryParse(part[off + 1].Trim(), styles, culture, out sr.pitchMax);
+                        float.TryParse(part[off + 2].Trim(), styles, culture, out sr.volumeMin);
+                        float.TryParse(part[off + 3].Trim(), styles, culture, out sr.volumeMax);
+                        float.TryParse(part[off + 4].Trim(), styles, culture, out sr.pitchFadeMin);
+                        float.TryParse(part[off + 5].Trim(), styles, culture, out sr.pitchFadeMax);
+                        float.TryParse(part[off + 6].Trim(), styles, culture, out sr.pitchFadeRange);
                         // Keeps the fade range above zero even when the parsed value is 0.
                         sr.pitchFadeRange += 0.00001f;
                         sr.name = part[off + 7].Trim();
