@@ -82,7 +82,7 @@ namespace ElreTix
 
             // On a seat change, sound and lasers are stopped for every seat so nothing carries
             // over from the old seat.
-            if (_lastSeatByVehicle.TryGetValue(vehicleEntityId, out var prev2) && prev2 != seatLocal)
+            if (_lastSeatByVehicle.TryGetValue(vehicleEntityId, out var lastSeat) && lastSeat != seatLocal)
             {
                 WeaponSpin.StopAllForVehicle(vehicleEntityId, 16);
                 WeaponLaser.HideVehicle(vehicleEntityId);
