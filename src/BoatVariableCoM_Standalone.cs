@@ -147,10 +147,10 @@ public class BoatVariableCoM_Standalone : MonoBehaviour
         float H = Mathf.Max(0.01f, dimensions.y);
         float L = Mathf.Max(0.01f, dimensions.z);
 
-        float kRoll = totalMass / 12f;
-        float Ix = kRoll * (H * H + L * L); // pitch
-        float Iy = kRoll * (W * W + L * L); // yaw
-        float Iz = kRoll * (W * W + H * H); // roll
+        float massOver12 = totalMass / 12f;
+        float Ix = massOver12 * (H * H + L * L); // pitch
+        float Iy = massOver12 * (W * W + L * L); // yaw
+        float Iz = massOver12 * (W * W + H * H); // roll
 
         Vector3 I = Vector3.Scale(new Vector3(Ix, Iy, Iz), inertiaScale);
         // The floor keeps every tensor component positive even when a scale component is zero or
