@@ -297,12 +297,12 @@ namespace ElreTix
         private static long VisualSeqKey(int shooterId, int ownerPlayerId, int seatLocal)
         {
             // 兼容打包：visual seq 绑定 (shooter,owner,seat)，避免不同 owner 的同 shooter seq 互相吃掉
-            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << FIRESEQ_STRIDE) ^ (uint)(seatLocal & 0xFFFF);
+            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << 16) ^ (uint)(seatLocal & 0xFFFF);
         }
 
         private static long ServerSeqKey(int shooterId, int ownerPlayerId, int seatLocal)
         {
-            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << FIRESEQ_STRIDE) ^ (uint)(seatLocal & 0xFFFF);
+            return ((long)shooterId << 32) ^ ((long)(ownerPlayerId & 0xFFFF) << 16) ^ (uint)(seatLocal & 0xFFFF);
         }
 
         private static long ServerShotKey(int ownerPlayerId, int shooterId, int shotSeq)
@@ -761,8 +761,7 @@ namespace ElreTix
             // 解析目标：保证是 Entity（必须存在）
             if (targetId != -1)
             {
-                Entity __e = world.GetEntity(targetId);
-                if (__e == null) targetId = -1;
+                if (world.GetEntity(targetId) == null) targetId = -1;
             }
 
             Vector3 serverAim = (aimWorldPos != Vector3.zero) ? aimWorldPos : fallbackWorldPos;
@@ -823,8 +822,7 @@ namespace ElreTix
             {
                 // 远端载具：不算本地驾驶员，只处理 visual
                 GuidedMissileHud.Hide(shooterEntityId);
-                var stTmp = GetClient(shooterEntityId);
-                ResetClientLock(stTmp);
+                ResetClientLock(GetClient(shooterEntityId));
                 return;
             }
 
@@ -1045,8 +1043,8 @@ namespace ElreTix
             // ------------------------------
             // Input：键盘 / 手柄都支持
             // ------------------------------
-            string vehAbbr = shooter?.EntityClass?.entityClassName ?? "veh";
-            bool fireDown = VehicleInput.GetDown(vehAbbr, "Key", st.cfg.key, KeyCode.JoystickButton5);
+            string vehType = shooter?.EntityClass?.entityClassName ?? "veh";
+            bool fireDown = VehicleInput.GetDown(vehType, "Key", st.cfg.key, KeyCode.JoystickButton5);
             if (!fireDown) return;
 
             // Lock-before-fire gate:
@@ -1065,10 +1063,10 @@ namespace ElreTix
             ItemValue iv = GM_Utils.ResolveItemValue(activeAmmoName);
             if (iv == null || iv == ItemValue.None || iv.type <= 0) return;
 
-            int count2 = 0;
-            try { count2 = lp.bag.GetItemCount(iv); } catch { count2 = 0; }
-            if (count2 <= 0) return;
-            shotsToFire = Mathf.Min(shotsToFire, count2);
+            int ammoInBag = 0;
+            try { ammoInBag = lp.bag.GetItemCount(iv); } catch { ammoInBag = 0; }
+            if (ammoInBag <= 0) return;
+            shotsToFire = Mathf.Min(shotsToFire, ammoInBag);
 
             // 弹仓消耗与自动换弹
             if (st.rackRemaining < shotsToFire)
@@ -1269,8 +1267,7 @@ namespace ElreTix
             // 记录本地等待 ack 的视觉集合（服务器 ACK 后会被 MarkAck 标记为 acked）
             if (requireAck && createdList != null && createdList.Count > 0)
             {
-                long outKey = Key(shooterId, fireSeqBase);
-                localVisualsByKey[outKey] = createdList;
+                localVisualsByKey[Key(shooterId, fireSeqBase)] = createdList;
             }
 
             // 发射音效：仅远端/联机客户端。
@@ -1733,9 +1730,9 @@ namespace ElreTix
                     bool hasMesh = go.GetComponentInChildren<MeshFilter>(true) != null ||
                                    go.GetComponentInChildren<SkinnedMeshRenderer>(true) != null ||
                                    go.GetComponentInChildren<MeshRenderer>(true) != null;
-                    bool hasParticleOnly = go.GetComponentInChildren<ParticleSystem>(true) != null;
-                    if (!hasMesh && hasParticleOnly) return false;
-                    return hasMesh || !hasParticleOnly;
+                    bool hasParticles = go.GetComponentInChildren<ParticleSystem>(true) != null;
+                    if (!hasMesh && hasParticles) return false;
+                    return hasMesh || !hasParticles;
                 }
                 catch { return true; }
             }
@@ -2002,7 +1999,7 @@ namespace ElreTix
 
                 mv.hadTargetPrev = lockConfirmedAtFire && (targetId != -1);
                 mv.noHomingUntil = Time.time + 0.1f;
-                mv.safeUntil = Time.time + MISSILE_MODEL_SCALE;
+                mv.safeUntil = Time.time + 0.25f;
                     mv.armAt = Time.time + Mathf.Max(0f, cfg.armingDelay);
                 mv.dieAt = Time.time + Mathf.Clamp(cfg.lifeTime, 0.8f, 12f);
                 mv.spawnPosUnity = go.transform.position;
@@ -2215,9 +2212,7 @@ namespace ElreTix
                     // Prevent early self-hit shortly after spawn
                     if (IsOwnVehicleHit(hit))
                     {
-                        const float SAFE_DIST_SQR = 12f * 12f;
-                        float d2 = (posUnity - spawnPosUnity).sqrMagnitude;
-                        if (Time.time < safeUntil || d2 < SAFE_DIST_SQR)
+                        if (Time.time < safeUntil || dSpawn < SAFE_DIST_SQR)
                             return;
                     }
 
