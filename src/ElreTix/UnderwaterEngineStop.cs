@@ -272,9 +272,9 @@ namespace ElreTix
             float dz = Mathf.Abs(b.center.z - pos.z);
             float dy = Mathf.Abs(b.center.y - v.position.y);
 
-            bool localSmall = dx < 20f && dz < 20f && dy < 20f;
+            bool centreNearEntity = dx < 20f && dz < 20f && dy < 20f;
 
-            if (localSmall)
+            if (centreNearEntity)
             {
                 return b;
             }
