@@ -80,6 +80,8 @@ public class BoatVariableCoM_Standalone : MonoBehaviour
         // we own mass and CoM
         rb.automaticCenterOfMass = false;
         rb.automaticInertiaTensor = false;
+        // A near-zero baseMass falls back to the prefab's Rigidbody mass before ForceUpdate writes it.
+        if (baseMass <= 0.01f) baseMass = rb.mass;
         ForceUpdate();
     }
 

@@ -735,7 +735,8 @@ public class VehicleCarrier
 
         if (a == VehicleCarrierAction.Attach)
             Attach_Internal_WithData(carrier, cargo, localOffset, localRot);
-        else if (a == VehicleCarrierAction.Release)
+        // Cargo that is no longer carried here (the host released it already) is left as it is.
+        else if (a == VehicleCarrierAction.Release && cargoToCarrier.ContainsKey(cargoId))
             Release_Internal(carrier, cargo, keepInPlace);
     }
 

@@ -744,6 +744,12 @@ namespace ElreTix
                 }
                 UpdateEnterExitTracks();
             }
+            else if (lastHasDriver != hasDriver)
+            {
+                // Without enter/exit tracks the driver-visibility object still follows the driver.
+                lastHasDriver = hasDriver;
+                ApplyAirplaneModeActiveParent();
+            }
             
             if (modeTransAnimEnabled &&
                 modeTransTracks.Count > 0)
@@ -2532,6 +2538,7 @@ namespace ElreTix
                     break;
                 case "tvol":
                     vehicleFlightModeType = VehicleFlightModeType.TVOLOnly;
+                    if (!HasProp(p, "enableTVOL")) enableTVOL = true;
                     break;
                 case "osprey":
                     vehicleFlightModeType = VehicleFlightModeType.Osprey;

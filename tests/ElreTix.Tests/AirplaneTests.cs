@@ -210,6 +210,7 @@ namespace ElreTix.Tests
         [InlineData("allowTVOLToggle=false", "Plane,Plane")]
         [InlineData("enableTVOL=false", "Plane,Vanilla,Vanilla")]
         [InlineData("enableTVOL=false;enableVanillaCycle=false", "Plane,Plane")]
+        [InlineData("vehicleFlightMode=tvol;enableTVOL=", "TVOL")]
         public void ToggleFollowsTheFlightModeSettings(string props, string modes)
         {
             Host.NewGame();
@@ -386,6 +387,20 @@ namespace ElreTix.Tests
             ap.PlayOneShot("horn");
             ap.PlayOneShot("horn");
             Assert.Equal(new[] { "horn" }, ap.PlayedOneShots);
+        }
+
+        [Fact]
+        public void DriverVisibilityObjectFollowsTheDriverWithoutEnterExitTracks()
+        {
+            Host.NewGame();
+            Air.Set("airplaneModeActiveParentPath=Pilot;enterExitAnim0=");
+            var ap = Air.Spawn(new Vector3(0f, 50f, 0f), g => Air.Add(g, "Pilot"));
+            GameObject pilot = ap.ModelTransform.Find("Pilot").gameObject;
+            Engine.Step();
+            Assert.False(pilot.activeSelf);
+            Host.Player.StartAttachToEntity(ap, 0);
+            Engine.Step();
+            Assert.True(pilot.activeSelf);
         }
 
         [Fact]

@@ -218,6 +218,20 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void HostReleasingOnRequestRestoresTheCargoOnlyOnce()
+        {
+            var (carrier, cargo) = OnBed();
+            var hook = cargo.gameObject.AddComponent<BoxCollider>();
+            hook.enabled = false;
+            Host.Player.SendDetach();
+            Assert.True(VehicleCarrier.IsCargoVehicle(cargo));
+
+            Deliver(NetPackageManager.GetPackage<NetPackageVehicleCarrierRequest>().Setup(VehicleCarrierAction.Release, carrier.entityId, cargo.entityId, true));
+            AssertFree(cargo);
+            Assert.False(hook.enabled);
+        }
+
+        [Fact]
         public void ClientMountingACarrierWhoseStateCameBeforeItSpawnedRequestsItAndCarriesTheCargo()
         {
             Host.NewGame(client: true);

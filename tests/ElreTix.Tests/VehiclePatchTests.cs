@@ -305,6 +305,22 @@ namespace ElreTix.Tests
         }
 
         [Fact]
+        public void BoatWithoutABaseMassTakesItsPrefabRigidbodyMass()
+        {
+            Host.NewGame();
+            Host.Model("MyBoat", root =>
+            {
+                root.gameObject.AddComponent<Rigidbody>().mass = 900f;
+                root.gameObject.AddComponent<BoatVariableCoM_Standalone>().baseMass = 0f;
+            });
+            var boat = Spawn("MyBoat");
+            boat.vehicle.fuelLevel = 25f;
+            Host.Player.StartAttachToEntity(boat, 0);
+            Engine.Step(15);
+            Assert.Equal(930f, boat.vehicleRB.mass, 0);
+        }
+
+        [Fact]
         public void OnlyMyBoatIsFedAndAnUnloadedBoatIsForgotten()
         {
             Host.NewGame();
